@@ -8,7 +8,7 @@ using FrameworkManager.Models;
 using log4net;
 using SYNEMEX.Data;
 using SYNEMEX.Database.DAO;
-using SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency;
+using static SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency;
 using SYNEMEX.PDL.FrameworkManager.Dao;
 using SYNEMEX.PDL.Organisations.Domain;
 using SYNEMEX.PDL.Users.Domain;

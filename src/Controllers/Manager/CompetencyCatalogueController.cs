@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using FrameworkManager.Filters;
 using SYNEMEX.Categories.Domain;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.PDL.FrameworkManager.Dao;
@@ -11,7 +10,6 @@ using log4net;
 using System.Configuration;
 using SYNEMEX.Database.DAO;
 using SYNEMEX.PDL.Users.Domain;
-using SYNEMEX.PDL.Users.Domain.Views.Users;
 
 namespace FrameworkManager.Controllers.Manager {
     [Authorize]

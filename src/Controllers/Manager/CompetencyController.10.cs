@@ -4,19 +4,15 @@ using System.Globalization;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using SYNEMEX.Database.DAO.Components.FrameworkManager.Components;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
-using SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency;
-using SYNEMEX.PDL.Users.DAO;
-using FrameworkManager.Utils;
+using static SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency;
 using SYNEMEX.Categories.Domain;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 using SYNEMEX.PDL.FrameworkManager.Dao;
 using SYNEMEX.PDL.Users.Domain;
 using System.Configuration;
-using SYNEMEX.PDL.EvidenceManager.Domain.EvidenceItem;
+using static SYNEMEX.PDL.EvidenceManager.Domain.EvidenceItem;
 using SYNEMEX.PDL.Organisations.Domain;
-using SYNEMEX.PDL.FrameworkManager.Models;
 
 
 namespace FrameworkManager.Controllers.Manager

@@ -3,7 +3,6 @@ using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 using SYNEMEX.Web.Framework.CourseStructure;
 using SYNEMEX.PDL.FrameworkManager.Domain;
-using SYNEMEX.PDL.Organisations.DAO;
 using SYNEMEX.PDL.Organisations.Domain;
 using SYNEMEX.PDL.Users.Domain;
 using System;

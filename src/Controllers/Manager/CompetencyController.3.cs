@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using FrameworkManager.Helpers;
 using FrameworkManager.Models.Framework;
-using FrameworkManager.Models.Framework.Individual;
-using FrameworkManager.Services;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;
@@ -19,13 +16,8 @@ namespace FrameworkManager.Controllers.Manager
     /// Add/Updates/Deletes of Frameworks, sections and criteria 
     /// </summary>
     /// 
-    [Authorize]
-    [ValidateInput(false)]
-    public class CompetencyController : BaseController
+    public partial class CompetencyController : BaseController
     {
-       
-        private readonly EvidenceManagerContext _em =
-              new EvidenceManagerContext();
 
         /// <summary>
         /// Handles the buttons of the framework editing form

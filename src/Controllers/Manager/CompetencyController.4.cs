@@ -9,7 +9,7 @@ using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.PDL.Organisations.Domain;
 using SYNEMEX.PDL.Users.Domain;
 using SYNEMEX.Categories.Domain;
-using SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency;
+using static SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 
 namespace FrameworkManager.Controllers.Manager

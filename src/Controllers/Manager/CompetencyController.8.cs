@@ -5,33 +5,21 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using SYNEMEX.PDL.RON_Tool.Controllers.Framework_Manager.Controllers;
 using FrameworkManager.Models;
-using FrameworkManager.Utility;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
-using SYNEMEX.Database.DAO.Components.LearningManager.Models;
 using SYNEMEX.Categories.Domain;
-using SYNEMEX.PDL.Domain;
-using SYNEMEX.PDL.EvidenceManager.Dao.Components;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 using SYNEMEX.PDL.FrameworkManager.Dao;
-using SYNEMEX.PDL.LocalisableContent.Domain;
-using SYNEMEX.PDL.Organisations.Dao;
 using SYNEMEX.PDL.Organisations.Domain;
 using SYNEMEX.PDL.Users.Domain;
 using SYNEMEX.PDL.Versioning.Domain;
-using AvailabilityType = FrameworkManager.Models.AvailabilityType;
 using Category = SYNEMEX.Categories.Domain.Category;
 using CompetencyType = SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency.CompetencyType;
-using Action = SYNEMEX.PDL.EvidenceManager.Domain.Action;
-using Note = SYNEMEX.PDL.EvidenceManager.Domain.Note;
 using System.Data.Sql;
 using System.Data.SqlClient;
 using System.Drawing.Text;
 using System.Globalization;
 using Organisation = SYNEMEX.PDL.Organisations.Domain.Organisation;
-using Task = SYNEMEX.PDL.Versioning.Domain.Task;
-using User = SYNEMEX.PDL.Organisations.Domain.User;
 
 namespace FrameworkManager.Controllers.Manager
 {

@@ -1,7 +1,4 @@
-using FrameworkManager.Models.Manager;
-using SYNEMEX.Categories.Models.Category;
 using SYNEMEX.Database.DAO;
-using SYNEMEX.Database.DAO.Components.FrameworkManager;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;

@@ -7,7 +7,6 @@ using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 using SYNEMEX.PDL.FrameworkManager.Dao;
 using SYNEMEX.PDL.FrameworkManager.Domain;
-using FrameworkManager.Helpers;
 using FrameworkManager.Models;
 using SYNEMEX.Database.DAO;
 using log4net;

@@ -2,6 +2,7 @@ using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 using SYNEMEX.PDL.FrameworkManager.Dao;
 using SYNEMEX.PDL.FrameworkManager.Domain;
+using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

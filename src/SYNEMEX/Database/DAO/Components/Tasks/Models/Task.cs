@@ -1,0 +1,11 @@
+using System;
+
+namespace SYNEMEX.Database.DAO.Components.Tasks.Models
+{
+    /// <summary>A task of the larger system; this program only reads it.</summary>
+    public class Task
+    {
+        public Guid? Id { get; set; }
+        public string Name { get; set; }
+    }
+}
