@@ -18,7 +18,8 @@ namespace FrameworkManager.Tests
     /// </summary>
     public class App : IDisposable
     {
-        public const string Database = "framework_manager_test";
+        /// <summary>FM_TEST_DATABASE names another test database, for runs side by side.</summary>
+        public static readonly string Database = Environment.GetEnvironmentVariable("FM_TEST_DATABASE") ?? "framework_manager_test";
         public static readonly string Root = FindRoot();
         public readonly int Port;
 
