@@ -297,7 +297,7 @@ namespace FrameworkManager.Controllers.Manager
                 Db.DeleteFrameworkTemplate(framework);
             }
 
-            return RedirectToAction("Index", new { Success = "true" });
+            return RedirectToAction("Index", new { Deleted = "true" });
         }
 
         public ActionResult Archive(string id)
