@@ -244,9 +244,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 if (availability > expiryDate)
                 {
-                    // This sends a dateErr key, while the GET action reads "DateError", so this
-                    // value does not reach ViewBag.DateError.
-                    return RedirectToAction("Index", "Create", new { error = "false", error1 = "false", error2 = "false", dateErr = "true" });
+                    return RedirectToAction("Index", "Create", new { error = "false", error1 = "false", error2 = "false", DateError = "true" });
                 }
             }
 
@@ -483,7 +481,7 @@ namespace FrameworkManager.Controllers.Manager
                     {
                         error = "true",
                         idx = "false",
-                        newFrameworkId = frameworks.Id
+                        id = frameworks.Id
                     });
                 }
             }                

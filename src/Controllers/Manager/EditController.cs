@@ -160,11 +160,15 @@ namespace FrameworkManager.Controllers.Manager
             }
 
             ViewBag.LevelOrderBy = selectLevelList;
+            var frameworkTemplate = Db.GetFrameworkTemplateById(id);
+            if (frameworkTemplate == null)
+            {
+                return RedirectToAction("Index", "Index");
+            }
+
             var frameworkTemplateLO = Db.GetFrameworkTemplateById(id);
             var levelOrderByVO = frameworkTemplateLO.LevelOrderBy;
             ViewBag.LevelOrderBySelect = new SelectList(selectLevelList, "Value", "Text", levelOrderByVO);
-
-            var frameworkTemplate = Db.GetFrameworkTemplateById(id);
 
             if (!isAreAdmin)
             {
@@ -172,10 +176,6 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     return RedirectToAction("Index", "Index");
                 }
-            }
-            if (frameworkTemplate == null)
-            {
-                return RedirectToAction("Index", "Index");
             }
 
             return View(frameworkTemplate);
@@ -639,7 +639,7 @@ namespace FrameworkManager.Controllers.Manager
                                                 Db.SaveTargetCriteria(ntcrit);
                                             }
 
-                                            var threshold = Db.GetThresholdByCompetencyAsList(competency);
+                                            var threshold = Db.GetThresholdByCompetencyAsList(oldComp);
                                             foreach (var thresh in threshold)
                                             {
                                                 var ntThresh = new Threshold
