@@ -116,7 +116,7 @@ namespace FrameworkManager.Controllers.Manager
                     admin = true;
                 }
             }
-            ViewBag.NsanAdmin = admin;
+            ViewBag.BravafenAdmin = admin;
 
 
             ViewBag.Framework = Db.CompetencyHtml(id, false);

@@ -183,6 +183,14 @@ namespace FrameworkManager.Controllers.Manager
             }
 
             ViewBag.CompType = compTypes;
+
+            var colours = new List<Colours>();
+            foreach (var levelColour in Db.GetAllDefaultLevelColoursAsList())
+            {
+                colours.Add(new Colours() { Level = levelColour.Level, Value = levelColour.HexColour });
+            }
+            ViewBag.Colours = colours.OrderBy(a => a.Level);
+
             // This renders the "Index" view rather than a view named after this action.
             return View("Index", template);
         }

@@ -80,7 +80,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
               
                 return RedirectToAction("IndexCopy", "Competency",
-                            new { read = "false", edit = "true", id });
+                            new { Success = "false", updated = "true", id });
             }
 
             if (btn1 == "Update" )
@@ -102,7 +102,7 @@ namespace FrameworkManager.Controllers.Manager
                     competency.Category = cat;
                     Db.UpdateCompetency(competency);
                     return RedirectToAction("IndexCopy", "Competency",
-                            new { read = "false", edit = "true", id });
+                            new { Success = "false", updated = "true", id });
                 }
             }
 
@@ -146,7 +146,7 @@ namespace FrameworkManager.Controllers.Manager
                     }
                     
                     return RedirectToAction("IndexCopy", "Competency",
-                            new { read = "false", edit = "true", id });
+                            new { Success = "false", updated = "true", id });
                 }
             }
             
@@ -157,7 +157,7 @@ namespace FrameworkManager.Controllers.Manager
                 Db.UpdateFrameworkTemplate(template, null);
 
                 return RedirectToAction("IndexCopy", "Competency",
-                            new { read = "false", edit = "true", id });
+                            new { Success = "false", updated = "true", id });
             }
 
             if (btn1 == "Archive Framework")
@@ -167,13 +167,13 @@ namespace FrameworkManager.Controllers.Manager
                 Db.UpdateFrameworkTemplate(template, null);
 
                 return RedirectToAction("IndexCopy", "Competency",
-                            new { read = "false", edit = "true", id });
+                            new { Success = "false", updated = "true", id });
             }
 
             if (btn1 == "Cancel")
             {
                 return RedirectToAction("IndexCopy", "Competency",
-                new { read = "false", edit = "false", id });
+                new { Success = "false", updated = "false", id });
             }
 
             if (btn1 == "Delete")
@@ -183,7 +183,7 @@ namespace FrameworkManager.Controllers.Manager
                 DeleteCompetency(competency);
                 Session["Fw" + id] = null;
                 return RedirectToAction("IndexCopy", "Competency",
-                new { read = "false", edit = "false", id });
+                new { Success = "false", updated = "false", id });
             }
 
             var textCompetencyId = competencyId;
@@ -192,7 +192,7 @@ namespace FrameworkManager.Controllers.Manager
                 string item = collection.Get("level0");
                 UpdateText(textCompetencyId, item, id, 0);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
 
             if (btn1 == "Update Level 1")
@@ -200,70 +200,70 @@ namespace FrameworkManager.Controllers.Manager
                 string item = collection.Get("level1");
                 UpdateText(textCompetencyId, item, id, 1);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 2")
             {
                 string item = collection.Get("level2");
                 UpdateText(textCompetencyId, item, id, 2);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 3")
             {
                 string item = collection.Get("level3");
                 UpdateText(textCompetencyId, item, id, 3);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 4")
             {
                 string item = collection.Get("level4");
                 UpdateText(textCompetencyId, item, id, 4);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 5")
             {
                 string item = collection.Get("level5");
                 UpdateText(textCompetencyId, item, id, 5);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 6")
             {
                 string item = collection.Get("level6");
                 UpdateText(textCompetencyId, item, id, 6);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 7")
             {
                 string item = collection.Get("level7");
                 UpdateText(textCompetencyId, item, id, 7);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 8")
             {
                 string item = collection.Get("level8");
                 UpdateText(textCompetencyId, item, id, 8);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 9")
             {
                 string item = collection.Get("level9");
                 UpdateText(textCompetencyId, item, id, 9);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update Level 10")
             {
                 string item = collection.Get("level10");
                 UpdateText(textCompetencyId, item, id, 10);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Save Target")
             {
@@ -294,7 +294,7 @@ namespace FrameworkManager.Controllers.Manager
                 CurrentFramework(id);
 
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
             if (btn1 == "Update threshold")
             {
@@ -310,7 +310,7 @@ namespace FrameworkManager.Controllers.Manager
                 if(string.IsNullOrEmpty(tbHigh) || string.IsNullOrEmpty(tbLow))
                 {
                     return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "false", showError = "true", id });
+                    new { Success = "false", updated = "false", therror = "true", id });
                 }
 
                 var high = Convert.ToInt32(tbHigh);
@@ -318,7 +318,7 @@ namespace FrameworkManager.Controllers.Manager
                 if(high <= low)
                 {
                     return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "false", showError = "true", id });
+                    new { Success = "false", updated = "false", therror = "true", id });
                 }
 
                 if (competency.Id.HasValue)
@@ -332,11 +332,11 @@ namespace FrameworkManager.Controllers.Manager
                     Db.SaveThreshold(newThreshold);
                 }
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "true", id });
+                    new { Success = "false", updated = "true", id });
             }
 
             return RedirectToAction("IndexCopy", "Competency",
-                    new { read = "false", edit = "false", id });
+                    new { Success = "false", updated = "false", id });
         }
     }
 }

@@ -90,8 +90,6 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                // The "as" cast returns null if the entry was stored by CurrentFrameworkAsList as
-                // a List, because both methods share the same key.
                 return (Session["Fw" + framework] as IQueryable<FrameworkTemplate>);
             }
         }
@@ -102,14 +100,14 @@ namespace FrameworkManager.Controllers.Manager
             if (Session["Fw" + framework] == null)
             {
                 var data = Db.GetAllFrameworkTemplateObjectAsList(framework);
-                Session["Fw" + framework] = data;
+                // Stored as an IQueryable, the form CurrentFramework and the other controllers
+                // read under the same key.
+                Session["Fw" + framework] = data.AsQueryable();
                 return (data);
             }
             else
             {
-                // The "as" cast returns null if the entry was stored by CurrentFramework as an
-                // IQueryable.
-                return (Session["Fw" + framework] as List<FrameworkTemplate>);
+                return (Session["Fw" + framework] as IQueryable<FrameworkTemplate>).ToList();
             }
         }
     }

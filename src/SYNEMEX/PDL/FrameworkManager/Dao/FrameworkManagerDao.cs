@@ -246,10 +246,10 @@ namespace SYNEMEX.PDL.FrameworkManager.Dao
 
         #region Level texts, targets and thresholds
 
-        /// <summary>Every level text, each with its Competency.</summary>
+        /// <summary>Every level text whose competency exists, each with its Competency.</summary>
         public IQueryable<AssessmentCriteria> GetAllAssessmentCriteria()
         {
-            var criteria = DB.Query<AssessmentCriteria>("SELECT * FROM AssessmentCriterias");
+            var criteria = DB.Query<AssessmentCriteria>("SELECT a.* FROM AssessmentCriterias a JOIN Competencies c ON c.Id = a.CompetencyId");
             var competencies = DB.Query<Competency>("SELECT * FROM Competencies").ToDictionary(c => c.Id.Value);
             foreach (var c in criteria)
             {
