@@ -62,7 +62,7 @@ namespace FrameworkManager.Tests
                 Assert.Equal(1L, _app.Scalar("SELECT COUNT(*) FROM OrganisationFrameworks WHERE FrameworkId = @id AND OrganisationId = '" + HeadOffice + "'", id));
                 Assert.Equal(2L, _app.Scalar("SELECT COUNT(*) FROM EvidenceItems WHERE SecondaryObjectId = @id", id));
                 Assert.Equal(1, _app.Scalar("SELECT Version FROM Versionings WHERE ObjectId = @id AND SourceObjectId = @id", id));
-                Assert.Contains("Track maintenance", admin.Get("/Index/Index"));
+                Assert.Contains("Track maintenance", admin.Get("/Index/Index?searchString=Track+maintenance"));
             }
         }
 

@@ -31,7 +31,7 @@ namespace FrameworkManager.Tests
             Save("Bridge inspection");
             using (var admin = new Client(_app, "admin"))
             {
-                Assert.Contains("Bridge inspection", admin.Get("/Index/Index"));
+                Assert.Contains("Bridge inspection", admin.Get("/Index/Index?sortOrder=Date_desc"));
                 Assert.DoesNotContain("Bridge inspection", admin.Get("/Index/Index?searchString=tunnel"));
                 Assert.Contains("Bridge inspection", admin.Get("/Index/Index?searchString=BRIDGE"));
             }
