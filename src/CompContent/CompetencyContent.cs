@@ -231,8 +231,6 @@ namespace FrameworkManager.CompContent
             Guid framework = frw.First().Framework;
 
             var compet = frw.FirstOrDefault(a => a.Id == new Guid(compId));
-            // In this list RelationshipId is copied as-is, with no fallback to the source Id as in
-            // the other overloads.
             parentIdGuid = compet.RelationshipId; // Parent Id is the Relationship Id
             // Removing scores as they are not handled in the new framework
             // Saving competency parent
@@ -243,8 +241,8 @@ namespace FrameworkManager.CompContent
                 Description = compet.Description,
                 Framework = new Guid(frwId),
                 Category = compet.Category,
-                ParentId = new Guid(parentId),
-                RelationshipId = parentIdGuid,
+                ParentId = string.IsNullOrEmpty(parentId) ? DbStatic.GetCompetenciesByParentId(new Guid(frwId)).Last().Id : new Guid(parentId),
+                RelationshipId = parentIdGuid ?? compet.Id,
                 Url = compet.Url,
                 AssessmentId = compet.AssessmentId,
                 CompType = compet.CompType

@@ -189,7 +189,7 @@ namespace FrameworkManager.Controllers.Manager
             Organisation rootNode = GetOrganisation(user);
             if (bravafenAdmin)
             {
-                frameworks = Db.GetFrameworkTemplatesByStatusAsList(FrameworkTemplate.FrameworkStatus.Live);
+                frameworks = Db.GetFrameworkTemplatesByStatusAsList(FrameworkTemplate.FrameworkStatus.Published);
             }
             else
             {
@@ -379,7 +379,7 @@ namespace FrameworkManager.Controllers.Manager
 
             if (act == "Edit competencies")
             {
-                return RedirectToAction("Index", "Competency", new { fId = updFramework.Id });
+                return RedirectToAction("Index", "Competency", new { id = updFramework.Id });
             }
             //go to framework select on select and show a framework of choice
             var selFramework = collection["Framework"];

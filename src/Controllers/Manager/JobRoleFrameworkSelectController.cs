@@ -245,8 +245,8 @@ namespace FrameworkManager.Controllers.Manager
                         if (!frId.HasValue)
                         {
                             ViewBag.SelectedFramework = jobFramework.Id;
+                            id1 = jobFramework.Id.Value;
                         }
-                        id1 = jobFramework.Id.Value;
                         break;
                     }
                 }

@@ -394,11 +394,11 @@ namespace FrameworkManager.Controllers.Manager
 
                 if (framework.Type == FrameworkTemplate.FrameworkType.Individual)
                 {
-                    return RedirectToAction("IndexIndividual", "Competency", new { frId = framework.Id, assId = id });
+                    return RedirectToAction("IndexIndividual", "Competency", new { id = framework.Id, assId = id });
                 }
                 else
                 {
-                    return RedirectToAction("Index", "Competency", new { frId = framework.Id, assId = id });
+                    return RedirectToAction("Index", "Competency", new { id = framework.Id, assId = id });
                 }
             }
             // [END] Edit Competency

@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using SYNEMEX.Data;
+using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
+using SYNEMEX.PDL.CompetencyAssessment.Domain;
+using SYNEMEX.PDL.EvidenceManager.Dao;
+using SYNEMEX.PDL.EvidenceManager.Domain;
+using SYNEMEX.PDL.FrameworkManager.Dao;
+using SYNEMEX.PDL.JobRoles;
+using Xunit;
+
+namespace FrameworkManager.Tests
+{
+    /// <summary>The four select pages: build a framework from the competencies of another.</summary>
+    [Collection("App")]
+    public class SelectPageTests
+    {
+        private static readonly Guid HeadOffice = new Guid("10000000-0000-0000-0000-000000000001");
+        private static readonly Guid Technical = new Guid("70000000-0000-0000-0000-000000000001");
+        private readonly App _app;
+        private readonly FrameworkManagerDao _db = new FrameworkManagerDao();
+
+        public SelectPageTests(App app)
+        {
+            _app = app;
+        }
+
+        private FrameworkTemplate Framework(string name, FrameworkTemplate.FrameworkStatus status, Guid? organisation = null)
+        {
+            return _db.SaveFrameworkTemplate(new FrameworkTemplate
+            {
+                Name = name, Description = name, Status = status, Version = 1, Master = true, MinLevel = 0, MaxLevel = 4,
+                Organisation = organisation ?? HeadOffice, Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
+            });
+        }
+
+        private Guid Root(FrameworkTemplate framework)
+        {
+            return _db.GetCompetenciesByParentIdAsList(framework.Id.Value)[0].Id.Value;
+        }
+
+        private Competency Node(FrameworkTemplate framework, Guid parent, string name, Guid? category = null)
+        {
+            return _db.SaveCompetency(new Competency { Name = name, Framework = framework.Id.Value, ParentId = parent, Category = category });
+        }
+
+        /// <summary>A published source: root, category "Structures" (level 2 text), competence "Bearings"
+        /// under it (level 1 text, target 3, one evidence item).</summary>
+        private Competency[] Source(string name)
+        {
+            var source = Framework(name, FrameworkTemplate.FrameworkStatus.Published);
+            var category = Node(source, Root(source), "Structures", Technical);
+            var competence = Node(source, category.Id.Value, "Bearings");
+            _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = category.Id.Value, Level = 2, Text = "Structures two", Updated = DateTimeOffset.Now });
+            _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = competence.Id.Value, Level = 1, Text = "Bearings one", Updated = DateTimeOffset.Now });
+            _db.SaveTargetCriteria(new TargetCriteria { CompetencyId = competence.Id.Value, ObjectId = source.Id, Target = 3, Updated = DateTimeOffset.Now });
+            new EvidenceManagerContext().SaveEvidenceItem(new EvidenceItem { PrimaryObjectId = competence.Id.Value, SecondaryObjectId = source.Id, EvidenceType = EvidenceItem.EvidenceObjectType.Technical, Active = true, Mandatory = true, Updated = DateTime.UtcNow });
+            return new[] { category, competence };
+        }
+
+        private object Scalar(string sql, object id)
+        {
+            return _app.Scalar(sql, id);
+        }
+
+        private string NewFrameworkId(string page)
+        {
+            return System.Text.RegularExpressions.Regex.Match(page, "name=\"newFrameworkId\" value=\"([^\"]+)\"").Groups[1].Value;
+        }
+
+        private static Dictionary<string, string> Form(string button, string framework, string source = null)
+        {
+            var form = new Dictionary<string, string> { { "btn1", button }, { "newFrameworkId", framework } };
+            if (source != null) form["Framework"] = source;
+            return form;
+        }
+
+        [Fact]
+        public void FrameworkSelectCopiesACategoryWithItsCompetenceThenResets()
+        {
+            var source = Source("Select source");
+            var target = Framework("Select target", FrameworkTemplate.FrameworkStatus.Draft);
+            var id = target.Id.ToString();
+            using (var admin = new Client(_app, "admin"))
+            {
+                admin.Post("/FrameworkSelect/Index/" + id, Form("Show framework", id, source[0].Framework.ToString()));
+                Assert.Equal("/FrameworkSelect/Index/" + id + "?reset=false&activate=false&frId=" + source[0].Framework, admin.LastUrl);
+
+                // A drop on the right tree's root sends no parentId.
+                Assert.Equal("true", admin.Post("/FrameworkSelect/Validate", "compId", source[0].Id.ToString(), "id", id, "parentId", "", "competency", "false"));
+                var copy = new Guid(admin.Post("/FrameworkSelect/Save", "compId", source[0].Id.ToString(), "id", id, "parentId", ""));
+                Assert.Contains("<summary>Bearings</summary>", admin.Get("/FrameworkSelect/Index/" + id));
+
+                Assert.Equal(Root(target), _db.GetCompetencyById(copy).ParentId);
+                Assert.Equal(source[0].Id, _db.GetCompetencyById(copy).RelationshipId);
+                var bearings = _db.GetCompetenciesByParentIdAsList(copy)[0];
+                Assert.Equal(source[1].Id, bearings.RelationshipId);
+                Assert.Equal("No knowledge|Bearings one|Structures two|Practitioner|Expert",
+                    Scalar("SELECT string_agg(Text, '|' ORDER BY Level) FROM AssessmentCriterias WHERE CompetencyId = @id", bearings.Id.Value));
+                Assert.Equal(3, Scalar("SELECT Target FROM TargetCriterias WHERE CompetencyId = @id", bearings.Id.Value));
+                Assert.Equal(1L, Scalar("SELECT count(*) FROM EvidenceItems WHERE PrimaryObjectId = @id AND Mandatory", bearings.Id.Value));
+
+                admin.Post("/FrameworkSelect/Index/" + id, Form("Edit competencies", id));
+                Assert.StartsWith("/Competency/Index/" + id, admin.LastUrl);
+
+                Assert.Contains("The framework has been reset.", admin.Post("/FrameworkSelect/Index/" + id, Form("Reset", id)));
+                Assert.Equal(1L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", target.Id.Value));
+            }
+        }
+
+        [Fact]
+        public void ValidateKeepsCategoriesAndCompetencesUnderSeparateParents()
+        {
+            var source = Source("Validate source");
+            var target = Framework("Validate target", FrameworkTemplate.FrameworkStatus.Draft);
+            var id = target.Id.ToString();
+            var colouredCategory = Guid.NewGuid();
+            _db.SaveCompetencyCatalogue(new CompetencyCatalogue { CatalogueId = colouredCategory, HexColour = "#ab1234" });
+            var category = Node(target, Root(target), "Own category", colouredCategory);
+            var competence = Node(target, category.Id.Value, "Own competence");
+            using (var admin = new Client(_app, "admin"))
+            {
+                Func<string, string, string> validate = (parent, isCompetence) => admin.Post("/FrameworkSelect/Validate",
+                    "compId", source[1].Id.ToString(), "id", id, "parentId", parent, "competency", isCompetence);
+                Assert.Equal("false", validate("", "true"));
+                Assert.Equal("true", validate("", "false"));
+                Assert.Equal("true", validate(category.Id.ToString(), "true"));
+                Assert.Equal("false", validate(category.Id.ToString(), "false"));
+                Assert.Equal("true", validate(competence.Id.ToString(), "false"));
+                Assert.Equal("#ab1234", admin.Post("/FrameworkSelect/GetColour", "compId", category.Id.ToString()));
+                Assert.Equal("", admin.Post("/FrameworkSelect/GetColour", "compId", competence.Id.ToString()));
+            }
+        }
+
+        [Fact]
+        public void FrameworkSelectListsPublishedSourcesAndTurnsAwayOtherOrganisations()
+        {
+            Source("Published choice");
+            Framework("Draft choice", FrameworkTemplate.FrameworkStatus.Draft);
+            var target = Framework("Head office target", FrameworkTemplate.FrameworkStatus.Draft);
+            using (var admin = new Client(_app, "admin"))
+            using (var other = new Client(_app, "other"))
+            {
+                var page = admin.Get("/FrameworkSelect/Index/" + target.Id);
+                Assert.Contains(">Published choice</option>", page);
+                Assert.DoesNotContain(">Draft choice</option>", page);
+                other.Get("/FrameworkSelect/Index/" + target.Id);
+                Assert.Equal("/", other.LastUrl);
+            }
+        }
+
+        [Fact]
+        public void JobRolePagePublishesAndVersionsItsFramework()
+        {
+            var source = Source("Job role source");
+            var jobRole = DB.Insert(new JobRole { Name = "Crane driver" }).Id.Value;
+            var path = "/JobRoleFrameworkSelect/Index/" + jobRole;
+            using (var admin = new Client(_app, "admin"))
+            {
+                var page = admin.Get(path + "?frId=" + source[0].Framework);
+                var first = NewFrameworkId(page);
+                Assert.Contains("<h1>Job Role - Crane driver</h1>", page);
+                Assert.Equal("5,6", Scalar("SELECT string_agg(EvidenceType::text, ',' ORDER BY EvidenceType) FROM EvidenceItems WHERE SecondaryObjectId = @id", new Guid(first)));
+                admin.Post("/JobRoleFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", first, "parentId", "");
+
+                Assert.Contains("The framework has been published.", admin.Post(path, Form("Publish", first)));
+                Assert.Equal(2, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
+
+                page = admin.Post(path, Form("Create new version", first));
+                var second = NewFrameworkId(page);
+                Assert.Contains("Status Draft, version 2", page);
+                Assert.Equal(3, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
+                Assert.Equal(3, Scalar("SELECT Status FROM Versionings WHERE ObjectId = @id", new Guid(second)));
+                Assert.Contains("<option value=\"" + first + "\" selected>", page);
+
+                // With another source chosen, Save copies from that source, not the previous version.
+                admin.Get(path + "?frId=" + source[0].Framework);
+                admin.Post("/JobRoleFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", second, "parentId", "");
+                Assert.Equal(2L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", new Guid(second)));
+
+                admin.Post(path, Form("Edit competencies", second));
+                Assert.Equal("/Competency/IndexJobRole/" + second, admin.LastUrl);
+                admin.Post(path, Form("Back", second));
+                Assert.Equal("/JobRole/Edit/" + jobRole, admin.LastUrl);
+            }
+        }
+
+        [Fact]
+        public void TaskPageNeedsTaskAccessThenPublishesVersionsAndResets()
+        {
+            var source = Source("Task source");
+            var task = DB.Insert(new SYNEMEX.Database.DAO.Components.Tasks.Models.Task { Name = "Paint a girder" }).Id.Value;
+            var path = "/TaskFrameworkSelect/Index/" + task;
+            using (var employer = new Client(_app, "employer"))
+            using (var admin = new Client(_app, "admin"))
+            {
+                employer.Get(path);
+                Assert.Equal("/", employer.LastUrl);
+
+                var first = NewFrameworkId(admin.Get(path + "?frId=" + source[0].Framework));
+                Assert.Equal("9,10", Scalar("SELECT string_agg(EvidenceType::text, ',' ORDER BY EvidenceType) FROM EvidenceItems WHERE SecondaryObjectId = @id", new Guid(first)));
+                admin.Post("/TaskFrameworkSelect/Save", "compId", source[0].Id.ToString(), "id", first, "parentId", "");
+                Assert.Equal(3L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", new Guid(first)));
+                Assert.Contains("The framework has been published.", admin.Post(path, Form("Publish", first)));
+                Assert.Equal(2, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
+
+                var second = NewFrameworkId(admin.Post(path, Form("Create new version", first)));
+                Assert.Equal(2, Scalar("SELECT Version FROM FrameworkTemplates WHERE Id = @id", new Guid(second)));
+                admin.Post("/TaskFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", second, "parentId", "");
+                Assert.Contains("The framework has been reset.", admin.Post(path, Form("Reset", second)));
+                Assert.Equal(1L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", new Guid(second)));
+
+                admin.Post(path, Form("Edit competencies", second));
+                Assert.Equal("/Competency/IndexTask/" + second, admin.LastUrl);
+            }
+        }
+
+        [Fact]
+        public void SelfAssessmentPageStartsAnAssessmentOnceItHasCompetencies()
+        {
+            var source = Source("Self assessment source");
+            var template = DB.Insert(new AssessmentTemplate { Name = "Yearly review", Description = "Rate yourself" }).Id.Value;
+            var path = "/SelfAssessmentFrameworkSelect/Index/" + template;
+            using (var admin = new Client(_app, "admin"))
+            {
+                var framework = NewFrameworkId(admin.Get(path + "?frId=" + source[0].Framework));
+                Assert.Equal(new Guid(framework), Scalar("SELECT Framework FROM AssessmentTemplates WHERE Id = @id", template));
+                Assert.Equal(9, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(framework)));
+
+                Assert.Contains("Copy at least one competency", admin.Post(path, Form("Take Assessment", framework, source[0].Framework.ToString())));
+                admin.Post("/SelfAssessmentFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", framework, "parentId", "");
+
+                admin.Post(path, Form("Edit competencies", framework));
+                Assert.Equal("/Competency/IndexIndividual/" + framework + "?assId=" + template, admin.LastUrl);
+
+                admin.Post(path, Form("Take Assessment", framework));
+                Assert.StartsWith("/UserAssessmentList?assId=", admin.LastUrl);
+                Assert.Equal(10, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(framework)));
+                Assert.Equal(1L, Scalar("SELECT count(*) FROM Assessments WHERE AssessmentTemplateId = @id", template));
+
+                admin.Post(path, Form("Back", framework));
+                Assert.Equal(0L, Scalar("SELECT count(*) FROM AssessmentTemplates WHERE Id = @id", template));
+            }
+        }
+    }
+}
