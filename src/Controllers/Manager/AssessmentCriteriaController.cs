@@ -167,7 +167,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
             }
 
-            var saved = Request.QueryString["updated"];
+            var saved = Request.QueryString["Saved"];
             if (!String.IsNullOrEmpty(saved))
             {
                 if (saved == "true")
@@ -240,7 +240,7 @@ namespace FrameworkManager.Controllers.Manager
                 var high = collection.Get("tbHigh");
                 var low = collection.Get("tbLow");
 
-                if (high == null || low == null)
+                if (String.IsNullOrEmpty(high) || String.IsNullOrEmpty(low))
                 {
                     return RedirectToAction("Index", "AssessmentCriteria", new { Success = "false", Saved = "false", Invalid = "false", ThresholdInvalid = "true", TargetInvalid = "false", id });
                 }
@@ -272,12 +272,10 @@ namespace FrameworkManager.Controllers.Manager
                         };
 
                         Db.SaveThreshold(ts);
-
-                        return RedirectToAction("Index", "AssessmentCriteria", new { Success = "true", Saved = "false", Invalid = "false", id });
                     }
                 }
 
-                return RedirectToAction("Index", "AssessmentCriteria", new { Success = "false", Invalid = "false", id });
+                return RedirectToAction("Index", "AssessmentCriteria", new { Success = "true", Saved = "false", Invalid = "false", id });
             }
             else if (btn == "Update default target")
             {

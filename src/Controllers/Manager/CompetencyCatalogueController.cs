@@ -17,7 +17,9 @@ namespace FrameworkManager.Controllers.Manager {
     public class CompetencyCatalogueController : BaseController {
         protected static FrameworkManagerDao DbStatic;
 
-        public CompetencyCatalogueController() {}
+        public CompetencyCatalogueController() {
+            DbStatic = Db;
+        }
 
         public CompetencyCatalogueController(SYNEMEXContext context, ILog logger,FrameworkManagerDao db) : base(context, logger, db) {
             DbStatic = db;
@@ -225,7 +227,7 @@ namespace FrameworkManager.Controllers.Manager {
         public ActionResult Index(FormCollection collection) {
             //Get the availble catagories for the catagory drop down menu
             var sc = "BRAVAFEN";
-            if (ConfigurationManager.AppSettings["SystemName"] == "Skills Backbone") {
+            if (ConfigurationManager.AppSettings["SystemCategory"] == "NORVILIA") {
                 sc = "NORVILIA";
             }
 

@@ -84,7 +84,7 @@ namespace FrameworkManager.Controllers.Manager
 				}
 			}
 
-			var update = Request.QueryString["updated"];
+			var update = Request.QueryString["Saved"];
 			if (!string.IsNullOrEmpty(update))
 			{
 				if (update == "true")
@@ -119,7 +119,7 @@ namespace FrameworkManager.Controllers.Manager
 				var maxLevel = Convert.ToInt32(collection.Get("ddMaxLevel"));
 				if (maxLevel <= minLevel)
 				{
-					return RedirectToAction("Index", "DefaultFrameworkLevel", new { Success = "false", Invalid = "false", Saved = "true" });
+					return RedirectToAction("Index", "DefaultFrameworkLevel", new { Success = "false", Invalid = "true", Saved = "false" });
 				}
 				Db.DeleteAllLevelDefaults();
 				var model = new LevelDefault
@@ -243,7 +243,7 @@ namespace FrameworkManager.Controllers.Manager
 					};
 					Db.SaveFrameworkDefault(model);
 				}
-				return RedirectToAction("Index", "DefaultFrameworkLevel", new { Success = "false", Invalid = "true" });
+				return RedirectToAction("Index", "DefaultFrameworkLevel", new { Success = "false", Invalid = "false", Saved = "true" });
 			}
 			return RedirectToAction("Index", "DefaultFrameworkLevel", new { Success = "false", Invalid = "false" });
 		}
