@@ -238,7 +238,7 @@ namespace FrameworkManager.Controllers.Manager
                         Db.SaveAssessmentCriteria(ass);
                     }
                 }
-                //Add level text for each level, using the defaults where none is set
+                //Add level text for each level without its own, using the inherited text or the defaults
                 var getFw = Db.GetFrameworkTemplateById(comp.Framework);
                 var from = getFw.MinLevel ?? 0;
                 var to = getFw.MaxLevel ?? 4;
@@ -255,7 +255,7 @@ namespace FrameworkManager.Controllers.Manager
                             text = assessment.Text;
                         }
                     }
-                    if (!string.IsNullOrEmpty(text))
+                    if (!string.IsNullOrEmpty(text) && !assessmentCriterias.Any(a => a.Level == i && !string.IsNullOrEmpty(a.Text)))
                     {
                         if (newCompCreated.Id != null)
                         {

@@ -362,7 +362,7 @@ namespace FrameworkManager.Controllers.Manager
 							}
 						}
 
-						return RedirectToAction("Index", "CopyCompetency", new { Success = "false", updated = "false", ToFramework = t3.Id, id, Type = t3.Id });
+						return RedirectToAction("Index", "CopyCompetency", new { Success = "false", updated = "false", oldFramework = id, newid = t3.Id });
 					}
 				}
 			}
