@@ -84,7 +84,7 @@ namespace FrameworkManager.Tests
             Guid copy;
             using (var admin = new Client(_app, "admin"))
             {
-                Assert.Contains("/Copy/Index/" + sourceId, admin.Get("/Index/Index"));
+                Assert.Contains("/Copy/Index/" + sourceId, admin.Get("/Index/Index?searchString=Tunnel+lining"));
                 var page = admin.Get("/Copy/Index/" + sourceId);
                 Assert.Contains("value=\"Copy of Tunnel lining\"", page);
 
