@@ -219,7 +219,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Dao
 
         /// <summary>
         /// The framework's competency tree as nested lists in a ul with id='tree'. Each node's li
-        /// carries its id, parent and category; collapsed renders the branches closed.
+        /// carries its id, parent, category, description and type; collapsed renders the branches closed.
         /// </summary>
         public string CompetencyHtml(Guid frameworkId, bool collapsed = true)
         {
@@ -234,9 +234,9 @@ namespace SYNEMEX.PDL.FrameworkManager.Dao
             foreach (var node in competencies.Where(c => c.ParentId == parentId))
             {
                 var isRoot = node.ParentId == node.Framework;
-                html.AppendFormat("<li data-id='{0}' data-parent='{1}' data-category='{2}' data-root='{3}'><details{4}><summary>{5}</summary><ul>",
-                    node.Id, node.ParentId, node.Category, isRoot ? "Yes" : "No", collapsed ? "" : " open",
-                    HttpUtility.HtmlEncode(node.Name));
+                html.AppendFormat("<li data-id='{0}' data-parent='{1}' data-category='{2}' data-root='{3}' data-description='{4}' data-type='{5}'><details{6}><summary>{7}</summary><ul>",
+                    node.Id, node.ParentId, node.Category, isRoot ? "Yes" : "No", HttpUtility.HtmlEncode(node.Description),
+                    node.CompType, collapsed ? "" : " open", HttpUtility.HtmlEncode(node.Name));
                 AppendNodes(html, competencies, node.Id.Value, collapsed);
                 html.Append("</ul></details></li>");
             }
