@@ -8,6 +8,8 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Npgsql;
+using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
+using SYNEMEX.PDL.FrameworkManager.Dao;
 using Xunit;
 
 namespace FrameworkManager.Tests
@@ -55,6 +57,31 @@ namespace FrameworkManager.Tests
                     return command.ExecuteScalar();
                 }
             }
+        }
+
+        /// <summary>Saves a test framework: version 1, available now, of Head Office unless organisation
+        /// is given; SaveFrameworkTemplate also saves its root competency.</summary>
+        public static FrameworkTemplate SaveFramework(string name, FrameworkTemplate.FrameworkStatus status = FrameworkTemplate.FrameworkStatus.Draft,
+            Guid? organisation = null, bool master = false, DateTime? expiry = null, FrameworkTemplate.FrameworkType type = FrameworkTemplate.FrameworkType.Manual,
+            int? minLevel = 0, int? maxLevel = 4, string description = null, Guid author = default(Guid))
+        {
+            return new FrameworkManagerDao().SaveFrameworkTemplate(new FrameworkTemplate
+            {
+                Name = name, Description = description ?? name + " description", Status = status, Type = type, Version = 1, Master = master,
+                Organisation = organisation ?? new Guid("10000000-0000-0000-0000-000000000001"), Author = author, ExpiryDate = expiry,
+                MinLevel = minLevel, MaxLevel = maxLevel, Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
+            });
+        }
+
+        /// <summary>The Id of the framework's root competency (the first by name, if it has more).</summary>
+        public static Guid RootId(Guid? framework)
+        {
+            return new FrameworkManagerDao().GetCompetenciesByParentIdAsList(framework.Value)[0].Id.Value;
+        }
+
+        public static Competency SaveCompetency(Guid? framework, Guid? parent, string name, Guid? category = null)
+        {
+            return new FrameworkManagerDao().SaveCompetency(new Competency { Name = name, Framework = framework.Value, ParentId = parent, Category = category });
         }
 
         public void Dispose()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
-using SYNEMEX.PDL.FrameworkManager.Dao;
 using Xunit;
 
 namespace FrameworkManager.Tests
@@ -19,21 +18,6 @@ namespace FrameworkManager.Tests
         public CompetencyEditorTests(App app)
         {
             _app = app;
-        }
-
-        private Guid NewFramework(FrameworkTemplate.FrameworkType type = FrameworkTemplate.FrameworkType.Manual)
-        {
-            return new FrameworkManagerDao().SaveFrameworkTemplate(new FrameworkTemplate
-            {
-                Name = "Editor " + _suffix, Status = FrameworkTemplate.FrameworkStatus.Draft, Type = type, Version = 1,
-                Organisation = new Guid("10000000-0000-0000-0000-000000000001"), MinLevel = 0, MaxLevel = 4,
-                Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
-            }).Id.Value;
-        }
-
-        private string Root(Guid framework)
-        {
-            return _app.Scalar("SELECT Id FROM Competencies WHERE ParentId = @id", framework).ToString();
         }
 
         /// <summary>Id of the competency saved under name plus this test's suffix.</summary>
@@ -75,11 +59,11 @@ namespace FrameworkManager.Tests
         [Fact]
         public void AdminBuildsRenamesMovesAndDeletesNodes()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                var tech = AddCategory(admin, fw, Root(fw), "Structures");
-                var people = AddCategory(admin, fw, Root(fw), "People", Behavioural);
+                var tech = AddCategory(admin, fw, App.RootId(fw).ToString(), "Structures");
+                var people = AddCategory(admin, fw, App.RootId(fw).ToString(), "People", Behavioural);
                 var page = Press(admin, fw, "Save", "competencyId", tech, "txtName", "Welding" + _suffix, "isCompetence", "true", "Category", Technical, "description", "Joins\nsteel");
                 var welding = Id("Welding");
                 Assert.Equal("/Competency/Index/" + fw + "?Success=false&updated=true", admin.LastUrl);
@@ -104,15 +88,15 @@ namespace FrameworkManager.Tests
         [Fact]
         public void MoveKeepsCategoriesAndCompetencesUnderSeparateParents()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                var tech = AddCategory(admin, fw, Root(fw), "Tech");
-                var empty = AddCategory(admin, fw, Root(fw), "Empty");
+                var tech = AddCategory(admin, fw, App.RootId(fw).ToString(), "Tech");
+                var empty = AddCategory(admin, fw, App.RootId(fw).ToString(), "Empty");
                 var welding = AddCompetence(admin, fw, tech, "Weld");
 
                 // The root holds categories: a competence may not join them, a category may.
-                Assert.Equal("false", admin.Post("/Competency/Update", "compId", welding, "parentId", Root(fw), "competency", "true"));
+                Assert.Equal("false", admin.Post("/Competency/Update", "compId", welding, "parentId", App.RootId(fw).ToString(), "competency", "true"));
                 Assert.Equal(tech, _app.Scalar("SELECT ParentId FROM Competencies WHERE Id = @id", new Guid(welding)).ToString());
                 // Tech holds a competence: a category may not join it.
                 Assert.Equal("false", admin.Post("/Competency/Update", "compId", empty, "parentId", tech, "competency", "false"));
@@ -124,10 +108,10 @@ namespace FrameworkManager.Tests
         [Fact]
         public void LevelTextsAndColoursAreOwnInheritedOrDefault()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                var tech = AddCategory(admin, fw, Root(fw), "Levels");
+                var tech = AddCategory(admin, fw, App.RootId(fw).ToString(), "Levels");
                 var welding = AddCompetence(admin, fw, tech, "Braze");
                 Press(admin, fw, "Update Level 1", "competencyId", tech, "level1", "Knows the basics", "UseLevel1Colour", "true", "1levelColour", "#ff0000");
                 Press(admin, fw, "Update Level 2", "competencyId", welding, "level2", "Brazes alone", "2levelColour", "#00ff00");
@@ -137,7 +121,7 @@ namespace FrameworkManager.Tests
                 Assert.Equal("[{\"Level\":0,\"Text\":\"No knowledge\"},{\"Level\":1,\"Text\":\"Knows the basics|||overide\"},{\"Level\":2,\"Text\":\"Brazes alone\"}]",
                     admin.Get("/Competency/GetLevels?frameworkId=" + fw + "&competencyId=" + welding + "&isRoot=No&levels=%5B%270%27,%271%27,x,%272%27%5D"));
                 // The root does not climb: it gets its own text or the default.
-                Assert.Equal("Aware", admin.Post("/Competency/LevelText", "frameworkId", fw.ToString(), "level", "1", "competencyId", Root(fw), "isRoot", "Yes"));
+                Assert.Equal("Aware", admin.Post("/Competency/LevelText", "frameworkId", fw.ToString(), "level", "1", "competencyId", App.RootId(fw).ToString(), "isRoot", "Yes"));
 
                 Assert.Equal("#ff0000", admin.Post("/Competency/Colour", "frameworkId", fw.ToString(), "level", "1", "competencyId", welding));
                 // Unticked, the colour box is not saved.
@@ -162,10 +146,10 @@ namespace FrameworkManager.Tests
         [Fact]
         public void EvidenceIsSavedReplacedAndInherited()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                var tech = AddCategory(admin, fw, Root(fw), "Proof");
+                var tech = AddCategory(admin, fw, App.RootId(fw).ToString(), "Proof");
                 var welding = AddCompetence(admin, fw, tech, "Rivet");
                 Press(admin, fw, "Save evidence", "evidencecompetencyId", tech, "deCb", "Journal", "ddMandatory", "1");
                 Press(admin, fw, "Save evidence", "evidencecompetencyId", tech, "deCb", "Supervisor", "ddMandatory", "1");
@@ -178,17 +162,17 @@ namespace FrameworkManager.Tests
                 Press(admin, fw, "Save evidence", "evidencecompetencyId", welding, "ddMandatory", "1");
                 Assert.Equal("invalid", admin.Post("/Competency/EvidenceItems", "frameworkId", fw.ToString(), "competencyId", welding, "isRoot", "No"));
                 Assert.Equal("0", admin.Post("/Competency/IsMandatory", "frameworkId", fw.ToString(), "competencyId", welding, "isRoot", "No"));
-                Assert.Equal("", admin.Post("/Competency/EvidenceItems", "frameworkId", fw.ToString(), "competencyId", Root(fw), "isRoot", "Yes"));
+                Assert.Equal("", admin.Post("/Competency/EvidenceItems", "frameworkId", fw.ToString(), "competencyId", App.RootId(fw).ToString(), "isRoot", "Yes"));
             }
         }
 
         [Fact]
         public void TargetsReachChildrenAndThresholdsAreCheckedAndInherited()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                var tech = AddCategory(admin, fw, Root(fw), "Aims");
+                var tech = AddCategory(admin, fw, App.RootId(fw).ToString(), "Aims");
                 var welding = AddCompetence(admin, fw, tech, "Bolt");
                 Press(admin, fw, "Save Target", "competencyId", tech, "ddTarget", "3");
                 Assert.Equal(3, _app.Scalar("SELECT Target FROM TargetCriterias WHERE CompetencyId = @id", new Guid(welding)));
@@ -203,7 +187,7 @@ namespace FrameworkManager.Tests
                 Press(admin, fw, "Update threshold", "competencyId", tech, "tbHigh", "4", "tbLow", "2");
                 Assert.Equal("4", admin.Post("/Competency/GetThreshold", "type", "high", "competencyId", welding));
                 Assert.Equal("2", admin.Post("/Competency/GetThreshold", "type", "low", "competencyId", welding));
-                Assert.Equal("0", admin.Post("/Competency/GetThreshold", "type", "high", "competencyId", Root(fw)));
+                Assert.Equal("0", admin.Post("/Competency/GetThreshold", "type", "high", "competencyId", App.RootId(fw).ToString()));
 
                 var page = Press(admin, fw, "Update threshold", "competencyId", tech, "tbHigh", "2", "tbLow", "2");
                 Assert.Contains("therror=true", admin.LastUrl);
@@ -217,19 +201,19 @@ namespace FrameworkManager.Tests
         [Fact]
         public void DeleteByFormOrAjaxRemovesCriteriaEvidenceAndAllDescendants()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
                 foreach (var ajax in new[] { false, true })
                 {
-                    var top = AddCategory(admin, fw, Root(fw), "Top" + ajax);
+                    var top = AddCategory(admin, fw, App.RootId(fw).ToString(), "Top" + ajax);
                     var mid = AddCategory(admin, fw, top, "Mid" + ajax);
                     var leaf = AddCompetence(admin, fw, mid, "Leaf" + ajax);
                     Press(admin, fw, "Update Level 1", "competencyId", top, "level1", "Top text");
                     Press(admin, fw, "Update Level 2", "competencyId", leaf, "level2", "Leaf text");
                     Press(admin, fw, "Save evidence", "evidencecompetencyId", top, "deCb", "Journal", "ddMandatory", "0");
                     Press(admin, fw, "Save evidence", "evidencecompetencyId", leaf, "deCb", "Learner", "ddMandatory", "0");
-                    Press(admin, fw, "Save Target", "competencyId", Root(fw), "ddTarget", "2");
+                    Press(admin, fw, "Save Target", "competencyId", App.RootId(fw).ToString(), "ddTarget", "2");
 
                     if (ajax)
                     {
@@ -249,8 +233,8 @@ namespace FrameworkManager.Tests
                     Assert.Equal(0L, Count("SELECT count(*) FROM AssessmentCriterias WHERE CompetencyId = @id", top));
                     // The session cache the delete leaves behind still answers, and left-over
                     // texts of deleted nodes do not break the colour lookup.
-                    Assert.Equal("2", admin.Post("/Competency/GetTarget", "frameworkId", fw.ToString(), "competencyId", Root(fw), "isRoot", "Yes"));
-                    Assert.Equal("NoneAllocated", admin.Post("/Competency/Colour", "frameworkId", fw.ToString(), "level", "2", "competencyId", Root(fw)));
+                    Assert.Equal("2", admin.Post("/Competency/GetTarget", "frameworkId", fw.ToString(), "competencyId", App.RootId(fw).ToString(), "isRoot", "Yes"));
+                    Assert.Equal("NoneAllocated", admin.Post("/Competency/Colour", "frameworkId", fw.ToString(), "level", "2", "competencyId", App.RootId(fw).ToString()));
                 }
             }
         }
@@ -258,15 +242,15 @@ namespace FrameworkManager.Tests
         [Fact]
         public void PublishAndArchiveLockTheTree()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                Assert.Equal("true", admin.Post("/Competency/IsEditable", "compId", Root(fw), "frameworkId", fw.ToString()));
+                Assert.Equal("true", admin.Post("/Competency/IsEditable", "compId", App.RootId(fw).ToString(), "frameworkId", fw.ToString()));
                 Assert.Contains("status Published", Press(admin, fw, "Publish Framework"));
                 Assert.Equal((int)FrameworkTemplate.FrameworkStatus.Published, _app.Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", fw));
-                Assert.Equal("false", admin.Post("/Competency/IsEditable", "compId", Root(fw), "frameworkId", fw.ToString()));
+                Assert.Equal("false", admin.Post("/Competency/IsEditable", "compId", App.RootId(fw).ToString(), "frameworkId", fw.ToString()));
                 Assert.Contains("status Archived", Press(admin, fw, "Archive Framework"));
-                Assert.Equal("false", admin.Post("/Competency/IsEditable", "compId", Root(fw), "frameworkId", fw.ToString()));
+                Assert.Equal("false", admin.Post("/Competency/IsEditable", "compId", App.RootId(fw).ToString(), "frameworkId", fw.ToString()));
             }
             using (var employer = new Client(_app, "employer"))
             {
@@ -277,7 +261,7 @@ namespace FrameworkManager.Tests
         [Fact]
         public void EachEntryActionRendersPostsAndReportsOnItsOwnPage()
         {
-            var fw = NewFramework();
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
                 foreach (var action in new[] { "Index", "IndexIndividual", "IndexTask", "IndexJobRole", "IndexCopy" })
@@ -287,7 +271,7 @@ namespace FrameworkManager.Tests
                     Assert.Contains("data-default=\"#cce5ff\"", page);
                     Assert.Contains("value=\"Update Level 4\"", page);
 
-                    page = Press(admin, action, fw, "Save", "competencyId", Root(fw), "txtName", action + _suffix, "Category", Technical);
+                    page = Press(admin, action, fw, "Save", "competencyId", App.RootId(fw).ToString(), "txtName", action + _suffix, "Category", Technical);
                     Assert.StartsWith("/Competency/" + action + "/" + fw, admin.LastUrl);
                     Assert.Contains("<summary>" + action + _suffix + "</summary>", page);
                     Assert.Contains(action == "IndexTask" ? "<p class=\"message\">Saved.</p>" : "The changes were saved.", page);
@@ -302,10 +286,10 @@ namespace FrameworkManager.Tests
             }
 
             // Evidence saved through Index on an Individual framework goes back to IndexIndividual.
-            var individual = NewFramework(FrameworkTemplate.FrameworkType.Individual);
+            var individual = App.SaveFramework("Editor " + _suffix, type: FrameworkTemplate.FrameworkType.Individual).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                Press(admin, individual, "Save evidence", "evidencecompetencyId", Root(individual), "deCb", "Journal", "ddMandatory", "0");
+                Press(admin, individual, "Save evidence", "evidencecompetencyId", App.RootId(individual).ToString(), "deCb", "Journal", "ddMandatory", "0");
                 Assert.Equal("/Competency/IndexIndividual/" + individual + "?Success=false&updated=true", admin.LastUrl);
             }
         }

@@ -25,17 +25,9 @@ namespace FrameworkManager.Tests
         /// and category People.</summary>
         private Dictionary<string, Competency> Source(string name)
         {
-            var framework = _db.SaveFrameworkTemplate(new FrameworkTemplate
-            {
-                Name = name, Description = name + " skills", Status = FrameworkTemplate.FrameworkStatus.Published, Version = 1,
-                Organisation = new Guid("10000000-0000-0000-0000-000000000001"), MinLevel = 0, MaxLevel = 4,
-                Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
-            });
+            var framework = App.SaveFramework(name, FrameworkTemplate.FrameworkStatus.Published);
             var nodes = new Dictionary<string, Competency> { { "root", _db.GetCompetenciesByParentIdAsList(framework.Id.Value)[0] } };
-            Func<string, string, Guid?, Competency> add = (node, parent, category) => nodes[node] = _db.SaveCompetency(new Competency
-            {
-                Name = node, Framework = framework.Id.Value, ParentId = nodes[parent].Id, Category = category
-            });
+            Func<string, string, Guid?, Competency> add = (node, parent, category) => nodes[node] = App.SaveCompetency(framework.Id, nodes[parent].Id, node, category);
             add("Structures", "root", new Guid("70000000-0000-0000-0000-000000000001"));
             add("People", "root", new Guid("70000000-0000-0000-0000-000000000002"));
             add("Load checks", "Structures", null);

@@ -32,12 +32,7 @@ namespace FrameworkManager.Tests
         private static FrameworkTemplate Framework(string name, Guid organisation,
             FrameworkTemplate.FrameworkStatus status = FrameworkTemplate.FrameworkStatus.Draft, bool master = false, DateTime? expiry = null)
         {
-            var fw = Dao.SaveFrameworkTemplate(new FrameworkTemplate
-            {
-                Name = name, Description = name + " description", Status = status, Version = 1, Master = master,
-                Organisation = organisation, Author = Admin, ExpiryDate = expiry, MinLevel = 0, MaxLevel = 4,
-                Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
-            });
+            var fw = App.SaveFramework(name, status, organisation, master, expiry, author: Admin);
             new VersioningContext().SaveVersion(new Versioning
             {
                 ObjectId = fw.Id.Value, SourceObjectId = fw.Id.Value, Version = 1,
@@ -49,7 +44,7 @@ namespace FrameworkManager.Tests
 
         private static Competency Child(Competency parent, string name, Guid? category, int level, string text, string colour = null)
         {
-            var c = Dao.SaveCompetency(new Competency { Name = name, Framework = parent.Framework, ParentId = parent.Id, Category = category });
+            var c = App.SaveCompetency(parent.Framework, parent.Id, name, category);
             Dao.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = c.Id.Value, Level = level, Text = text, HexColour = colour, Updated = DateTimeOffset.Now });
             return c;
         }

@@ -1,6 +1,3 @@
-using System;
-using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
-using SYNEMEX.PDL.FrameworkManager.Dao;
 using Xunit;
 
 namespace FrameworkManager.Tests
@@ -15,20 +12,10 @@ namespace FrameworkManager.Tests
             _app = app;
         }
 
-        private static FrameworkTemplate Save(string name, FrameworkTemplate.FrameworkStatus status = FrameworkTemplate.FrameworkStatus.Draft)
-        {
-            return new FrameworkManagerDao().SaveFrameworkTemplate(new FrameworkTemplate
-            {
-                Name = name, Description = name + " description", Status = status, Version = 1,
-                Organisation = new Guid("10000000-0000-0000-0000-000000000001"),
-                Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
-            });
-        }
-
         [Fact]
         public void AdminFindsSavedFrameworkAndSearchLeavesItOut()
         {
-            Save("Bridge inspection");
+            App.SaveFramework("Bridge inspection");
             using (var admin = new Client(_app, "admin"))
             {
                 Assert.Contains("Bridge inspection", admin.Get("/Index/Index?sortOrder=Date_desc"));

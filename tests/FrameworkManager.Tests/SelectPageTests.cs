@@ -15,7 +15,6 @@ namespace FrameworkManager.Tests
     [Collection("App")]
     public class SelectPageTests
     {
-        private static readonly Guid HeadOffice = new Guid("10000000-0000-0000-0000-000000000001");
         private static readonly Guid Technical = new Guid("70000000-0000-0000-0000-000000000001");
         private readonly App _app;
         private readonly FrameworkManagerDao _db = new FrameworkManagerDao();
@@ -25,32 +24,13 @@ namespace FrameworkManager.Tests
             _app = app;
         }
 
-        private FrameworkTemplate Framework(string name, FrameworkTemplate.FrameworkStatus status, Guid? organisation = null)
-        {
-            return _db.SaveFrameworkTemplate(new FrameworkTemplate
-            {
-                Name = name, Description = name, Status = status, Version = 1, Master = true, MinLevel = 0, MaxLevel = 4,
-                Organisation = organisation ?? HeadOffice, Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
-            });
-        }
-
-        private Guid Root(FrameworkTemplate framework)
-        {
-            return _db.GetCompetenciesByParentIdAsList(framework.Id.Value)[0].Id.Value;
-        }
-
-        private Competency Node(FrameworkTemplate framework, Guid parent, string name, Guid? category = null)
-        {
-            return _db.SaveCompetency(new Competency { Name = name, Framework = framework.Id.Value, ParentId = parent, Category = category });
-        }
-
         /// <summary>A published source: root, category "Structures" (level 2 text), competence "Bearings"
         /// under it (level 1 text, target 3, one evidence item).</summary>
         private Competency[] Source(string name)
         {
-            var source = Framework(name, FrameworkTemplate.FrameworkStatus.Published);
-            var category = Node(source, Root(source), "Structures", Technical);
-            var competence = Node(source, category.Id.Value, "Bearings");
+            var source = App.SaveFramework(name, FrameworkTemplate.FrameworkStatus.Published, master: true);
+            var category = App.SaveCompetency(source.Id, App.RootId(source.Id), "Structures", Technical);
+            var competence = App.SaveCompetency(source.Id, category.Id, "Bearings");
             _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = category.Id.Value, Level = 2, Text = "Structures two", Updated = DateTimeOffset.Now });
             _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = competence.Id.Value, Level = 1, Text = "Bearings one", Updated = DateTimeOffset.Now });
             _db.SaveTargetCriteria(new TargetCriteria { CompetencyId = competence.Id.Value, ObjectId = source.Id, Target = 3, Updated = DateTimeOffset.Now });
@@ -79,7 +59,7 @@ namespace FrameworkManager.Tests
         public void FrameworkSelectCopiesACategoryWithItsCompetenceThenResets()
         {
             var source = Source("Select source");
-            var target = Framework("Select target", FrameworkTemplate.FrameworkStatus.Draft);
+            var target = App.SaveFramework("Select target", master: true);
             var id = target.Id.ToString();
             using (var admin = new Client(_app, "admin"))
             {
@@ -91,7 +71,7 @@ namespace FrameworkManager.Tests
                 var copy = new Guid(admin.Post("/FrameworkSelect/Save", "compId", source[0].Id.ToString(), "id", id, "parentId", ""));
                 Assert.Contains("<summary>Bearings</summary>", admin.Get("/FrameworkSelect/Index/" + id));
 
-                Assert.Equal(Root(target), _db.GetCompetencyById(copy).ParentId);
+                Assert.Equal(App.RootId(target.Id), _db.GetCompetencyById(copy).ParentId);
                 Assert.Equal(source[0].Id, _db.GetCompetencyById(copy).RelationshipId);
                 var bearings = _db.GetCompetenciesByParentIdAsList(copy)[0];
                 Assert.Equal(source[1].Id, bearings.RelationshipId);
@@ -112,12 +92,12 @@ namespace FrameworkManager.Tests
         public void ValidateKeepsCategoriesAndCompetencesUnderSeparateParents()
         {
             var source = Source("Validate source");
-            var target = Framework("Validate target", FrameworkTemplate.FrameworkStatus.Draft);
+            var target = App.SaveFramework("Validate target", master: true);
             var id = target.Id.ToString();
             var colouredCategory = Guid.NewGuid();
             _db.SaveCompetencyCatalogue(new CompetencyCatalogue { CatalogueId = colouredCategory, HexColour = "#ab1234" });
-            var category = Node(target, Root(target), "Own category", colouredCategory);
-            var competence = Node(target, category.Id.Value, "Own competence");
+            var category = App.SaveCompetency(target.Id, App.RootId(target.Id), "Own category", colouredCategory);
+            var competence = App.SaveCompetency(target.Id, category.Id, "Own competence");
             using (var admin = new Client(_app, "admin"))
             {
                 Func<string, string, string> validate = (parent, isCompetence) => admin.Post("/FrameworkSelect/Validate",
@@ -136,8 +116,8 @@ namespace FrameworkManager.Tests
         public void FrameworkSelectListsPublishedSourcesAndTurnsAwayOtherOrganisations()
         {
             Source("Published choice");
-            Framework("Draft choice", FrameworkTemplate.FrameworkStatus.Draft);
-            var target = Framework("Head office target", FrameworkTemplate.FrameworkStatus.Draft);
+            App.SaveFramework("Draft choice", master: true);
+            var target = App.SaveFramework("Head office target", master: true);
             using (var admin = new Client(_app, "admin"))
             using (var other = new Client(_app, "other"))
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
-using SYNEMEX.PDL.FrameworkManager.Dao;
 using Xunit;
 
 namespace FrameworkManager.Tests
@@ -16,26 +15,6 @@ namespace FrameworkManager.Tests
         public SettingsTests(App app)
         {
             _app = app;
-        }
-
-        private static FrameworkTemplate Save(string name, FrameworkTemplate.FrameworkStatus status = FrameworkTemplate.FrameworkStatus.Update)
-        {
-            return new FrameworkManagerDao().SaveFrameworkTemplate(new FrameworkTemplate
-            {
-                Name = name, Description = name + " description", Status = status, Version = 1,
-                Organisation = new Guid("10000000-0000-0000-0000-000000000001"),
-                Created = DateTimeOffset.Now, Updated = DateTimeOffset.Now, Availability = DateTime.Now
-            });
-        }
-
-        private static Competency Child(Guid frameworkId, Guid parentId, string name)
-        {
-            return new FrameworkManagerDao().SaveCompetency(new Competency { Name = name, Framework = frameworkId, ParentId = parentId });
-        }
-
-        private Guid Root(FrameworkTemplate framework)
-        {
-            return (Guid)_app.Scalar("SELECT Id FROM Competencies WHERE ParentId = @id", framework.Id.Value);
         }
 
         private static string Selected(string page, string name)
@@ -53,9 +32,9 @@ namespace FrameworkManager.Tests
         [Fact]
         public void AdminSetsFrameworkCriteriaAndSeesThemAgain()
         {
-            var framework = Save("Wind turbines");
-            var root = Root(framework);
-            var leaf = Child(framework.Id.Value, Child(framework.Id.Value, root, "Blades").Id.Value, "Blade lamination");
+            var framework = App.SaveFramework("Wind turbines", FrameworkTemplate.FrameworkStatus.Update);
+            var root = App.RootId(framework.Id);
+            var leaf = App.SaveCompetency(framework.Id, App.SaveCompetency(framework.Id, root, "Blades").Id, "Blade lamination");
             var path = "/AssessmentCriteria/Index/" + framework.Id;
             using (var admin = new Client(_app, "admin"))
             {
@@ -88,8 +67,8 @@ namespace FrameworkManager.Tests
         [Fact]
         public void CriteriaRejectBadRangesBlankThresholdAndTargetOutsideTheLevels()
         {
-            var framework = Save("Cable splicing");
-            var secondRoot = Child(framework.Id.Value, framework.Id.Value, "Second root");
+            var framework = App.SaveFramework("Cable splicing", FrameworkTemplate.FrameworkStatus.Update, minLevel: null, maxLevel: null);
+            var secondRoot = App.SaveCompetency(framework.Id, framework.Id, "Second root");
             var path = "/AssessmentCriteria/Index/" + framework.Id;
             using (var admin = new Client(_app, "admin"))
             {
@@ -110,14 +89,14 @@ namespace FrameworkManager.Tests
                 // Every root competency gets the threshold, not only the first.
                 admin.Post(path, Fields("btn1", "Update threshold", "tbHigh", "3", "tbLow", "1"));
                 Assert.Equal(3, _app.Scalar("SELECT High FROM Thresholds WHERE CompetencyId = @id", secondRoot.Id.Value));
-                Assert.Equal(3, _app.Scalar("SELECT High FROM Thresholds WHERE CompetencyId = @id", Root(framework)));
+                Assert.Equal(3, _app.Scalar("SELECT High FROM Thresholds WHERE CompetencyId = @id", App.RootId(framework.Id)));
             }
         }
 
         [Fact]
         public void CriteriaPageIsLockedUnlessStatusIsUpdate()
         {
-            var framework = Save("Pipe welding", FrameworkTemplate.FrameworkStatus.Draft);
+            var framework = App.SaveFramework("Pipe welding");
             using (var admin = new Client(_app, "admin"))
             {
                 Assert.Contains("value=\"Save Text\" disabled", admin.Get("/AssessmentCriteria/Index/" + framework.Id));
@@ -127,7 +106,7 @@ namespace FrameworkManager.Tests
         [Fact]
         public void AdminSetsFrameworkEvidenceAndASaveReplacesIt()
         {
-            var framework = Save("Scaffolding");
+            var framework = App.SaveFramework("Scaffolding", FrameworkTemplate.FrameworkStatus.Update);
             var path = "/FrameworkEvidence/Index/" + framework.Id;
             using (var admin = new Client(_app, "admin"))
             {
@@ -146,7 +125,7 @@ namespace FrameworkManager.Tests
         [Fact]
         public void NonAdminCannotChangeEvidenceOfAFrameworkPastDraft()
         {
-            var framework = Save("Crane operation");
+            var framework = App.SaveFramework("Crane operation", FrameworkTemplate.FrameworkStatus.Update);
             var path = "/FrameworkEvidence/Index/" + framework.Id;
             using (var employer = new Client(_app, "employer"))
             {
@@ -202,11 +181,8 @@ namespace FrameworkManager.Tests
         public void CatalogueSavesCategoryColoursNamesAndFont()
         {
             const string technical = "70000000-0000-0000-0000-000000000001", behavioural = "70000000-0000-0000-0000-000000000002";
-            var framework = Save("Catalogue colours");
-            var category = new FrameworkManagerDao().SaveCompetency(new Competency
-            {
-                Name = "Technical", Framework = framework.Id.Value, ParentId = Root(framework), Category = new Guid(technical)
-            });
+            var framework = App.SaveFramework("Catalogue colours", FrameworkTemplate.FrameworkStatus.Update);
+            var category = App.SaveCompetency(framework.Id, App.RootId(framework.Id), "Technical", new Guid(technical));
             using (var admin = new Client(_app, "admin"))
             {
                 try
