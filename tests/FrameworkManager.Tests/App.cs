@@ -29,6 +29,7 @@ namespace FrameworkManager.Tests
         {
             Port = FreePort();
             Environment.SetEnvironmentVariable("FM_DATABASE", Database);
+            Run("pg_ctlcluster", "15 main start");
             Run("su", "postgres -c \"dropdb --if-exists " + Database + "\"");
             Run(Path.Combine(Root, "start.sh"), "");
             using (var client = new Client(this))
