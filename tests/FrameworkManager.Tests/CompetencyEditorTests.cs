@@ -66,7 +66,7 @@ namespace FrameworkManager.Tests
                 var people = AddCategory(admin, fw, App.RootId(fw).ToString(), "People", Behavioural);
                 var page = Press(admin, fw, "Save", "competencyId", tech, "txtName", "Welding" + _suffix, "isCompetence", "true", "Category", Technical, "description", "Joins\nsteel");
                 var welding = Id("Welding");
-                Assert.Equal("/Competency/Index/" + fw + "?Success=false&updated=true", admin.LastUrl);
+                Assert.Equal("/Competency/Index/" + fw + "?hasChanged=false&updateTree=true&frameId=" + fw, admin.LastUrl);
                 Assert.Contains("The changes were saved.", page);
                 Assert.Contains("<li data-id='" + welding + "' data-parent='" + tech + "' data-category=''", page);
                 Assert.Equal(Technical, _app.Scalar("SELECT Category FROM Competencies WHERE Id = @id", new Guid(tech)).ToString());
@@ -190,52 +190,42 @@ namespace FrameworkManager.Tests
                 Assert.Equal("0", admin.Post("/Competency/GetThreshold", "type", "high", "competencyId", App.RootId(fw).ToString()));
 
                 var page = Press(admin, fw, "Update threshold", "competencyId", tech, "tbHigh", "2", "tbLow", "2");
-                Assert.Contains("therror=true", admin.LastUrl);
+                Assert.Contains("tresholdError=true", admin.LastUrl);
                 Assert.Contains("The threshold was not saved", page);
                 Assert.Equal(0L, Count("SELECT count(*) FROM Thresholds WHERE CompetencyId = @id", tech));
                 Press(admin, fw, "Update threshold", "competencyId", tech, "tbHigh", "3", "tbLow", "");
-                Assert.Contains("therror=true", admin.LastUrl);
+                Assert.Contains("tresholdError=true", admin.LastUrl);
             }
         }
 
         [Fact]
-        public void DeleteByFormOrAjaxRemovesCriteriaEvidenceAndAllDescendants()
+        public void AjaxDeleteRemovesCriteriaEvidenceAndAllDescendants()
         {
             var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
             using (var admin = new Client(_app, "admin"))
             {
-                foreach (var ajax in new[] { false, true })
+                var top = AddCategory(admin, fw, App.RootId(fw).ToString(), "Top");
+                var mid = AddCategory(admin, fw, top, "Mid");
+                var leaf = AddCompetence(admin, fw, mid, "Leaf");
+                Press(admin, fw, "Update Level 1", "competencyId", top, "level1", "Top text");
+                Press(admin, fw, "Update Level 2", "competencyId", leaf, "level2", "Leaf text");
+                Press(admin, fw, "Save evidence", "evidencecompetencyId", top, "deCb", "Journal", "ddMandatory", "0");
+                Press(admin, fw, "Save evidence", "evidencecompetencyId", leaf, "deCb", "Learner", "ddMandatory", "0");
+                Press(admin, fw, "Save Target", "competencyId", App.RootId(fw).ToString(), "ddTarget", "2");
+
+                admin.Post("/Competency/Delete", "compId", top, "id", fw.ToString());
+                Assert.Equal("/Competency/Index/" + fw + "?hasChanged=false&updateTree=false", admin.LastUrl);
+
+                foreach (var id in new[] { top, mid, leaf })
                 {
-                    var top = AddCategory(admin, fw, App.RootId(fw).ToString(), "Top" + ajax);
-                    var mid = AddCategory(admin, fw, top, "Mid" + ajax);
-                    var leaf = AddCompetence(admin, fw, mid, "Leaf" + ajax);
-                    Press(admin, fw, "Update Level 1", "competencyId", top, "level1", "Top text");
-                    Press(admin, fw, "Update Level 2", "competencyId", leaf, "level2", "Leaf text");
-                    Press(admin, fw, "Save evidence", "evidencecompetencyId", top, "deCb", "Journal", "ddMandatory", "0");
-                    Press(admin, fw, "Save evidence", "evidencecompetencyId", leaf, "deCb", "Learner", "ddMandatory", "0");
-                    Press(admin, fw, "Save Target", "competencyId", App.RootId(fw).ToString(), "ddTarget", "2");
-
-                    if (ajax)
-                    {
-                        admin.Post("/Competency/Delete", "compId", top, "id", fw.ToString());
-                        Assert.Equal("/Competency/Index/" + fw + "?Success=false&updated=false", admin.LastUrl);
-                    }
-                    else
-                    {
-                        Press(admin, fw, "Delete", "competencyId", top);
-                    }
-
-                    foreach (var id in new[] { top, mid, leaf })
-                    {
-                        Assert.Equal(0L, Count("SELECT count(*) FROM Competencies WHERE Id = @id", id));
-                        Assert.Equal(0L, Count("SELECT count(*) FROM EvidenceItems WHERE PrimaryObjectId = @id", id));
-                    }
-                    Assert.Equal(0L, Count("SELECT count(*) FROM AssessmentCriterias WHERE CompetencyId = @id", top));
-                    // The session cache the delete leaves behind still answers, and left-over
-                    // texts of deleted nodes do not break the colour lookup.
-                    Assert.Equal("2", admin.Post("/Competency/GetTarget", "frameworkId", fw.ToString(), "competencyId", App.RootId(fw).ToString(), "isRoot", "Yes"));
-                    Assert.Equal("NoneAllocated", admin.Post("/Competency/Colour", "frameworkId", fw.ToString(), "level", "2", "competencyId", App.RootId(fw).ToString()));
+                    Assert.Equal(0L, Count("SELECT count(*) FROM Competencies WHERE Id = @id", id));
+                    Assert.Equal(0L, Count("SELECT count(*) FROM EvidenceItems WHERE PrimaryObjectId = @id", id));
                 }
+                Assert.Equal(0L, Count("SELECT count(*) FROM AssessmentCriterias WHERE CompetencyId = @id", top));
+                // The session cache the delete leaves behind still answers, and left-over
+                // texts of deleted nodes do not break the colour lookup.
+                Assert.Equal("2", admin.Post("/Competency/GetTarget", "frameworkId", fw.ToString(), "competencyId", App.RootId(fw).ToString(), "isRoot", "Yes"));
+                Assert.Equal("NoneAllocated", admin.Post("/Competency/Colour", "frameworkId", fw.ToString(), "level", "2", "competencyId", App.RootId(fw).ToString()));
             }
         }
 

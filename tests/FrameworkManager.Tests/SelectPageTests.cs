@@ -6,7 +6,7 @@ using SYNEMEX.PDL.CompetencyAssessment.Domain;
 using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 using SYNEMEX.PDL.FrameworkManager.Dao;
-using SYNEMEX.PDL.JobRoles;
+using SYNEMEX.Database.DAO.Components.JobRoles.Models;
 using Xunit;
 
 namespace FrameworkManager.Tests
@@ -169,7 +169,7 @@ namespace FrameworkManager.Tests
         public void TaskPageNeedsTaskAccessThenPublishesVersionsAndResets()
         {
             var source = Source("Task source");
-            var task = DB.Insert(new SYNEMEX.Database.DAO.Components.Tasks.Models.Task { Name = "Paint a girder" }).Id.Value;
+            var task = DB.Insert(new SYNEMEX.PDL.Versioning.Domain.Task { Name = "Paint a girder" }).Id.Value;
             var path = "/TaskFrameworkSelect/Index/" + task;
             using (var employer = new Client(_app, "employer"))
             using (var admin = new Client(_app, "admin"))

@@ -84,7 +84,7 @@ namespace FrameworkManager.Controllers.Manager
 
             // Each status flag is set only when its query value is exactly "true"
             // (case-sensitive); any other value leaves it false.
-            string querystring_thresholderror = Request.QueryString["therror"];
+            string querystring_thresholderror = Request.QueryString["tresholdError"];
 
             if (!string.IsNullOrEmpty(querystring_thresholderror) && querystring_thresholderror == "true")
             {
@@ -99,7 +99,7 @@ namespace FrameworkManager.Controllers.Manager
             }
 
             //Show update successful
-            string querystring2 = Request.QueryString["updated"];
+            string querystring2 = Request.QueryString["updateTree"];
 
             if (!string.IsNullOrEmpty(querystring2) && querystring2 == "true")
             {

@@ -108,7 +108,7 @@ namespace FrameworkManager.Controllers.Manager
                         if (fwt.Type == FrameworkTemplate.FrameworkType.Individual)
                             return RedirectToAction("IndexIndividual", "Competency", new { Success = "false", updated = "true", id });
 
-                        return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                        return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                     }
                     break;
 
@@ -175,7 +175,7 @@ namespace FrameworkManager.Controllers.Manager
                                     }
                                 }
                             }
-                            return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                            return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                         }
                         break;
                     }
@@ -246,7 +246,7 @@ namespace FrameworkManager.Controllers.Manager
                                     Db.SaveTargetCriteria(targetCriteria);
                                 }
                             }
-                            return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                            return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                         }
                     }
                     break;
@@ -259,7 +259,7 @@ namespace FrameworkManager.Controllers.Manager
 
                     Db.UpdateFrameworkTemplate(fwt);
 
-                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
 
                 case "Archive Framework":
 
@@ -269,10 +269,10 @@ namespace FrameworkManager.Controllers.Manager
 
                     Db.UpdateFrameworkTemplate(fwt);
 
-                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
 
                 case "Cancel":
-                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "false", id });
+                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id });
 
                 case "Delete":
                     {
@@ -282,7 +282,7 @@ namespace FrameworkManager.Controllers.Manager
                         DeleteCompetency(compToDel);
                         Session["Fw" + id] = null;
 
-                        return RedirectToAction("Index", "Competency", new { Success = "false", updated = "false", id });
+                        return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id });
                     }
 
                 default:
@@ -294,67 +294,67 @@ namespace FrameworkManager.Controllers.Manager
                                 {
                                     var txt0 = collection.Get("level0");
                                     UpdateText(sc, txt0, id, 0, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 1":
                                 {
                                     var txt1 = collection.Get("level1");
                                     UpdateText(sc, txt1, id, 1, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 2":
                                 {
                                     var txt2 = collection.Get("level2");
                                     UpdateText(sc, txt2, id, 2, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 3":
                                 {
                                     var txt3 = collection.Get("level3");
                                     UpdateText(sc, txt3, id, 3, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 4":
                                 {
                                     var txt4 = collection.Get("level4");
                                     UpdateText(sc, txt4, id, 4, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 5":
                                 {
                                     var txt5 = collection.Get("level5");
                                     UpdateText(sc, txt5, id, 5, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 6":
                                 {
                                     var txt6 = collection.Get("level6");
                                     UpdateText(sc, txt6, id, 6, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 7":
                                 {
                                     var txt7 = collection.Get("level7");
                                     UpdateText(sc, txt7, id, 7, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 8":
                                 {
                                     var txt8 = collection.Get("level8");
                                     UpdateText(sc, txt8, id, 8, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 9":
                                 {
                                     var txt9 = collection.Get("level9");
                                     UpdateText(sc, txt9, id, 9, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 10":
                                 {
                                     var txt10 = collection.Get("level10");
                                     UpdateText(sc, txt10, id, 10, collection);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Save Target":
                                 {
@@ -384,7 +384,7 @@ namespace FrameworkManager.Controllers.Manager
                                     Session["Fw" + id] = null;
 
                                     CurrentFramework(id);
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update threshold":
                                 {
@@ -401,7 +401,7 @@ namespace FrameworkManager.Controllers.Manager
 
                                     if (string.IsNullOrEmpty(high) || string.IsNullOrEmpty(low))
                                     {
-                                        return RedirectToAction("Index", "Competency", new { Success = "false", updated = "false", id, therror = "true" });
+                                        return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id, tresholdError = "true" });
                                     }
 
                                     var hIgh = Convert.ToInt32(high);
@@ -409,7 +409,7 @@ namespace FrameworkManager.Controllers.Manager
 
                                     if (hIgh <= lOw)
                                     {
-                                        return RedirectToAction("Index", "Competency", new { Success = "false", updated = "false", id, therror = "true" });
+                                        return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id, tresholdError = "true" });
                                     }
 
 
@@ -423,14 +423,14 @@ namespace FrameworkManager.Controllers.Manager
                                         };
                                         Db.SaveThreshold(threshold);
                                     }
-                                    return RedirectToAction("Index", "Competency", new { Success = "false", updated = "true", id });
+                                    return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                         }
                         break;
                     }
             }
 
-            return RedirectToAction("Index", "Competency", new { Success = "false", updated = "false", id });
+            return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id });
         }
 
         public string GetCurrentTarget(Guid frameworkId, Guid competencyId)
@@ -524,7 +524,7 @@ namespace FrameworkManager.Controllers.Manager
 
             CurrentFramework(new Guid(id));
 
-            return RedirectToAction("Index", "Competency", new { Success = "false", updated = "false", id });
+            return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", id });
         }
 
         [HttpPost]

@@ -89,7 +89,7 @@ namespace FrameworkManager.Controllers.Manager
             ViewBag.ThresholdError = false;
 
             // get result for set threshold error
-            var errorResult = Request.QueryString["therror"];
+            var errorResult = Request.QueryString["missing"];
 
             // Only the exact lowercase value "true" sets a flag; "True" or "1" leaves it false.
             if (!String.IsNullOrEmpty(errorResult) && errorResult == "true")

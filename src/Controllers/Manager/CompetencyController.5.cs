@@ -310,20 +310,20 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     Db.DeleteThreshold(th);
                 }
-                // Either box left blank sends the user back with therror set, so the page reports
+                // Either box left blank sends the user back with missing set, so the page reports
                 // the threshold as not saved.
                 if (string.IsNullOrEmpty(high) || string.IsNullOrEmpty(low))
                 {
-                    return RedirectToAction("IndexTask", "Competency", new { deleted = "false", success = "false", therror = "true", id });
+                    return RedirectToAction("IndexTask", "Competency", new { deleted = "false", success = "false", missing = "true", id });
                 }
                 // Convert.ToInt32 throws on text that is not a whole number.
                 var highThreshold = Convert.ToInt32(high);
                 var lowThreshold = Convert.ToInt32(low);
                 // High must be strictly above low: 60 and 40 are kept, while 50 and 50 or 40 and
-                // 60 are rejected with the same therror flag as blank input.
+                // 60 are rejected with the same missing flag as blank input.
                 if (highThreshold <= lowThreshold)
                 {
-                    return RedirectToAction("IndexTask", "Competency", new { deleted = "false", success = "false", therror = "true", id });
+                    return RedirectToAction("IndexTask", "Competency", new { deleted = "false", success = "false", missing = "true", id });
                 }
                 if (competency.Id != null)
                 {

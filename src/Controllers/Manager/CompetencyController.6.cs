@@ -75,7 +75,7 @@ namespace FrameworkManager.Controllers.Manager
             ViewBag.Invalid = false;
             ViewBag.ThresholdError = false;
 
-            string therror = Request.QueryString["therror"];
+            string therror = Request.QueryString["t"];
             // Each status flag is raised only by the exact lowercase value "true". "True" or "1"
             // leave it false.
             if (!String.IsNullOrEmpty(therror) && therror == "true")
@@ -89,7 +89,7 @@ namespace FrameworkManager.Controllers.Manager
                 ViewBag.Success = true;
             }
 
-            string updated = Request.QueryString["updated"];
+            string updated = Request.QueryString["r"];
             if (!String.IsNullOrEmpty(updated) && updated == "true")
             {
                 ViewBag.Updated = true;

@@ -98,9 +98,9 @@ namespace FrameworkManager.Controllers.Manager
                 }
                
 
-                // The updated flag is "true" after a change and "false" after Cancel, Delete or an
-                // unmatched button; Success is always "false".
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                // The r flag is "true" after a change and "false" after Cancel, Delete or an
+                // unmatched button; e is always "false".
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update")
@@ -130,7 +130,7 @@ namespace FrameworkManager.Controllers.Manager
 
                     Db.UpdateCompetency(comp);
 
-                    return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                    return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
                 }
             }
             if (buttonPressed == "Save")
@@ -178,7 +178,7 @@ namespace FrameworkManager.Controllers.Manager
                             Db.SaveTargetCriteria(targetCriteria);
                         }
                     }
-                    return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                    return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
                 }
             }
 
@@ -188,7 +188,7 @@ namespace FrameworkManager.Controllers.Manager
                 framework.Updated = DateTime.UtcNow;
                 Db.UpdateFrameworkTemplate(framework);
 
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
             if (buttonPressed == "Archive Framework")
             {
@@ -196,11 +196,11 @@ namespace FrameworkManager.Controllers.Manager
                 framework.Updated = DateTime.UtcNow;
                 Db.UpdateFrameworkTemplate(framework);
 
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
             if (buttonPressed == "Cancel")
             {
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "false", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "false", id });
             }
 
             if (buttonPressed == "Delete")
@@ -209,7 +209,7 @@ namespace FrameworkManager.Controllers.Manager
                 var comp = Db.GetCompetencyById(guid);
                 DeleteCompetency(comp);
                 Session["Fw" + id] = null;
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "false", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "false", id });
             }
 
             // Levels 0 to 10 share one pattern: the text comes from the form field "level" plus
@@ -219,14 +219,14 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level0");
                 UpdateText(competencyIdValue, text, id, 0);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
             if (buttonPressed == "Update Level 1")
             {
                 Session["Fw" + id] = null;
                 var text = collection.Get("level1");
                 UpdateText(competencyIdValue, text, id, 1);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 2")
@@ -234,7 +234,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level2");
                 UpdateText(competencyIdValue, text, id, 2);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 3")
@@ -242,7 +242,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level3");
                 UpdateText(competencyIdValue, text, id, 3);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 4")
@@ -250,7 +250,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level4");
                 UpdateText(competencyIdValue, text, id, 4);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 5")
@@ -258,7 +258,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level5");
                 UpdateText(competencyIdValue, text, id, 5);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 6")
@@ -266,7 +266,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level6");
                 UpdateText(competencyIdValue, text, id, 6);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 7")
@@ -274,7 +274,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level7");
                 UpdateText(competencyIdValue, text, id, 7);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 8")
@@ -282,7 +282,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level8");
                 UpdateText(competencyIdValue, text, id, 8);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 9")
@@ -290,7 +290,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level9");
                 UpdateText(competencyIdValue, text, id, 9);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             if (buttonPressed == "Update Level 10")
@@ -298,7 +298,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 var text = collection.Get("level10");
                 UpdateText(competencyIdValue, text, id, 10);
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
       
             // Target criteria for this competency and framework are all deleted before one new
@@ -345,7 +345,7 @@ namespace FrameworkManager.Controllers.Manager
 
 
 
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             // Existing thresholds are deleted before the input is checked, so an empty or invalid
@@ -364,10 +364,10 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     Db.DeleteThreshold(t);
                 }
-                // therror="true" makes the page show the threshold area again after rejected input.
+                // t="true" makes the page show the threshold area again after rejected input.
                 if (String.IsNullOrEmpty(tbHigh) || String.IsNullOrEmpty(tbLow))
                 {
-                    return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "false", therror = "true", id });
+                    return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "false", t= "true", id });
                 }
                 // Non-numeric text throws FormatException here.
                 int intHigh = Convert.ToInt32(tbHigh);
@@ -377,7 +377,7 @@ namespace FrameworkManager.Controllers.Manager
                 // 5 is accepted.
                 if (intHigh <= intLow)
                 {
-                    return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "false", therror = "true", id });
+                    return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "false", t = "true", id });
                 }
 
                 if (comp.Id != null)
@@ -392,11 +392,11 @@ namespace FrameworkManager.Controllers.Manager
                 }
 
 
-                return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "true", id });
+                return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
             // Reached when no caption matches, or when Update or Save fail model validation.
-            return RedirectToAction("IndexJobRole", "Competency", new { Success = "false", updated = "false", id });
+            return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "false", id });
         }
     }
 }

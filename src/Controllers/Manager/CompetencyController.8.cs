@@ -20,6 +20,7 @@ using System.Data.SqlClient;
 using System.Drawing.Text;
 using System.Globalization;
 using Organisation = SYNEMEX.PDL.Organisations.Domain.Organisation;
+using Task = SYNEMEX.PDL.Versioning.Domain.Task;
 
 namespace FrameworkManager.Controllers.Manager
 {
@@ -87,7 +88,7 @@ namespace FrameworkManager.Controllers.Manager
 
             // Each status flag is set only when its query value is exactly "true". Case matters,
             // and any other value leaves the flag false.
-            var therror = Request.QueryString["therror"];
+            var therror = Request.QueryString["showError"];
             if (!string.IsNullOrEmpty(therror))
             {
                 if (therror == "true")
@@ -105,7 +106,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
             }
 
-            var updated = Request.QueryString["updated"];
+            var updated = Request.QueryString["edit"];
             if (!string.IsNullOrEmpty(updated))
             {
                 if (updated == "true")

@@ -1,4 +1,5 @@
 using SYNEMEX.Database.DAO;
+using SYNEMEX.Database.DAO.Components.FrameworkManager;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;
@@ -80,7 +81,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
               
                 return RedirectToAction("IndexCopy", "Competency",
-                            new { Success = "false", updated = "true", id });
+                            new { read = "false", edit = "true", id });
             }
 
             if (btn1 == "Update" )
@@ -102,7 +103,7 @@ namespace FrameworkManager.Controllers.Manager
                     competency.Category = cat;
                     Db.UpdateCompetency(competency);
                     return RedirectToAction("IndexCopy", "Competency",
-                            new { Success = "false", updated = "true", id });
+                            new { read = "false", edit = "true", id });
                 }
             }
 
@@ -146,7 +147,7 @@ namespace FrameworkManager.Controllers.Manager
                     }
                     
                     return RedirectToAction("IndexCopy", "Competency",
-                            new { Success = "false", updated = "true", id });
+                            new { read = "false", edit = "true", id });
                 }
             }
             
@@ -157,7 +158,7 @@ namespace FrameworkManager.Controllers.Manager
                 Db.UpdateFrameworkTemplate(template, null);
 
                 return RedirectToAction("IndexCopy", "Competency",
-                            new { Success = "false", updated = "true", id });
+                            new { read = "false", edit = "true", id });
             }
 
             if (btn1 == "Archive Framework")
@@ -167,13 +168,13 @@ namespace FrameworkManager.Controllers.Manager
                 Db.UpdateFrameworkTemplate(template, null);
 
                 return RedirectToAction("IndexCopy", "Competency",
-                            new { Success = "false", updated = "true", id });
+                            new { read = "false", edit = "true", id });
             }
 
             if (btn1 == "Cancel")
             {
                 return RedirectToAction("IndexCopy", "Competency",
-                new { Success = "false", updated = "false", id });
+                new { read = "false", edit = "false", id });
             }
 
             if (btn1 == "Delete")
@@ -183,7 +184,7 @@ namespace FrameworkManager.Controllers.Manager
                 DeleteCompetency(competency);
                 Session["Fw" + id] = null;
                 return RedirectToAction("IndexCopy", "Competency",
-                new { Success = "false", updated = "false", id });
+                new { read = "false", edit = "false", id });
             }
 
             var textCompetencyId = competencyId;
@@ -192,7 +193,7 @@ namespace FrameworkManager.Controllers.Manager
                 string item = collection.Get("level0");
                 UpdateText(textCompetencyId, item, id, 0);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
 
             if (btn1 == "Update Level 1")
@@ -200,70 +201,70 @@ namespace FrameworkManager.Controllers.Manager
                 string item = collection.Get("level1");
                 UpdateText(textCompetencyId, item, id, 1);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 2")
             {
                 string item = collection.Get("level2");
                 UpdateText(textCompetencyId, item, id, 2);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 3")
             {
                 string item = collection.Get("level3");
                 UpdateText(textCompetencyId, item, id, 3);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 4")
             {
                 string item = collection.Get("level4");
                 UpdateText(textCompetencyId, item, id, 4);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 5")
             {
                 string item = collection.Get("level5");
                 UpdateText(textCompetencyId, item, id, 5);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 6")
             {
                 string item = collection.Get("level6");
                 UpdateText(textCompetencyId, item, id, 6);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 7")
             {
                 string item = collection.Get("level7");
                 UpdateText(textCompetencyId, item, id, 7);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 8")
             {
                 string item = collection.Get("level8");
                 UpdateText(textCompetencyId, item, id, 8);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 9")
             {
                 string item = collection.Get("level9");
                 UpdateText(textCompetencyId, item, id, 9);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 10")
             {
                 string item = collection.Get("level10");
                 UpdateText(textCompetencyId, item, id, 10);
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Save Target")
             {
@@ -294,7 +295,7 @@ namespace FrameworkManager.Controllers.Manager
                 CurrentFramework(id);
 
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update threshold")
             {
@@ -310,7 +311,7 @@ namespace FrameworkManager.Controllers.Manager
                 if(string.IsNullOrEmpty(tbHigh) || string.IsNullOrEmpty(tbLow))
                 {
                     return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "false", therror = "true", id });
+                    new { read = "false", edit = "false", showError = "true", id });
                 }
 
                 var high = Convert.ToInt32(tbHigh);
@@ -318,7 +319,7 @@ namespace FrameworkManager.Controllers.Manager
                 if(high <= low)
                 {
                     return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "false", therror = "true", id });
+                    new { read = "false", edit = "false", showError = "true", id });
                 }
 
                 if (competency.Id.HasValue)
@@ -332,11 +333,11 @@ namespace FrameworkManager.Controllers.Manager
                     Db.SaveThreshold(newThreshold);
                 }
                 return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "true", id });
+                    new { read = "false", edit = "true", id });
             }
 
             return RedirectToAction("IndexCopy", "Competency",
-                    new { Success = "false", updated = "false", id });
+                    new { read = "false", edit = "false", id });
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Linq;
 using System.Web.Mvc;
 using FrameworkManager.Utilities;
+using SYNEMEX.Categories;
 using SYNEMEX.Database.DAO;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.Database.DAO.Components.Organisations.Models;

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
+using SYNEMEX.Categories;
 using SYNEMEX.Database.DAO;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.Database.DAO.Components.Organisations.Models;

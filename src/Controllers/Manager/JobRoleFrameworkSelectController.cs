@@ -14,6 +14,7 @@ using SYNEMEX.PDL.Organisations.Domain;
 using SYNEMEX.PDL.Versioning.Dao;
 using System.Xml.Serialization;
 using SYNEMEX.PDL.JobRoles;
+using SYNEMEX.Database.DAO.Components.JobRoles.Models;
 using SYNEMEX.PDL.EvidenceManager.Dao;
 using SYNEMEX.PDL.EvidenceManager.Domain;
 using SYNEMEX.PDL.Versioning.Domain;

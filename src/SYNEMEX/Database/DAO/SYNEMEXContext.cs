@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SYNEMEX.Data;
 using SYNEMEX.Database.DAO.Components.Organisations.Models;
-using SYNEMEX.Database.DAO.Components.Tasks.Models;
+using SYNEMEX.PDL.Versioning.Domain;
 
 namespace SYNEMEX.Database.DAO
 {

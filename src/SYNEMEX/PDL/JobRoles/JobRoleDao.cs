@@ -1,15 +1,9 @@
 using System;
 using SYNEMEX.Data;
+using SYNEMEX.Database.DAO.Components.JobRoles.Models;
 
 namespace SYNEMEX.PDL.JobRoles
 {
-    /// <summary>A job role of the larger system; read only here.</summary>
-    public class JobRole
-    {
-        public Guid? Id { get; set; }
-        public string Name { get; set; }
-    }
-
     public class JobRoleDao
     {
         public JobRole GetJobRoleById(Guid id)

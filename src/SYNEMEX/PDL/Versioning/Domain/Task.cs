@@ -1,6 +1,6 @@
 using System;
 
-namespace SYNEMEX.Database.DAO.Components.Tasks.Models
+namespace SYNEMEX.PDL.Versioning.Domain
 {
     /// <summary>A task of the larger system; this program only reads it.</summary>
     public class Task
