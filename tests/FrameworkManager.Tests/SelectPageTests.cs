@@ -130,6 +130,33 @@ namespace FrameworkManager.Tests
         }
 
         [Fact]
+        public void WithNothingPublishedTheSelectPagesOpenOnTheNewFrameworkAlone()
+        {
+            // As on a new install: no published framework to offer as the source, and no default.
+            _app.Scalar("UPDATE FrameworkTemplates SET Status = Status + 100 WHERE Status = @id", (int)FrameworkTemplate.FrameworkStatus.Published);
+            try
+            {
+                using (var admin = new Client(_app, "admin"))
+                {
+                    var pages = new List<string> { admin.Post("/Create/Index", new Dictionary<string, string>
+                        { { "Name", "First framework" }, { "Description", "d" }, { "Organisation", "10000000-0000-0000-0000-000000000001" } }) };
+                    Assert.StartsWith("/FrameworkSelect/Index/", admin.LastUrl);
+                    pages.Add(admin.Get("/JobRoleFrameworkSelect/Index/" + DB.Insert(new JobRole { Name = "Surveyor" }).Id));
+                    pages.Add(admin.Get("/TaskFrameworkSelect/Index/" + DB.Insert(new SYNEMEX.PDL.Versioning.Domain.Task { Name = "Survey a track" }).Id));
+                    foreach (var page in pages)
+                    {
+                        Assert.Contains("<ul id='tree'></ul>", page);
+                        Assert.Contains("<ul id='tree2'><li", page);
+                    }
+                }
+            }
+            finally
+            {
+                _app.Scalar("UPDATE FrameworkTemplates SET Status = Status - 100 WHERE Status >= 100");
+            }
+        }
+
+        [Fact]
         public void JobRolePagePublishesAndVersionsItsFramework()
         {
             var source = Source("Job role source");

@@ -32,7 +32,7 @@ namespace FrameworkManager.Tests
         [Fact]
         public void AdminSetsFrameworkCriteriaAndSeesThemAgain()
         {
-            var framework = App.SaveFramework("Wind turbines", FrameworkTemplate.FrameworkStatus.Update);
+            var framework = App.SaveFramework("Wind turbines");
             var root = App.RootId(framework.Id);
             var leaf = App.SaveCompetency(framework.Id, App.SaveCompetency(framework.Id, root, "Blades").Id, "Blade lamination");
             var path = "/AssessmentCriteria/Index/" + framework.Id;
@@ -67,7 +67,7 @@ namespace FrameworkManager.Tests
         [Fact]
         public void CriteriaRejectBadRangesBlankThresholdAndTargetOutsideTheLevels()
         {
-            var framework = App.SaveFramework("Cable splicing", FrameworkTemplate.FrameworkStatus.Update, minLevel: null, maxLevel: null);
+            var framework = App.SaveFramework("Cable splicing", minLevel: null, maxLevel: null);
             var secondRoot = App.SaveCompetency(framework.Id, framework.Id, "Second root");
             var path = "/AssessmentCriteria/Index/" + framework.Id;
             using (var admin = new Client(_app, "admin"))
@@ -94,12 +94,14 @@ namespace FrameworkManager.Tests
         }
 
         [Fact]
-        public void CriteriaPageIsLockedUnlessStatusIsUpdate()
+        public void CriteriaPageIsOpenAtDraftOnly()
         {
-            var framework = App.SaveFramework("Pipe welding");
+            var draft = App.SaveFramework("Pipe welding");
+            var archived = App.SaveFramework("Pipe welding", FrameworkTemplate.FrameworkStatus.Archived);
             using (var admin = new Client(_app, "admin"))
             {
-                Assert.Contains("value=\"Save Text\" disabled", admin.Get("/AssessmentCriteria/Index/" + framework.Id));
+                Assert.DoesNotContain("value=\"Save Text\" disabled", admin.Get("/AssessmentCriteria/Index/" + draft.Id));
+                Assert.Contains("value=\"Save Text\" disabled", admin.Get("/AssessmentCriteria/Index/" + archived.Id));
             }
         }
 

@@ -91,7 +91,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
             }
 
-            var disable = framework.Status != FrameworkTemplate.FrameworkStatus.Update;
+            var disable = framework.Status != FrameworkTemplate.FrameworkStatus.Draft;
 
             if (!disable && !isAdmin)
             {

@@ -163,7 +163,7 @@ namespace FrameworkManager.Controllers.Manager
                     ViewBag.SelectedFramework = frameworkTemplate.Id.ToString();
                     firstFramework = frameworkTemplate.Id.Value;
                 }
-                if (!hasDefault)
+                if (!hasDefault && distinctFramework.Any())
                 {
                     //else set first found framework
                     ViewBag.SelectedFramework = distinctFramework.First().Key;

@@ -227,7 +227,7 @@ namespace FrameworkManager.Controllers.Manager
                     id1 = template.Id.Value;
                 }
 
-                if (!isThere)
+                if (!isThere && frameworkTemplatesDictionary.Any())
                 {
                     ViewBag.SelectedFramework = frameworkTemplatesDictionary.First().Key;
                     id1 = new Guid(frameworkTemplatesDictionary.First().Key);

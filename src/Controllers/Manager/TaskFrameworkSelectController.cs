@@ -254,7 +254,7 @@ namespace FrameworkManager.Controllers.Manager
                     fId = (Guid)defaultFw.Id;
                 }
                 //If no default, set to topmost framework in list
-                if (!exists)
+                if (!exists && dict.Any())
                 {
                     ViewBag.SelectedFramework = dict.First().Key;
                     fId = new Guid(dict.First().Key);
