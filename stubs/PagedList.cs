@@ -9,9 +9,7 @@ namespace PagedList
     public interface IPagedList<out T> : IEnumerable<T>
     {
         int PageNumber { get; }
-        int PageSize { get; }
         int PageCount { get; }
-        int TotalItemCount { get; }
         bool HasPreviousPage { get; }
         bool HasNextPage { get; }
     }
@@ -22,16 +20,12 @@ namespace PagedList
         {
             var all = source.ToList();
             PageNumber = pageNumber;
-            PageSize = pageSize;
-            TotalItemCount = all.Count;
             PageCount = (int)Math.Ceiling(all.Count / (double)pageSize);
             AddRange(all.Skip((pageNumber - 1) * pageSize).Take(pageSize));
         }
 
         public int PageNumber { get; private set; }
-        public int PageSize { get; private set; }
         public int PageCount { get; private set; }
-        public int TotalItemCount { get; private set; }
         public bool HasPreviousPage { get { return PageNumber > 1; } }
         public bool HasNextPage { get { return PageNumber < PageCount; } }
     }

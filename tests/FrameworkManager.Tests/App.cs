@@ -46,15 +46,16 @@ namespace FrameworkManager.Tests
             return "http://127.0.0.1:" + Port + path;
         }
 
-        /// <summary>The first column of the first row of a query on the test database.</summary>
-        public object Scalar(string sql, object id = null)
+        /// <summary>The first column of the first row of a query on the test database; the values
+        /// bind @id, @p1, @p2 and so on.</summary>
+        public object Scalar(string sql, params object[] values)
         {
             using (var connection = new NpgsqlConnection("Host=127.0.0.1;Database=" + Database + ";Username=framework_manager;Password=framework_manager"))
             {
                 connection.Open();
                 using (var command = new NpgsqlCommand(sql, connection))
                 {
-                    if (id != null) command.Parameters.AddWithValue("id", id);
+                    for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue(i == 0 ? "id" : "p" + i, values[i]);
                     return command.ExecuteScalar();
                 }
             }

@@ -66,7 +66,7 @@ namespace FrameworkManager.Tests
             return _app.Scalar(sql, framework);
         }
 
-        private const string Criteria = "SELECT {0} FROM AssessmentCriterias a JOIN Competencies c ON c.Id = a.CompetencyId WHERE c.Framework = @id AND c.Name = '{1}' AND a.Level = {2}";
+        private const string Criteria = "SELECT {0} FROM AssessmentCriterias a JOIN Competencies c ON c.Id = a.CompetencyId WHERE c.Framework = @id AND c.Name = @p1 AND a.Level = @p2";
 
         [Fact]
         public void AdminCopiesFrameworkWithPickedCompetenciesIntoTheCopysEditor()
@@ -102,11 +102,11 @@ namespace FrameworkManager.Tests
             Assert.Equal(4L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", copy));
             Assert.Equal("Structures", Scalar("SELECT p.Name FROM Competencies c JOIN Competencies p ON p.Id = c.ParentId WHERE c.Framework = @id AND c.Name = 'Welding'", copy));
             // Own text once (with its colour), inherited and default texts for the other levels.
-            Assert.Equal(1L, Scalar(string.Format(Criteria, "count(*)", "Load checks", 2), copy));
-            Assert.Equal("#ff0000", Scalar(string.Format(Criteria, "a.HexColour", "Load checks", 2), copy));
-            Assert.Equal(1L, Scalar(string.Format(Criteria, "count(*)", "Structures", 1), copy));
-            Assert.Equal("Knows the structure types", Scalar(string.Format(Criteria, "a.Text", "Welding", 1), copy));
-            Assert.Equal("Expert", Scalar(string.Format(Criteria, "a.Text", "Welding", 4), copy));
+            Assert.Equal(1L, _app.Scalar(string.Format(Criteria, "count(*)"), copy, "Load checks", 2));
+            Assert.Equal("#ff0000", _app.Scalar(string.Format(Criteria, "a.HexColour"), copy, "Load checks", 2));
+            Assert.Equal(1L, _app.Scalar(string.Format(Criteria, "count(*)"), copy, "Structures", 1));
+            Assert.Equal("Knows the structure types", _app.Scalar(string.Format(Criteria, "a.Text"), copy, "Welding", 1));
+            Assert.Equal("Expert", _app.Scalar(string.Format(Criteria, "a.Text"), copy, "Welding", 4));
             Assert.Equal(15L, Scalar("SELECT count(*) FROM AssessmentCriterias a JOIN Competencies c ON c.Id = a.CompetencyId WHERE c.Framework = @id", copy));
             Assert.Equal(3, Scalar("SELECT t.Target FROM TargetCriterias t JOIN Competencies c ON c.Id = t.CompetencyId WHERE c.Framework = @id AND c.Name = 'Welding' AND t.ObjectId = @id", copy));
             Assert.Equal(4, Scalar("SELECT t.High FROM Thresholds t JOIN Competencies c ON c.Id = t.CompetencyId WHERE c.Framework = @id AND c.Name = 'Load checks'", copy));

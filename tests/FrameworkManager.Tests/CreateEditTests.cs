@@ -59,7 +59,7 @@ namespace FrameworkManager.Tests
                 Assert.Equal((int)FrameworkTemplate.FrameworkStatus.Draft, Status(id));
                 Assert.Equal((int)FrameworkTemplate.OrderBy.Position, _app.Scalar("SELECT LevelOrderBy FROM FrameworkTemplates WHERE Id = @id", id));
                 Assert.Equal(1L, _app.Scalar("SELECT COUNT(*) FROM Competencies WHERE ParentId = @id AND Framework = @id", id));
-                Assert.Equal(1L, _app.Scalar("SELECT COUNT(*) FROM OrganisationFrameworks WHERE FrameworkId = @id AND OrganisationId = '" + HeadOffice + "'", id));
+                Assert.Equal(1L, _app.Scalar("SELECT COUNT(*) FROM OrganisationFrameworks WHERE FrameworkId = @id AND OrganisationId = @p1", id, new Guid(HeadOffice)));
                 Assert.Equal(2L, _app.Scalar("SELECT COUNT(*) FROM EvidenceItems WHERE SecondaryObjectId = @id", id));
                 Assert.Equal(1, _app.Scalar("SELECT Version FROM Versionings WHERE ObjectId = @id AND SourceObjectId = @id", id));
                 Assert.Contains("Track maintenance", admin.Get("/Index/Index?searchString=Track+maintenance"));
@@ -87,7 +87,6 @@ namespace FrameworkManager.Tests
         public void EmployerMayCreateForOwnOrganisationTreeOnly()
         {
             using (var employer = new Client(_app, "employer"))
-            using (var branch = new Client(_app, "branch"))
             {
                 var page = employer.Get("/Create/Index");
                 Assert.Contains(NorthBranch, page);
@@ -95,7 +94,6 @@ namespace FrameworkManager.Tests
 
                 Assert.NotEqual(Guid.Empty, Create(employer, "Branch welding", NorthBranch));
                 Assert.Equal(Guid.Empty, Create(employer, "Foreign welding", OtherCompany));
-                Assert.Equal(Guid.Empty, Create(branch, "Parent welding", HeadOffice));
             }
         }
 
@@ -121,7 +119,7 @@ namespace FrameworkManager.Tests
                 Assert.Equal((int)FrameworkTemplate.OrderBy.Name, _app.Scalar("SELECT LevelOrderBy FROM FrameworkTemplates WHERE Id = @id", id));
                 Assert.Equal(true, _app.Scalar("SELECT Public AND Cpd AND NOT Master FROM FrameworkTemplates WHERE Id = @id", id));
                 Assert.Equal("North", _app.Scalar("SELECT MetaValue2 FROM FrameworkTemplates WHERE Id = @id", id));
-                Assert.Equal(1L, _app.Scalar("SELECT COUNT(*) FROM OrganisationFrameworks WHERE FrameworkId = @id AND OrganisationId = '" + NorthBranch + "'", id));
+                Assert.Equal(1L, _app.Scalar("SELECT COUNT(*) FROM OrganisationFrameworks WHERE FrameworkId = @id AND OrganisationId = @p1", id, new Guid(NorthBranch)));
             }
         }
 

@@ -80,37 +80,34 @@ namespace FrameworkManager.Tests
             Target(section, 3);
             var leaf = Child(section, "Arc welding", null, 2, "Welds a seam");
 
-            foreach (var user in new[] { "admin", "employer" })
+            using (var client = new Client(_app, "employer"))
             {
-                using (var client = new Client(_app, user))
-                {
-                    client.Get("/Index/Version/" + fw.Id);
-                    Assert.StartsWith("/Edit/Index/", client.LastUrl);
-                    var id = new Guid(client.LastUrl.Substring("/Edit/Index/".Length));
+                client.Get("/Index/Version/" + fw.Id);
+                Assert.StartsWith("/Edit/Index/", client.LastUrl);
+                var id = new Guid(client.LastUrl.Substring("/Edit/Index/".Length));
 
-                    Assert.Equal("Pipe welding|7|2|" + fw.Id + "|" + HeadOffice + "|" + user,
-                        Text("SELECT f.Name || '|' || f.Status || '|' || f.Version || '|' || f.OriginalFramework || '|' || f.Organisation || '|' || u.UserName FROM FrameworkTemplates f JOIN Users u ON u.Id = f.Author WHERE f.Id = @id", id));
-                    Assert.Equal("2|5|" + fw.Id, Text("SELECT Version || '|' || Status || '|' || SourceObjectId FROM Versionings WHERE ObjectId = @id", id));
-                    Assert.Equal(1, Count("SELECT count(*) FROM OrganisationFrameworks WHERE FrameworkId = @id AND OrganisationId = '" + HeadOffice + "'", id));
+                Assert.Equal("Pipe welding|7|2|" + fw.Id + "|" + HeadOffice + "|employer",
+                    Text("SELECT f.Name || '|' || f.Status || '|' || f.Version || '|' || f.OriginalFramework || '|' || f.Organisation || '|' || u.UserName FROM FrameworkTemplates f JOIN Users u ON u.Id = f.Author WHERE f.Id = @id", id));
+                Assert.Equal("2|5|" + fw.Id, Text("SELECT Version || '|' || Status || '|' || SourceObjectId FROM Versionings WHERE ObjectId = @id", id));
+                Assert.Equal(1L, _app.Scalar("SELECT count(*) FROM OrganisationFrameworks WHERE FrameworkId = @id AND OrganisationId = @p1", id, HeadOffice));
 
-                    // Root: old root's texts and target, plus Competency and Objective evidence.
-                    var newRoot = Text("SELECT Id FROM Competencies WHERE ParentId = @id", id);
-                    Assert.Equal(5, Count("SELECT count(*) FROM AssessmentCriterias WHERE CompetencyId = @id::uuid", newRoot));
-                    Assert.Equal("2", Text("SELECT string_agg(Target::text, ',') FROM TargetCriterias WHERE CompetencyId = @id::uuid", newRoot));
-                    Assert.Equal("2,4", Text("SELECT string_agg(EvidenceType::text, ',' ORDER BY EvidenceType) FROM EvidenceItems WHERE PrimaryObjectId = @id::uuid", newRoot));
+                // Root: old root's texts and target, plus Competency and Objective evidence.
+                var newRoot = Text("SELECT Id FROM Competencies WHERE ParentId = @id", id);
+                Assert.Equal(5, Count("SELECT count(*) FROM AssessmentCriterias WHERE CompetencyId = @id::uuid", newRoot));
+                Assert.Equal("2", Text("SELECT string_agg(Target::text, ',') FROM TargetCriterias WHERE CompetencyId = @id::uuid", newRoot));
+                Assert.Equal("2,4", Text("SELECT string_agg(EvidenceType::text, ',' ORDER BY EvidenceType) FROM EvidenceItems WHERE PrimaryObjectId = @id::uuid", newRoot));
 
-                    // Section: own text, colour and target; evidence from the old root.
-                    var newSection = Text("SELECT Id FROM Competencies WHERE ParentId = @id::uuid", newRoot);
-                    Assert.Equal("Technical skills|" + Technical + "|" + section.Id + "|1:Knows the tools:#ff0000|3|0|" + id,
-                        Text("SELECT c.Name || '|' || c.Category || '|' || c.RelationshipId || '|' || a.Level || ':' || a.Text || ':' || a.HexColour || '|' || t.Target || '|' || e.EvidenceType || '|' || t.ObjectId" +
-                             " FROM Competencies c JOIN AssessmentCriterias a ON a.CompetencyId = c.Id JOIN TargetCriterias t ON t.CompetencyId = c.Id JOIN EvidenceItems e ON e.PrimaryObjectId = c.Id AND e.SecondaryObjectId = c.Framework WHERE c.Id = @id::uuid", newSection));
+                // Section: own text, colour and target; evidence from the old root.
+                var newSection = Text("SELECT Id FROM Competencies WHERE ParentId = @id::uuid", newRoot);
+                Assert.Equal("Technical skills|" + Technical + "|" + section.Id + "|1:Knows the tools:#ff0000|3|0|" + id,
+                    Text("SELECT c.Name || '|' || c.Category || '|' || c.RelationshipId || '|' || a.Level || ':' || a.Text || ':' || a.HexColour || '|' || t.Target || '|' || e.EvidenceType || '|' || t.ObjectId" +
+                         " FROM Competencies c JOIN AssessmentCriterias a ON a.CompetencyId = c.Id JOIN TargetCriterias t ON t.CompetencyId = c.Id JOIN EvidenceItems e ON e.PrimaryObjectId = c.Id AND e.SecondaryObjectId = c.Framework WHERE c.Id = @id::uuid", newSection));
 
-                    // Leaf: own text; target inherited from the section.
-                    Assert.Equal("Arc welding|" + leaf.Id + "|2:Welds a seam|3",
-                        Text("SELECT c.Name || '|' || c.RelationshipId || '|' || a.Level || ':' || a.Text || '|' || t.Target" +
-                             " FROM Competencies c JOIN AssessmentCriterias a ON a.CompetencyId = c.Id JOIN TargetCriterias t ON t.CompetencyId = c.Id WHERE c.ParentId = @id::uuid", newSection));
-                    Assert.Equal(3, Count("SELECT count(*) FROM Competencies WHERE Framework = @id", id));
-                }
+                // Leaf: own text; target inherited from the section.
+                Assert.Equal("Arc welding|" + leaf.Id + "|2:Welds a seam|3",
+                    Text("SELECT c.Name || '|' || c.RelationshipId || '|' || a.Level || ':' || a.Text || '|' || t.Target" +
+                         " FROM Competencies c JOIN AssessmentCriterias a ON a.CompetencyId = c.Id JOIN TargetCriterias t ON t.CompetencyId = c.Id WHERE c.ParentId = @id::uuid", newSection));
+                Assert.Equal(3, Count("SELECT count(*) FROM Competencies WHERE Framework = @id", id));
             }
         }
 

@@ -100,8 +100,8 @@ namespace FrameworkManager.Controllers.Manager
             if (Session["Fw" + framework] == null)
             {
                 var data = Db.GetAllFrameworkTemplateObjectAsList(framework);
-                // Stored as an IQueryable, the form CurrentFramework and the other controllers
-                // read under the same key.
+                // Stored as an IQueryable, as CurrentFramework and the other controllers read it
+                // under the same key.
                 Session["Fw" + framework] = data.AsQueryable();
                 return (data);
             }

@@ -10,7 +10,6 @@ namespace SYNEMEX.Categories.Domain
     {
         public Guid? Id { get; set; }
         public string Name { get; set; }
-        public Guid? SystemCategory { get; set; }
 
         public static Category GetById(Guid id)
         {
@@ -34,7 +33,6 @@ namespace SYNEMEX.Categories.Domain
     public class SystemCategory
     {
         public Guid? Id { get; set; }
-        public string Name { get; set; }
 
         public static SystemCategory GetByName(string name)
         {

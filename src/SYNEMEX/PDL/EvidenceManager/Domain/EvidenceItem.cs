@@ -36,6 +36,5 @@ namespace SYNEMEX.PDL.EvidenceManager.Domain
     public class EvidenceResponse
     {
         public Guid? Id { get; set; }
-        public Guid EvidenceItemId { get; set; }
     }
 }

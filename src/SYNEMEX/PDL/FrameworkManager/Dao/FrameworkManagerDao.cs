@@ -17,17 +17,12 @@ namespace SYNEMEX.PDL.FrameworkManager.Dao
     /// </summary>
     public class FrameworkManagerDao
     {
-        protected SYNEMEXContext Context;
-        protected ILog Logger;
-
         public FrameworkManagerDao()
         {
         }
 
         public FrameworkManagerDao(SYNEMEXContext context, ILog logger)
         {
-            Context = context;
-            Logger = logger;
         }
 
         #region Frameworks
@@ -98,9 +93,10 @@ namespace SYNEMEX.PDL.FrameworkManager.Dao
             return GetFrameworksOfType(jobRoleId, FrameworkTemplate.FrameworkType.JobRole, false);
         }
 
+        /// <summary>Every framework of the task: a task's id stands in TypeId as a job role's does.</summary>
         public List<FrameworkTemplate> GetAllFrameworkTemplatesByTaskAsList(Guid taskId)
         {
-            return DB.Query<FrameworkTemplate>("SELECT * FROM FrameworkTemplates WHERE TypeId = @taskId", new { taskId });
+            return GetAllFrameworkTemplatesByJobRoleAsList(taskId);
         }
 
         public List<FrameworkTemplate> GetFrameworkTemplatesAssessmentByTaskAsList(Guid taskId)

@@ -26,7 +26,6 @@ namespace SYNEMEX.Database.DAO.Components.FrameworkManager.Models
 
     public class DefaultLevelColour
     {
-        public Guid? Id { get; set; }
         public int Level { get; set; }
         public string HexColour { get; set; }
     }
