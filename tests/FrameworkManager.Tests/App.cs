@@ -157,13 +157,13 @@ namespace FrameworkManager.Tests
         }
 
         /// <summary>Posts the fields to path; with token, the antiforgery token of the page at path
-        /// goes with them.</summary>
-        public string Post(string path, Dictionary<string, string> fields, bool token = true)
+        /// (or at from, for a script's post) goes with them.</summary>
+        public string Post(string path, Dictionary<string, string> fields, bool token = true, string from = null)
         {
             var all = new List<KeyValuePair<string, string>>(fields);
             if (token)
             {
-                var page = Get(path);
+                var page = Get(from ?? path);
                 all.Add(new KeyValuePair<string, string>("__RequestVerificationToken",
                     Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value));
             }
