@@ -16,9 +16,8 @@ namespace FrameworkManager.CompContent
 {
     /// <summary>
     /// Copies competencies, with their level texts, evidence items, targets and child competencies,
-    /// into a target framework. Every public entry point is static and replaces the shared static
-    /// context, logger and dao at its start, so a recursive call also swaps them for the caller
-    /// that is still running.
+    /// into a target framework. Every public entry point is static and opens its own context,
+    /// logger and dao at its start, so no other call or request shares them.
     /// </summary>
     public class CompetencyContent
     {
@@ -26,10 +25,9 @@ namespace FrameworkManager.CompContent
 
         protected ILog Logger;
         /// <summary>
-        /// One evidence context is shared by every call and instance for the life of the process.
-        /// It is never replaced by the per-call reset.
+        /// A new evidence context for each use, so no two calls or requests share one.
         /// </summary>
-        private static readonly EvidenceManagerContext _em = new EvidenceManagerContext();
+        private static EvidenceManagerContext _em { get { return new EvidenceManagerContext(); } }
 
         protected static FrameworkManagerDao DbStatic;
 
@@ -38,8 +36,8 @@ namespace FrameworkManager.CompContent
         protected static ILog LoggerStatic;
 
         /// <summary>
-        /// Sets both the instance fields and the static ones. The static ones are overwritten again
-        /// by any later static call.
+        /// Sets both the instance fields and the static ones. The static entry points do not read
+        /// the static ones: each opens its own.
         /// </summary>
         public CompetencyContent(SYNEMEX.Database.DAO.SYNEMEXContext context, ILog logger, FrameworkManagerDao db)
         {
@@ -60,9 +58,9 @@ namespace FrameworkManager.CompContent
         public static string Save(SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency compId, string id, string parentId, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate fw, IEnumerable<SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate> CurrentFramework)
         {
             // opening new DB connections
-            ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
+            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
 
 
             var f = id;
@@ -223,9 +221,9 @@ namespace FrameworkManager.CompContent
         public static string Save(string compId, string frwId, string parentId, List<FrameworkManager.Models.FrameworkCompetencies> frw)
         {
             // opening new DB connections
-            ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
+            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
 
             Guid? parentIdGuid;
             Guid framework = frw.First().Framework;
@@ -379,9 +377,9 @@ namespace FrameworkManager.CompContent
         public static string Save(string compId, string id, string parentId, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate fw, IEnumerable<SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate> CurrentFramework)
         {
             // opening new DB connections
-            ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
+            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
 
 
             var f = compId;
@@ -526,9 +524,9 @@ namespace FrameworkManager.CompContent
         public static void SaveCompetency(SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency compId, string frwId, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency parent, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate fw, IEnumerable<SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate> currentFramework)
         {
             // opening new DB connections
-            ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
+            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
 
 
             var framework = fw;
@@ -662,9 +660,9 @@ namespace FrameworkManager.CompContent
 
 
             // opening new DB connections
-            ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
+            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
 
             bool rtn = false;
 

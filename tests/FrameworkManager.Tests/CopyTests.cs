@@ -89,7 +89,11 @@ namespace FrameworkManager.Tests
                 Assert.Contains("data-id='" + source["Welding"].Id + "'", page);
 
                 Assert.Equal("true", admin.Post("/CopyCompetency/Validate", "compId", source["Structures"].Id.ToString(), "id", copy.ToString(), "parentId", "", "competency", "false"));
-                var added = admin.Post("/CopyCompetency/Save", "compId", source["Structures"].Id.ToString(), "id", copy.ToString(), "parentId", "");
+                var save = new Dictionary<string, string> { { "compId", source["Structures"].Id.ToString() }, { "id", copy.ToString() }, { "parentId", "" } };
+                // Without the picker page's antiforgery token the copy is refused and adds nothing.
+                admin.Post("/CopyCompetency/Save", save, false);
+                Assert.Equal(1L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", copy));
+                var added = admin.Post("/CopyCompetency/Save", save, true, picker);
                 Assert.Contains("data-id='" + added + "'", admin.Get(picker));
 
                 admin.Post(picker, new Dictionary<string, string> { { "id", copy.ToString() }, { "btn1", "Save" } });
@@ -119,12 +123,13 @@ namespace FrameworkManager.Tests
             var source = Source("Rail signalling");
             using (var admin = new Client(_app, "admin"))
             {
-                var copy = NewId(Copy(admin, source["root"].Framework, "Rail signalling copy")).ToString();
+                var picker = Copy(admin, source["root"].Framework, "Rail signalling copy");
+                var copy = NewId(picker).ToString();
                 Func<string, string, bool, string> validate = (node, parent, competency) => admin.Post("/CopyCompetency/Validate",
                     "compId", source[node].Id.ToString(), "id", copy, "parentId", parent, "competency", competency ? "true" : "false");
 
                 Assert.Equal("true", validate("Welding", "", true));
-                var structures = admin.Post("/CopyCompetency/Save", "compId", source["Structures"].Id.ToString(), "id", copy, "parentId", "");
+                var structures = admin.Post("/CopyCompetency/Save", new Dictionary<string, string> { { "compId", source["Structures"].Id.ToString() }, { "id", copy }, { "parentId", "" } }, true, picker);
 
                 // The copy's top now holds a category; Structures' copy holds competences.
                 Assert.Equal("false", validate("Welding", "", true));
@@ -142,7 +147,7 @@ namespace FrameworkManager.Tests
             {
                 var picker = Copy(admin, source["root"].Framework, "Road marking copy");
                 var copy = NewId(picker);
-                admin.Post("/CopyCompetency/Save", "compId", source["Structures"].Id.ToString(), "id", copy.ToString(), "parentId", "");
+                admin.Post("/CopyCompetency/Save", new Dictionary<string, string> { { "compId", source["Structures"].Id.ToString() }, { "id", copy.ToString() }, { "parentId", "" } }, true, picker);
                 Assert.Equal(4L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", copy));
 
                 admin.Post(picker, new Dictionary<string, string> { { "id", copy.ToString() }, { "btn1", "Reset" } });

@@ -19,7 +19,7 @@ namespace FrameworkManager.Controllers.Manager
     [Authorize]
     public class CopyCompetencyController : BaseController
     {
-        private static readonly EvidenceManagerContext _em = new EvidenceManagerContext();
+        private readonly EvidenceManagerContext _em = new EvidenceManagerContext();
         public CopyCompetencyController()
         {
 
@@ -183,6 +183,7 @@ namespace FrameworkManager.Controllers.Manager
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public string Save(string compId, string id, string parentId)
         {
             var compIdString = compId;

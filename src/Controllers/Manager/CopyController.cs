@@ -20,7 +20,7 @@ namespace FrameworkManager.Controllers.Manager
 	public class CopyController : BaseController
 	{
 		readonly EvidenceManagerContext _em = new EvidenceManagerContext();
-		private static readonly VersioningContext Vs = new VersioningContext();
+		private readonly VersioningContext Vs = new VersioningContext();
 
 		public CopyController()
 		{

@@ -12,12 +12,12 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
 {
     /// <summary>
     /// Copies a competency subtree into another framework. Everything goes through the two static
-    /// contexts below, so every call and every request shares the same instances.
+    /// properties below, which give each use a new context, so no two calls or requests share one.
     /// </summary>
     public class CompetencyContent
     {
-        private static readonly EvidenceManagerContext _em = new EvidenceManagerContext();
-        private static readonly FrameworkManagerContext _db = new FrameworkManagerContext();
+        private static EvidenceManagerContext _em { get { return new EvidenceManagerContext(); } }
+        private static FrameworkManagerContext _db { get { return new FrameworkManagerContext(); } }
         
         /// <summary>
         /// compId is the source competency and id is the target framework. parentId names the
