@@ -44,6 +44,14 @@ namespace FrameworkManager.Tests
             return client.Post("/Competency/" + action + "/" + framework, fields);
         }
 
+        /// <summary>Posts as the editor page's script does, with the page's antiforgery token.</summary>
+        private string Ajax(Client client, Guid framework, string action, params string[] nameValues)
+        {
+            var fields = new Dictionary<string, string>();
+            for (var i = 0; i < nameValues.Length; i += 2) fields[nameValues[i]] = nameValues[i + 1];
+            return client.Post("/Competency/" + action, fields, true, "/Competency/Index/" + framework);
+        }
+
         private string AddCategory(Client client, Guid framework, string parentId, string name, string category = Technical)
         {
             Press(client, framework, "Save", "competencyId", parentId, "txtName", name + _suffix, "Category", category);
@@ -76,7 +84,7 @@ namespace FrameworkManager.Tests
                 Assert.Contains("<summary>Steelwork" + _suffix + "</summary>", admin.Get("/Competency/Index/" + fw));
                 Assert.Equal(Behavioural, _app.Scalar("SELECT Category FROM Competencies WHERE Id = @id", new Guid(tech)).ToString());
 
-                Assert.Equal("true", admin.Post("/Competency/Update", "compId", welding, "parentId", people, "competency", "true"));
+                Assert.Equal("true", Ajax(admin, fw, "Update", "compId", welding, "parentId", people, "competency", "true"));
                 Assert.Contains("<li data-id='" + welding + "' data-parent='" + people + "'", admin.Get("/Competency/Index/" + fw));
 
                 Press(admin, fw, "Delete", "competencyId", welding);
@@ -96,11 +104,11 @@ namespace FrameworkManager.Tests
                 var welding = AddCompetence(admin, fw, tech, "Weld");
 
                 // The root holds categories: a competence may not join them, a category may.
-                Assert.Equal("false", admin.Post("/Competency/Update", "compId", welding, "parentId", App.RootId(fw).ToString(), "competency", "true"));
+                Assert.Equal("false", Ajax(admin, fw, "Update", "compId", welding, "parentId", App.RootId(fw).ToString(), "competency", "true"));
                 Assert.Equal(tech, _app.Scalar("SELECT ParentId FROM Competencies WHERE Id = @id", new Guid(welding)).ToString());
                 // Tech holds a competence: a category may not join it.
-                Assert.Equal("false", admin.Post("/Competency/Update", "compId", empty, "parentId", tech, "competency", "false"));
-                Assert.Equal("true", admin.Post("/Competency/Update", "compId", tech, "parentId", empty, "competency", "false"));
+                Assert.Equal("false", Ajax(admin, fw, "Update", "compId", empty, "parentId", tech, "competency", "false"));
+                Assert.Equal("true", Ajax(admin, fw, "Update", "compId", tech, "parentId", empty, "competency", "false"));
                 Assert.Equal(empty, _app.Scalar("SELECT ParentId FROM Competencies WHERE Id = @id", new Guid(tech)).ToString());
             }
         }
@@ -140,6 +148,10 @@ namespace FrameworkManager.Tests
                 Press(admin, fw, "Update", "competencyId", welding, "txtName", "Braze" + _suffix, "isCompetence", "true", "CompType", "Assessment", "AssessmentList", "1");
                 Assert.Equal(0L, Count("SELECT count(*) FROM AssessmentCriterias WHERE CompetencyId = @id", welding));
                 Assert.Equal(1, _app.Scalar("SELECT AssessmentId FROM Competencies WHERE Id = @id", new Guid(welding)));
+                // A rename that keeps the type keeps the texts.
+                Press(admin, fw, "Update Level 2", "competencyId", welding, "level2", "Brazes alone");
+                Press(admin, fw, "Update", "competencyId", welding, "txtName", "Brazing" + _suffix, "isCompetence", "true", "CompType", "Assessment", "AssessmentList", "1");
+                Assert.Equal(1L, Count("SELECT count(*) FROM AssessmentCriterias WHERE CompetencyId = @id", welding));
             }
         }
 
@@ -192,9 +204,10 @@ namespace FrameworkManager.Tests
                 var page = Press(admin, fw, "Update threshold", "competencyId", tech, "tbHigh", "2", "tbLow", "2");
                 Assert.Contains("tresholdError=true", admin.LastUrl);
                 Assert.Contains("The threshold was not saved", page);
-                Assert.Equal(0L, Count("SELECT count(*) FROM Thresholds WHERE CompetencyId = @id", tech));
+                Assert.Equal(1L, Count("SELECT count(*) FROM Thresholds WHERE CompetencyId = @id", tech));
                 Press(admin, fw, "Update threshold", "competencyId", tech, "tbHigh", "3", "tbLow", "");
                 Assert.Contains("tresholdError=true", admin.LastUrl);
+                Assert.Equal("4", admin.Post("/Competency/GetThreshold", "type", "high", "competencyId", welding));
             }
         }
 
@@ -213,7 +226,7 @@ namespace FrameworkManager.Tests
                 Press(admin, fw, "Save evidence", "evidencecompetencyId", leaf, "deCb", "Learner", "ddMandatory", "0");
                 Press(admin, fw, "Save Target", "competencyId", App.RootId(fw).ToString(), "ddTarget", "2");
 
-                admin.Post("/Competency/Delete", "compId", top, "id", fw.ToString());
+                Ajax(admin, fw, "Delete", "compId", top, "id", fw.ToString());
                 Assert.Equal("/Competency/Index/" + fw + "?hasChanged=false&updateTree=false", admin.LastUrl);
 
                 foreach (var id in new[] { top, mid, leaf })
@@ -226,6 +239,22 @@ namespace FrameworkManager.Tests
                 // texts of deleted nodes do not break the colour lookup.
                 Assert.Equal("2", admin.Post("/Competency/GetTarget", "frameworkId", fw.ToString(), "competencyId", App.RootId(fw).ToString(), "isRoot", "Yes"));
                 Assert.Equal("NoneAllocated", admin.Post("/Competency/Colour", "frameworkId", fw.ToString(), "level", "2", "competencyId", App.RootId(fw).ToString()));
+            }
+        }
+
+        [Fact]
+        public void AjaxMoveAndDeleteWithoutTheTokenChangeNothing()
+        {
+            var fw = App.SaveFramework("Editor " + _suffix).Id.Value;
+            using (var admin = new Client(_app, "admin"))
+            {
+                var tech = AddCategory(admin, fw, App.RootId(fw).ToString(), "Kept");
+                var other = AddCategory(admin, fw, App.RootId(fw).ToString(), "Elsewhere");
+                var leaf = AddCompetence(admin, fw, tech, "Stays");
+                admin.Post("/Competency/Update", "compId", leaf, "parentId", other, "competency", "true");
+                admin.Post("/Competency/Delete", "compId", tech, "id", fw.ToString());
+                Assert.Equal(tech, _app.Scalar("SELECT ParentId FROM Competencies WHERE Id = @id", new Guid(leaf)).ToString());
+                Assert.Equal(1L, Count("SELECT count(*) FROM Competencies WHERE Id = @id", tech));
             }
         }
 
@@ -266,9 +295,11 @@ namespace FrameworkManager.Tests
                     Assert.Contains("<summary>" + action + _suffix + "</summary>", page);
                     Assert.Contains(action == "IndexTask" ? "<p class=\"message\">Saved.</p>" : "The changes were saved.", page);
 
+                    Press(admin, action, fw, "Update threshold", "competencyId", Id(action), "tbHigh", "5", "tbLow", "1");
                     page = Press(admin, action, fw, "Update threshold", "competencyId", Id(action), "tbHigh", "1", "tbLow", "3");
                     Assert.StartsWith("/Competency/" + action + "/" + fw, admin.LastUrl);
                     Assert.Contains("The threshold was not saved", page);
+                    Assert.Equal(5, _app.Scalar("SELECT High FROM Thresholds WHERE CompetencyId = @id", new Guid(Id(action))));
                 }
 
                 admin.Get("/Competency/IndexTask/" + Guid.NewGuid());

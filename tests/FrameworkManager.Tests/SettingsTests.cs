@@ -106,6 +106,26 @@ namespace FrameworkManager.Tests
         }
 
         [Fact]
+        public void CriteriaPostIsLockedAsThePageIs()
+        {
+            var archived = App.SaveFramework("Hull painting", FrameworkTemplate.FrameworkStatus.Archived);
+            var copy = App.SaveFramework("Hull painting");
+            _app.Scalar("UPDATE FrameworkTemplates SET OriginalFramework = @p1 WHERE Id = @id", copy.Id.Value, App.SaveFramework("Hull painting", master: true).Id.Value);
+            var threshold = Fields("btn1", "Update threshold", "tbHigh", "4", "tbLow", "2");
+            using (var employer = new Client(_app, "employer"))
+            {
+                employer.Post("/AssessmentCriteria/Index/" + archived.Id, threshold);
+                employer.Post("/AssessmentCriteria/Index/" + copy.Id, threshold);
+            }
+            Assert.Equal(0L, _app.Scalar("SELECT count(*) FROM Thresholds WHERE CompetencyId IN (@id, @p1)", App.RootId(archived.Id), App.RootId(copy.Id)));
+            // An admin may change the Draft copy of a master.
+            using (var admin = new Client(_app, "admin"))
+            {
+                Assert.Contains("The criteria were updated.", admin.Post("/AssessmentCriteria/Index/" + copy.Id, threshold));
+            }
+        }
+
+        [Fact]
         public void AdminSetsFrameworkEvidenceAndASaveReplacesIt()
         {
             var framework = App.SaveFramework("Scaffolding", FrameworkTemplate.FrameworkStatus.Update);
@@ -176,6 +196,10 @@ namespace FrameworkManager.Tests
             {
                 employer.Get("/DefaultFrameworkLevel/Index");
                 Assert.Equal("/?Success=false&Invalid=false", employer.LastUrl);
+                // Its post turns them away the same way, and saves nothing.
+                employer.Post("/DefaultFrameworkLevel/Index", Fields("btn1", "Update level criteria", "ddMinLevel", "1", "ddMaxLevel", "7"), true, "/CompetencyCatalogue/Index");
+                Assert.Equal("/?Success=false&Invalid=false", employer.LastUrl);
+                Assert.Equal(4, _app.Scalar("SELECT MaxLevel FROM LevelDefaults"));
             }
         }
 

@@ -217,6 +217,14 @@ namespace FrameworkManager.Controllers.Manager
         [ValidateInput(false)]
         public ActionResult Index(FormCollection collection, Guid id)
         {
+            // The post is locked as the page is: past Draft, or for non-admins when copied from a Master.
+            var current = Db.GetFrameworkTemplateById(id);
+            var isAdmin = Roles.GetRolesForUser(HttpContext.Profile.UserName).Any(role => role == "SystemAdmin" || role == "BR_SystemAdmin");
+            if (current.Status != FrameworkTemplate.FrameworkStatus.Draft || (!isAdmin && current.OriginalFramework != null && Db.GetFrameworkTemplateById((Guid)current.OriginalFramework).Master))
+            {
+                return RedirectToAction("Index", "AssessmentCriteria", new { Success = "false", Invalid = "false", id });
+            }
+
             var btn = Request.Params["btn1"];
             if (btn == "Update level criteria")
             {

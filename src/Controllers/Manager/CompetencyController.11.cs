@@ -143,6 +143,7 @@ namespace FrameworkManager.Controllers.Manager
 
                             var cid = new Guid(compId);
                             var comp = Db.GetCompetencyById(cid);
+                            var oldType = comp.CompType;
                             comp.Name = txtName.Trim();
                             comp.Description = description.Trim();
                             comp.Category = category;
@@ -158,7 +159,7 @@ namespace FrameworkManager.Controllers.Manager
                                 {
                                     var comp2 = Db.GetCompetencyById(cid);
 
-                                    var ac = Db.GetAssessmentCriteriaByCompetencyAsList(comp2).ToList();
+                                    var ac = compType == oldType ? new List<AssessmentCriteria>() : Db.GetAssessmentCriteriaByCompetencyAsList(comp2).ToList();
                                     foreach (var assessmentCriterion in ac)
                                     {
                                         Db.DeleteAssessmentCriteria(assessmentCriterion);
@@ -240,7 +241,7 @@ namespace FrameworkManager.Controllers.Manager
                                     {
                                         CompetencyId = comp.Id.Value,
                                         ObjectId = id,
-                                        Updated = DateTime.Now,
+                                        Updated = DateTime.UtcNow,
                                         Target = Convert.ToInt32(target)
                                     };
                                     Db.SaveTargetCriteria(targetCriteria);
@@ -394,11 +395,6 @@ namespace FrameworkManager.Controllers.Manager
 
                                     var thresholds = Db.GetThresholdByCompetencyAsList(comp).ToList();
 
-                                    foreach (var threshold in thresholds)
-                                    {
-                                        Db.DeleteThreshold(threshold);
-                                    }
-
                                     if (string.IsNullOrEmpty(high) || string.IsNullOrEmpty(low))
                                     {
                                         return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id, tresholdError = "true" });
@@ -412,6 +408,11 @@ namespace FrameworkManager.Controllers.Manager
                                         return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id, tresholdError = "true" });
                                     }
 
+
+                                    foreach (var threshold in thresholds)
+                                    {
+                                        Db.DeleteThreshold(threshold);
+                                    }
 
                                     if (comp.Id != null)
                                     {
@@ -514,6 +515,7 @@ namespace FrameworkManager.Controllers.Manager
         #region Ajax
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string compId, string id)
         {
             var comp2 = new Guid(compId);
@@ -573,6 +575,7 @@ namespace FrameworkManager.Controllers.Manager
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public string Update(string compId, string parentId, bool competency)
         {
             string str = "true";

@@ -474,7 +474,7 @@ namespace FrameworkManager.Controllers.Manager
             var colour = "";
             var comp = Db.GetCompetencyById(new Guid(compId));
 
-            if (comp.Category != null)
+            if (comp != null && comp.Category != null)
             {
                 if (comp.Category != Guid.Empty)
                 {

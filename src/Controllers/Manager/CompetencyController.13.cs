@@ -112,6 +112,11 @@ namespace FrameworkManager.Controllers.Manager
 		[HttpPost]
 		public ActionResult Index(FormCollection collection)
 		{
+			var user = GetUser();
+			if (!IsInRole(user.UserName, "BR_SystemAdmin") && !IsInRole(user.UserName, "SystemAdmin") && !IsInRole(user.UserName, "Sys Administrator"))
+			{
+				return RedirectToAction("Index", "Index", new { Success = "false", Invalid = "false" });
+			}
 			var btn = Request.Params["btn1"];
 			if (btn == "Update level criteria")
 			{

@@ -216,7 +216,7 @@ namespace FrameworkManager.Controllers.Manager
                                 {
                                     CompetencyId = (Guid)newcomp.Id,
                                     ObjectId= id,
-                                    Updated = DateTime.Now,
+                                    Updated = DateTime.UtcNow,
                                     Target = Convert.ToInt32(target)
                                 };
                             Db.SaveTargetCriteria(targetcriteria);
@@ -474,11 +474,6 @@ namespace FrameworkManager.Controllers.Manager
                 string low = collection.Get("tbLow");
                 var competency = Db.GetCompetencyById(new Guid(competencyId));
                 var thresholds = Db.GetThresholdByCompetencyAsList(competency);
-                //deletes the current thresholds for this competency
-                foreach (var threshold in thresholds)
-                {
-                    Db.DeleteThreshold(threshold);
-                }
                 //as the thresholds are nullable make sure they have a value
                 if (String.IsNullOrEmpty(high) || String.IsNullOrEmpty(low))
                 {
@@ -499,6 +494,11 @@ namespace FrameworkManager.Controllers.Manager
                         "IndexIndividual",
                         "Competency",
                         new FrameworkViewModel("false", "false", "true", id));
+                }
+                //deletes the current thresholds for this competency
+                foreach (var threshold in thresholds)
+                {
+                    Db.DeleteThreshold(threshold);
                 }
                 //make sure the competency has an id
                 if (competency.Id != null)

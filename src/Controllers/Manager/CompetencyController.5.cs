@@ -160,7 +160,7 @@ namespace FrameworkManager.Controllers.Manager
                             {
                                 CompetencyId = competency.Id.Value,
                                 ObjectId = id,
-                                Updated = DateTime.Now,
+                                Updated = DateTime.UtcNow,
                                 Target = Convert.ToInt32(currentTarget)
                             };
                             Db.SaveTargetCriteria(targetCriteria);
@@ -306,10 +306,6 @@ namespace FrameworkManager.Controllers.Manager
                 var low = collection.Get("tbLow");
                 var competency = Db.GetCompetencyById(new Guid(competencyId));
                 var thresholds = Db.GetThresholdByCompetencyAsList(competency);
-                foreach (var th in thresholds)
-                {
-                    Db.DeleteThreshold(th);
-                }
                 // Either box left blank sends the user back with missing set, so the page reports
                 // the threshold as not saved.
                 if (string.IsNullOrEmpty(high) || string.IsNullOrEmpty(low))
@@ -324,6 +320,10 @@ namespace FrameworkManager.Controllers.Manager
                 if (highThreshold <= lowThreshold)
                 {
                     return RedirectToAction("IndexTask", "Competency", new { deleted = "false", success = "false", missing = "true", id });
+                }
+                foreach (var th in thresholds)
+                {
+                    Db.DeleteThreshold(th);
                 }
                 if (competency.Id != null)
                 {

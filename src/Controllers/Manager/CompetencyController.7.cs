@@ -171,7 +171,7 @@ namespace FrameworkManager.Controllers.Manager
                             {
                                 CompetencyId = (Guid)comp.Id,
                                 ObjectId = id,
-                                Updated = DateTime.Now,
+                                Updated = DateTime.UtcNow,
                                 Target = Convert.ToInt32(target)
                             };
 
@@ -348,8 +348,8 @@ namespace FrameworkManager.Controllers.Manager
                 return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "true", id });
             }
 
-            // Existing thresholds are deleted before the input is checked, so an empty or invalid
-            // entry leaves the competency with no threshold.
+            // Existing thresholds are deleted only after the input is checked, so an empty or invalid
+            // entry leaves the competency's threshold as it was.
             if (buttonPressed == "Update threshold")
             {
                 var tbHigh = collection.Get("tbHigh");
@@ -360,10 +360,6 @@ namespace FrameworkManager.Controllers.Manager
 
                 var thresholdList = Db.GetThresholdByCompetencyAsList(comp);
 
-                foreach (var t in thresholdList)
-                {
-                    Db.DeleteThreshold(t);
-                }
                 // t="true" makes the page show the threshold area again after rejected input.
                 if (String.IsNullOrEmpty(tbHigh) || String.IsNullOrEmpty(tbLow))
                 {
@@ -378,6 +374,10 @@ namespace FrameworkManager.Controllers.Manager
                 if (intHigh <= intLow)
                 {
                     return RedirectToAction("IndexJobRole", "Competency", new { e = "false", r = "false", t = "true", id });
+                }
+                foreach (var t in thresholdList)
+                {
+                    Db.DeleteThreshold(t);
                 }
 
                 if (comp.Id != null)

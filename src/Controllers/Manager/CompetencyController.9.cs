@@ -139,7 +139,7 @@ namespace FrameworkManager.Controllers.Manager
                             {
                                 CompetencyId = competency.Id.Value,
                                 ObjectId = id,
-                                Updated = DateTime.Now,
+                                Updated = DateTime.UtcNow,
                                 Target = Convert.ToInt32(currentValue)
                             };
                             Db.SaveTargetCriteria(criteria);
@@ -303,10 +303,6 @@ namespace FrameworkManager.Controllers.Manager
                 var tbLow = collection.Get("tbLow");
                 var competency = Db.GetCompetencyById(new Guid(competencyId));
                 var criteria = Db.GetThresholdByCompetencyAsList(competency);
-                foreach (var item in criteria)
-                {
-                    Db.DeleteThreshold(item);
-                }
 
                 if(string.IsNullOrEmpty(tbHigh) || string.IsNullOrEmpty(tbLow))
                 {
@@ -320,6 +316,10 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "false", showError = "true", id });
+                }
+                foreach (var item in criteria)
+                {
+                    Db.DeleteThreshold(item);
                 }
 
                 if (competency.Id.HasValue)
