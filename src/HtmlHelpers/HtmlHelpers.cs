@@ -18,7 +18,7 @@ namespace FrameworkManager.HtmlHelpers
             // InnerHtml is written raw, so linkText is emitted unencoded; callers must pass only
             // markup they control.
             tagBuilder.InnerHtml = linkText;
-            tagBuilder.Attributes["href"] = urlHelper.Action(controller, action, routeValues);
+            tagBuilder.Attributes["href"] = urlHelper.Action(action, controller, routeValues);
             // MergeAttributes keeps existing attributes by default, so an href in htmlAttributes
             // will not override the generated one.
             tagBuilder.MergeAttributes(new System.Web.Routing.RouteValueDictionary(htmlAttributes));

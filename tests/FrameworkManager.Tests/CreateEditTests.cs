@@ -210,6 +210,9 @@ namespace FrameworkManager.Tests
 
                 other.Get("/Edit/Index/" + id);
                 Assert.Equal("/", other.LastUrl);
+                other.Post("/Edit/Index/" + id, new Dictionary<string, string> { { "btn1", "Archive framework" } }, true, "/Create/Index");
+                Assert.Equal("/", other.LastUrl);
+                Assert.Equal((int)FrameworkTemplate.FrameworkStatus.Draft, Status(id));
                 admin.Get("/Edit/Index/" + Guid.NewGuid());
                 Assert.Equal("/", admin.LastUrl);
             }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
 using SYNEMEX.Data;
 using SYNEMEX.Database.DAO.Components.FrameworkManager.Models;
 using SYNEMEX.Database.DAO.Components.Organisations.Models;
@@ -138,7 +140,7 @@ namespace FrameworkManager.Tests
             });
             using (var employer = new Client(_app, "employer"))
             {
-                var page = employer.Get("/Index/Delete/" + fw.Id);
+                var page = employer.Post("/Index/Delete/" + fw.Id, new Dictionary<string, string>(), true, "/Index/Index?searchString=Crane+signals");
                 Assert.Equal("/?Deleted=true", employer.LastUrl);
                 Assert.Contains("The framework was deleted.", page);
                 Assert.DoesNotContain("The framework was saved.", page);
@@ -148,6 +150,24 @@ namespace FrameworkManager.Tests
             Assert.Equal(0, Count("SELECT count(*) FROM Competencies WHERE Framework = @id", fw.Id));
             Assert.Equal(0, Count("SELECT count(*) FROM Versionings WHERE ObjectId = @id OR SourceObjectId = @id", fw.Id));
             Assert.Equal(0, Count("SELECT count(*) FROM OrganisationFrameworks WHERE FrameworkId = @id", fw.Id));
+        }
+
+        [Fact]
+        public void OtherOrganisationMayNotVersionArchiveOrDeleteAndDeleteTakesNoGet()
+        {
+            var fw = Framework("Forklift checks", HeadOffice);
+            using (var other = new Client(_app, "other"))
+            using (var employer = new Client(_app, "employer"))
+            {
+                other.Get("/Index/Version/" + fw.Id);
+                Assert.Equal(0, Count("SELECT count(*) FROM FrameworkTemplates WHERE OriginalFramework = @id", fw.Id));
+                other.Get("/Index/Archive/" + fw.Id);
+                Assert.Equal("/", other.LastUrl);
+                other.Post("/Index/Delete/" + fw.Id, new Dictionary<string, string>(), true, "/Create/Index");
+                Assert.Equal("/", other.LastUrl);
+                Assert.Equal(HttpStatusCode.NotFound, employer.Status("/Index/Delete/" + fw.Id));
+            }
+            Assert.Equal("0", Text("SELECT Status FROM FrameworkTemplates WHERE Id = @id", fw.Id));
         }
 
         [Fact]

@@ -25,6 +25,19 @@ namespace FrameworkManager.Tests
         }
 
         [Fact]
+        public void SearchGoesPastFrameworkWithoutDescription()
+        {
+            var fw = App.SaveFramework("Culvert survey");
+            _app.Scalar("UPDATE FrameworkTemplates SET Description = NULL WHERE Id = @id", fw.Id);
+            using (var admin = new Client(_app, "admin"))
+            {
+                var page = admin.Get("/Index/Index?searchString=Viaduct");
+                Assert.Contains("<h1>Frameworks</h1>", page);
+                Assert.DoesNotContain("Culvert survey", page);
+            }
+        }
+
+        [Fact]
         public void AnonymousRequestGoesToSignIn()
         {
             using (var anonymous = new Client(_app))

@@ -23,9 +23,9 @@ namespace FrameworkManager.Controllers.Manager
     public class CreateController : BaseController
     {
         /// <summary>
-        /// Static, so this one context is shared by every request to this controller.
+        /// One context per controller, so per request.
         /// </summary>
-        private static readonly VersioningContext Vs = new VersioningContext();
+        private readonly VersioningContext Vs = new VersioningContext();
         readonly EvidenceManagerContext _em = new EvidenceManagerContext();
 
         public CreateController(){}

@@ -25,7 +25,7 @@ namespace FrameworkManager.Controllers.Manager
     public class EditController : BaseController
     {
         private readonly EvidenceManagerContext _em = new EvidenceManagerContext();
-        private static readonly VersioningContext Vs = new VersioningContext();
+        private readonly VersioningContext Vs = new VersioningContext();
 
         public EditController()
         {
@@ -207,6 +207,11 @@ namespace FrameworkManager.Controllers.Manager
         public ActionResult Index(FormCollection collection, Guid id)
         {
             UserUtilities.SetThreadPrincipal();
+            // The GET's check: a framework the user may not open sends them back to the list.
+            if (Index(id) is RedirectToRouteResult)
+            {
+                return RedirectToAction("Index", "Index");
+            }
             var btn = Request.Params["btn1"];
 
             if (btn == "Save")
@@ -1056,8 +1061,8 @@ namespace FrameworkManager.Controllers.Manager
                             HexColour = assCrit.HexColour
                         };
                         Db.SaveAssessmentCriteria(ac);
-                        return true;
                     }
+                    return true;
                 }
                 if (competency.ParentId != null)
                 {

@@ -28,7 +28,7 @@ namespace FrameworkManager.Controllers.Manager
     public class IndexController : BaseController
     {
         private readonly EvidenceManagerContext _em = new EvidenceManagerContext();
-        private static readonly VersioningContext Vs = new VersioningContext();
+        private readonly VersioningContext Vs = new VersioningContext();
 
         public IndexController()
         {
@@ -227,7 +227,7 @@ namespace FrameworkManager.Controllers.Manager
                 if (!String.IsNullOrEmpty(searchString))
                 {
                     frameworkTemplates = frameworkTemplates.Where(
-                      s => s.Name.ToUpper().Contains(searchString.Trim().ToUpper()) || s.Description.ToUpper().Contains(searchString.Trim().ToUpper()));
+                      s => s.Name.ToUpper().Contains(searchString.Trim().ToUpper()) || (s.Description ?? "").ToUpper().Contains(searchString.Trim().ToUpper()));
                 }
 
 
@@ -262,11 +262,15 @@ namespace FrameworkManager.Controllers.Manager
         }
 
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string id)
         {
             if (!String.IsNullOrEmpty(id))
             {
                 var framework = Db.GetFrameworkTemplateById(new Guid(id));
+                if (!CanChange(framework))
+                    return RedirectToAction("Index");
 
                 if (framework.Id != null)
                 {
@@ -306,6 +310,8 @@ namespace FrameworkManager.Controllers.Manager
             if (!String.IsNullOrEmpty(id))
             {
                 var framework = Db.GetFrameworkTemplateById(new Guid(id));
+                if (!CanChange(framework))
+                    return RedirectToAction("Index");
                 framework.Status = FrameworkTemplate.FrameworkStatus.Archived;
                 framework.Updated = (DateTimeOffset)DateTime.UtcNow;
                 Db.UpdateFrameworkTemplate(framework);
@@ -327,13 +333,29 @@ namespace FrameworkManager.Controllers.Manager
 
         }
 
+        /// <summary>
+        /// The list's rule for its Version, Archive and Delete links: a system administrator, or an
+        /// employer administrator of the framework's organisation or of its parent organisation.
+        /// </summary>
+        private bool CanChange(FrameworkTemplate framework)
+        {
+            var username = HttpContext.Profile.UserName;
+            var roles = Roles.GetRolesForUser(username);
+            if (roles.Any(role => role == "SystemAdmin" || role == "Sys Administrator" || role == "BR_SystemAdmin"))
+                return true;
+
+            var organisation = GetOrganisation(SYNEMEX.PDL.Users.Domain.User.GetByUserName(username));
+            return roles.Any(role => role == "EmployerAdmin" || role == "BR_EmployerAdmin") && organisation != null
+                && (organisation.Id == framework.Organisation || organisation.Children.Any(o => o.Id == framework.Organisation));
+        }
+
         public static string GetVersion(FrameworkTemplate fw)
         {
             var version = "1";
 
             if (fw.Id != null)
             {
-                var versions = Vs.GetAllVersionsByObjectId(fw.Id.Value);
+                var versions = new VersioningContext().GetAllVersionsByObjectId(fw.Id.Value);
 
                 if (versions!=null)
                     foreach (var v in versions)
@@ -350,6 +372,8 @@ namespace FrameworkManager.Controllers.Manager
             if (!String.IsNullOrEmpty(id))
             {
                 var fw = Db.GetFrameworkTemplateById(new Guid(id));
+                if (!CanChange(fw))
+                    return RedirectToAction("Index");
 
                 var version = 0;
                 if (fw.Id != null)
