@@ -498,7 +498,7 @@ namespace FrameworkManager.Controllers.Manager
                     {
                         CompetencyId = competency.Id.Value,
                         ObjectId = frw,
-                        Updated = DateTime.Now,
+                        Updated = DateTime.UtcNow,
                         Target = target
                     };
                     Db.SaveTargetCriteria(targetCriteria);
