@@ -48,6 +48,17 @@ namespace FrameworkManager.Tests
             return System.Text.RegularExpressions.Regex.Match(page, "name=\"newFrameworkId\" value=\"([^\"]+)\"").Groups[1].Value;
         }
 
+        /// <summary>The fields of the script's Save: copy competency under the root of framework.</summary>
+        private static Dictionary<string, string> Drop(Competency competency, string framework)
+        {
+            return new Dictionary<string, string> { { "compId", competency.Id.ToString() }, { "id", framework }, { "parentId", "" } };
+        }
+
+        private object Count(string framework)
+        {
+            return Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", new Guid(framework));
+        }
+
         private static Dictionary<string, string> Form(string button, string framework, string source = null)
         {
             var form = new Dictionary<string, string> { { "btn1", button }, { "newFrameworkId", framework } };
@@ -68,7 +79,9 @@ namespace FrameworkManager.Tests
 
                 // A drop on the right tree's root sends no parentId.
                 Assert.Equal("true", admin.Post("/FrameworkSelect/Validate", "compId", source[0].Id.ToString(), "id", id, "parentId", "", "competency", "false"));
-                var copy = new Guid(admin.Post("/FrameworkSelect/Save", "compId", source[0].Id.ToString(), "id", id, "parentId", ""));
+                admin.Post("/FrameworkSelect/Save", "compId", source[0].Id.ToString(), "id", id, "parentId", "");
+                Assert.Equal(1L, Count(id));
+                var copy = new Guid(admin.Post("/FrameworkSelect/Save", Drop(source[0], id), true, "/FrameworkSelect/Index/" + id + "?frId=" + source[0].Framework));
                 Assert.Contains("<summary>Bearings</summary>", admin.Get("/FrameworkSelect/Index/" + id));
 
                 Assert.Equal(App.RootId(target.Id), _db.GetCompetencyById(copy).ParentId);
@@ -115,9 +128,11 @@ namespace FrameworkManager.Tests
         [Fact]
         public void FrameworkSelectListsPublishedSourcesAndTurnsAwayOtherOrganisations()
         {
-            Source("Published choice");
+            var source = Source("Published choice");
             App.SaveFramework("Draft choice", master: true);
             var target = App.SaveFramework("Head office target", master: true);
+            var id = target.Id.ToString();
+            var own = "/FrameworkSelect/Index/" + App.SaveFramework("Other company's own", organisation: new Guid("10000000-0000-0000-0000-000000000003")).Id;
             using (var admin = new Client(_app, "admin"))
             using (var other = new Client(_app, "other"))
             {
@@ -126,6 +141,12 @@ namespace FrameworkManager.Tests
                 Assert.DoesNotContain(">Draft choice</option>", page);
                 other.Get("/FrameworkSelect/Index/" + target.Id);
                 Assert.Equal("/", other.LastUrl);
+
+                // Posts from the page of its own framework change no framework of another organisation.
+                App.SaveCompetency(target.Id, App.RootId(target.Id), "Kept");
+                other.Post("/FrameworkSelect/Save", Drop(source[0], id), true, own + "?frId=" + source[0].Framework);
+                other.Post(own, Form("Reset", id));
+                Assert.Equal(2L, Count(id));
             }
         }
 
@@ -156,6 +177,8 @@ namespace FrameworkManager.Tests
             }
         }
 
+        private const string RootTexts = "SELECT string_agg(a.Text, '|') FROM AssessmentCriterias a JOIN Competencies c ON c.Id = a.CompetencyId WHERE c.ParentId = @id";
+
         [Fact]
         public void JobRolePagePublishesAndVersionsItsFramework()
         {
@@ -169,6 +192,20 @@ namespace FrameworkManager.Tests
                 Assert.Contains("<h1>Job Role - Crane driver</h1>", page);
                 Assert.Equal("5,6", Scalar("SELECT string_agg(EvidenceType::text, ',' ORDER BY EvidenceType) FROM EvidenceItems WHERE SecondaryObjectId = @id", new Guid(first)));
                 admin.Post("/JobRoleFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", first, "parentId", "");
+                admin.Get(path);
+                Assert.Equal("JobRole: Crane driver", Scalar("SELECT MetaLabel1 || ': ' || MetaValue1 FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
+                admin.Post("/JobRoleFrameworkSelect/Save", Drop(source[1], first), true, path + "?frId=" + source[0].Framework);
+                using (var other = new Client(_app, "other"))
+                {
+                    other.Post("/JobRoleFrameworkSelect/Index/" + DB.Insert(new JobRole { Name = "Other's role" }).Id, Form("Reset", first));
+                }
+                Assert.Equal(2L, Count(first));
+
+                // Each top-level competency's level texts go to its own counterpart in the new version.
+                var root = App.RootId(new Guid(first));
+                _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = root, Level = 1, Text = "Root one", Updated = DateTimeOffset.Now });
+                var extra = App.SaveCompetency(new Guid(first), new Guid(first), "Extra top");
+                _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = extra.Id.Value, Level = 1, Text = "Extra one", Updated = DateTimeOffset.Now });
 
                 Assert.Contains("The framework has been published.", admin.Post(path, Form("Publish", first)));
                 Assert.Equal(2, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
@@ -179,10 +216,10 @@ namespace FrameworkManager.Tests
                 Assert.Equal(3, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
                 Assert.Equal(3, Scalar("SELECT Status FROM Versionings WHERE ObjectId = @id", new Guid(second)));
                 Assert.Contains("<option value=\"" + first + "\" selected>", page);
+                Assert.Equal("Root one", Scalar(RootTexts, new Guid(second)));
 
                 // With another source chosen, Save copies from that source, not the previous version.
-                admin.Get(path + "?frId=" + source[0].Framework);
-                admin.Post("/JobRoleFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", second, "parentId", "");
+                admin.Post("/JobRoleFrameworkSelect/Save", Drop(source[1], second), true, path + "?frId=" + source[0].Framework);
                 Assert.Equal(2L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", new Guid(second)));
 
                 admin.Post(path, Form("Edit competencies", second));
@@ -206,14 +243,28 @@ namespace FrameworkManager.Tests
 
                 var first = NewFrameworkId(admin.Get(path + "?frId=" + source[0].Framework));
                 Assert.Equal("9,10", Scalar("SELECT string_agg(EvidenceType::text, ',' ORDER BY EvidenceType) FROM EvidenceItems WHERE SecondaryObjectId = @id", new Guid(first)));
-                admin.Post("/TaskFrameworkSelect/Save", "compId", source[0].Id.ToString(), "id", first, "parentId", "");
+                admin.Post("/TaskFrameworkSelect/Save", Drop(source[0], first), true, path + "?frId=" + source[0].Framework);
                 Assert.Equal(3L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", new Guid(first)));
+                Assert.Equal("Task: Paint a girder", Scalar("SELECT MetaLabel1 || ': ' || MetaValue1 FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
+
+                // Without the task role, no copy or reset goes through, even with the token of a page the user may open.
+                var employerPage = "/FrameworkSelect/Index/" + source[0].Framework + "?frId=" + source[0].Framework;
+                employer.Post("/TaskFrameworkSelect/Save", Drop(source[1], first), true, employerPage);
+                employer.Post(path, Form("Reset", first), true, employerPage);
+                Assert.Equal(3L, Count(first));
+
+                var root = App.RootId(new Guid(first));
+                _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = root, Level = 1, Text = "Root one", Updated = DateTimeOffset.Now });
+                var extra = App.SaveCompetency(new Guid(first), new Guid(first), "Extra top");
+                _db.SaveAssessmentCriteria(new AssessmentCriteria { CompetencyId = extra.Id.Value, Level = 1, Text = "Extra one", Updated = DateTimeOffset.Now });
                 Assert.Contains("The framework has been published.", admin.Post(path, Form("Publish", first)));
                 Assert.Equal(2, Scalar("SELECT Status FROM FrameworkTemplates WHERE Id = @id", new Guid(first)));
 
                 var second = NewFrameworkId(admin.Post(path, Form("Create new version", first)));
                 Assert.Equal(2, Scalar("SELECT Version FROM FrameworkTemplates WHERE Id = @id", new Guid(second)));
-                admin.Post("/TaskFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", second, "parentId", "");
+                Assert.Equal("Root one", Scalar(RootTexts, new Guid(second)));
+                admin.Post("/TaskFrameworkSelect/Save", Drop(source[1], second), true, path + "?frId=" + source[0].Framework);
+                Assert.Equal(2L, Count(second));
                 Assert.Contains("The framework has been reset.", admin.Post(path, Form("Reset", second)));
                 Assert.Equal(1L, Scalar("SELECT count(*) FROM Competencies WHERE Framework = @id", new Guid(second)));
 
@@ -236,6 +287,19 @@ namespace FrameworkManager.Tests
 
                 Assert.Contains("Copy at least one competency", admin.Post(path, Form("Take Assessment", framework, source[0].Framework.ToString())));
                 admin.Post("/SelfAssessmentFrameworkSelect/Save", "compId", source[1].Id.ToString(), "id", framework, "parentId", "");
+                Assert.Equal(1L, Count(framework));
+                admin.Post("/SelfAssessmentFrameworkSelect/Save", Drop(source[1], framework), true, path);
+
+                // Another organisation's user, from the page of an assessment of its own, neither resets this framework nor deletes this template.
+                using (var other = new Client(_app, "other"))
+                {
+                    var own = "/SelfAssessmentFrameworkSelect/Index/" + DB.Insert(new AssessmentTemplate { Name = "Other's review", Description = "Rate yourself" }).Id;
+                    var ownFramework = NewFrameworkId(other.Get(own));
+                    other.Post(path, Form("Reset", framework), true, own);
+                    other.Post(path, Form("Back", ownFramework), true, own);
+                }
+                Assert.Equal(2L, Count(framework));
+                Assert.Equal(1L, Scalar("SELECT count(*) FROM AssessmentTemplates WHERE Id = @id", template));
 
                 admin.Post(path, Form("Edit competencies", framework));
                 Assert.Equal("/Competency/IndexIndividual/" + framework + "?assId=" + template, admin.LastUrl);

@@ -288,10 +288,16 @@ namespace FrameworkManager.Controllers.Manager
         }
 
         [System.Web.Mvc.HttpPost]
-        public string Save(string compId, string id, string parentId)
+        [System.Web.Mvc.ValidateAntiForgeryToken]
+        public ActionResult Save(string compId, string id, string parentId)
         {
             var c = compId;
             var i = id;
+            if (!HasAccess(Db.GetFrameworkTemplateById(new Guid(i))))
+            {
+                //user doesnt have admin access to this framework
+                return RedirectToAction("Index", "Index");
+            }
             List<FrameworkCompetencies> listOld;
             if (Session["SelectedOldFramework"] != null)
             {
@@ -304,7 +310,20 @@ namespace FrameworkManager.Controllers.Manager
             }
             var response = CompetencyContent.Save(compId, id, parentId, listOld);
             ViewBag.NewFramework = Db.CompetencyHtml(new Guid(i), false).Replace("id='tree'", "id='tree2'");
-            return response;
+            return Content(response);
+        }
+
+        /// <summary>
+        /// the access check of the GET Index: admins, and users of the framework's organisation or of a parent of it
+        /// </summary>
+        /// <param name="framework">framework to change</param>
+        /// <returns>true when the user may change the framework</returns>
+        private bool HasAccess(FrameworkTemplate framework)
+        {
+            User user = GetUser();
+            Organisation userOrg = GetOrganisation(user);
+            return framework.Organisation == userOrg.Id || IsInRole((user.UserName), "BR_SystemAdmin") || IsInRole((user.UserName), "SystemAdmin")
+                || OrganisationIsAParent(userOrg.Id.GetValueOrDefault(), framework.Organisation);
         }
 
         [System.Web.Mvc.HttpPost]
@@ -343,6 +362,11 @@ namespace FrameworkManager.Controllers.Manager
             var act = Request.Params["btn1"];
             var newFramework = collection["newFrameworkId"];
             var updFramework = Db.GetFrameworkTemplateById(new Guid(newFramework));
+            if (!HasAccess(updFramework))
+            {
+                //user doesnt have admin access to this framework
+                return RedirectToAction("Index", "Index");
+            }
             if (act == "Reset")
             {
                 //clean up all competencies that have been traversed and modified

@@ -25,7 +25,7 @@ namespace FrameworkManager.Controllers.Manager
     [ValidateInput(false)]
     public class JobRoleFrameworkSelectController : BaseController
     {
-        private static readonly VersioningContext Vs = new VersioningContext();
+        private readonly VersioningContext Vs = new VersioningContext();
         private readonly EvidenceManagerContext _em = new EvidenceManagerContext();
         private readonly JobRoleDao _jrDao = new JobRoleDao();
         
@@ -189,7 +189,7 @@ namespace FrameworkManager.Controllers.Manager
                 var template = Db.GetFrameworkTemplateById(currentJRAssessment.Value);
                 template.Name = assessName;
                 template.Description = "Competency Framework for Job Role " + qualification.Name;
-                template.MetaLabel1 = frameworkName;
+                template.MetaValue1 = frameworkName;
                 Db.UpdateFrameworkTemplate(template);
             }
 
@@ -367,10 +367,13 @@ namespace FrameworkManager.Controllers.Manager
         }
 
         [HttpPost]
-        public string Save(string compId, string id, string parentId)
+        [ValidateAntiForgeryToken]
+        public ActionResult Save(string compId, string id, string parentId)
         {
             var myCompId = compId;
             var myId = id;
+            if (!HasAccess(Db.GetFrameworkTemplateById(new Guid(myId))))
+                return RedirectToAction("Index", "Index");
 
             List<FrameworkCompetencies> allFrameworks;
             if (Session["SelectedOldFramework"] != null)
@@ -388,7 +391,16 @@ namespace FrameworkManager.Controllers.Manager
 
             ViewBag.NewFramework = Db.CompetencyHtml(new Guid(myId)).Replace("id='tree'", "id='tree2'");
 
-            return result;
+            return Content(result);
+        }
+
+        // The framework access check of the framework select page: admins, and users of the framework's organisation or of a parent of it.
+        private bool HasAccess(FrameworkTemplate framework)
+        {
+            var user = GetUser();
+            var organisation = GetOrganisation(user);
+            return framework.Organisation == organisation.Id || IsInRole(user.UserName, "BR_SystemAdmin") || IsInRole(user.UserName, "SystemAdmin")
+                || OrganisationIsAParent(organisation.Id.GetValueOrDefault(), framework.Organisation);
         }
 
         [ValidateInput(false)]
@@ -399,6 +411,8 @@ namespace FrameworkManager.Controllers.Manager
             var actionName = Request.Params["btn1"];
             var newFramework = collection["newFrameworkId"];
             var assessment = Db.GetFrameworkTemplateById(new Guid(newFramework));
+            if (!HasAccess(assessment))
+                return RedirectToAction("Index", "Index");
 
             if (actionName == "Reset")
             {
@@ -539,7 +553,7 @@ namespace FrameworkManager.Controllers.Manager
                                     {
                                         var assessmentcriterias =
                                             Db.GetCompetenciesByParentIdAsList(assessment.Id.Value);
-                                        foreach (var competency in assessmentcriterias)
+                                        foreach (var competency in assessmentcriterias.Where(o => assessmentcriterias.Count == 1 || o.Name == comp.Name))
                                         {
                                             var assessmentcriteria =
                                                 Db.GetAssessmentCriteriaByCompetencyAsList(competency);

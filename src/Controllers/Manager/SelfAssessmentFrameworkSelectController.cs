@@ -25,7 +25,7 @@ namespace FrameworkManager.Controllers.Manager
         private readonly FrameworkManagerDao _db = new FrameworkManagerDao();
         private readonly EvidenceManagerContext _em = new EvidenceManagerContext();
         private readonly CompetencyAssessmentContext _ca = new CompetencyAssessmentContext();
-        private static readonly VersioningContext Vs = new VersioningContext();
+        private readonly VersioningContext Vs = new VersioningContext();
 
 
         public IQueryable<FrameworkTemplate> CurrentFramework(Guid framework)
@@ -347,10 +347,16 @@ namespace FrameworkManager.Controllers.Manager
         }
 
         [HttpPost]
-        public string Save(string compId, string id, string parentId)
+        [ValidateAntiForgeryToken]
+        public ActionResult Save(string compId, string id, string parentId)
         {
             var newComp = compId;
             var prevFrameworkId = id;
+
+            if (!HasAccess(_db.GetFrameworkTemplateById(new Guid(prevFrameworkId))))
+            {
+                return RedirectToAction("Index", "Index");
+            }
 
             var argu = _db.GetCompetencyById(new Guid(newComp));
 
@@ -375,7 +381,16 @@ namespace FrameworkManager.Controllers.Manager
            
 
 
-            return html;
+            return Content(html);
+        }
+
+        // The framework access check of the framework select page: admins, and users of the framework's organisation or of a parent of it.
+        private bool HasAccess(FrameworkTemplate framework)
+        {
+            var user = GetUser();
+            var organisation = GetOrganisation(user);
+            return framework.Organisation == organisation.Id || IsInRole(user.UserName, "BR_SystemAdmin") || IsInRole(user.UserName, "SystemAdmin")
+                || OrganisationIsAParent(organisation.Id.GetValueOrDefault(), framework.Organisation);
         }
 
 
@@ -387,6 +402,12 @@ namespace FrameworkManager.Controllers.Manager
             var act = Request.Params["btn1"];
             var frameworkId = collection["newFrameworkId"];
             var framework = _db.GetFrameworkTemplateById(new Guid(frameworkId));
+
+            // The framework must be this assessment template's own, and the user's to change
+            if (framework.Id != _ca.GetAssessmentTemplateById(id).Framework || !HasAccess(framework))
+            {
+                return RedirectToAction("Index", "Index");
+            }
 
             // [START] Edit Competency
             if (act == "Edit competencies")

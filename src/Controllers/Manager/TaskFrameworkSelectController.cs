@@ -22,7 +22,7 @@ namespace FrameworkManager.Controllers.Manager
     [ValidateInput(false)]
     public class TaskFrameworkSelectController : BaseController
     {
-        private static readonly VersioningContext Vs = new VersioningContext();
+        private readonly VersioningContext Vs = new VersioningContext();
         private readonly EvidenceManagerContext _em = new EvidenceManagerContext();
         /// <summary>
         /// Default constructor for  controller
@@ -220,7 +220,7 @@ namespace FrameworkManager.Controllers.Manager
                 var nFram = Db.GetFrameworkTemplateById((Guid)newFrameworkId);
                 nFram.Name = fwName;
                 nFram.Description = "Competency Framework for Task " + task.Name;
-                nFram.MetaLabel1 = metaValue1;
+                nFram.MetaValue1 = metaValue1;
                 Db.UpdateFrameworkTemplate(nFram);
             }
             ViewBag.NewFrameworkId = newFrameworkId;
@@ -418,10 +418,15 @@ namespace FrameworkManager.Controllers.Manager
         /// <param name="parentId"></param>
         /// <returns></returns>
         [HttpPost]
-        public string Save(string compId, string id, string parentId)
+        [ValidateAntiForgeryToken]
+        public ActionResult Save(string compId, string id, string parentId)
         {
             var cmpId = compId;
             var nId = id;
+            if (!IsInRole(GetUser().UserName, "BR_AdminManageTasksAccess"))
+            {
+                return RedirectToAction("Index", "Index");
+            }
             List<FrameworkCompetencies> frameworkComps;
             if (Session["SelectedOldFramework"] != null)
             {
@@ -434,7 +439,7 @@ namespace FrameworkManager.Controllers.Manager
             }
             var val = CompetencyContent.Save(compId, id, parentId, frameworkComps);
             ViewBag.NewFramework = Db.CompetencyHtml(new Guid(nId), false).Replace("id='tree'", "id='tree2'");
-            return val;
+            return Content(val);
         }
 
         /// <summary>
@@ -448,6 +453,10 @@ namespace FrameworkManager.Controllers.Manager
         [HttpPost]
         public ActionResult Index(FormCollection collection, Guid id)
         {
+            if (!IsInRole(GetUser().UserName, "BR_AdminManageTasksAccess"))
+            {
+                return RedirectToAction("Index", "Index");
+            }
             var btn1 = Request.Params["btn1"];
             var newFwId = collection["newFrameworkId"];
             var fw = Db.GetFrameworkTemplateById(new Guid(newFwId));
@@ -582,9 +591,9 @@ namespace FrameworkManager.Controllers.Manager
                                     _em.SaveEvidenceItem(ediS);
                                     if (fw.Id != null)
                                     {
-                                        //Create copies of firstlevel competency assessment criterion
+                                        //Create copies of the assessment criteria of the firstlevel competency of the same name (or of the only one)
                                         var ftn = Db.GetCompetenciesByParentIdAsList((Guid)fw.Id);
-                                        foreach (var ft in ftn)
+                                        foreach (var ft in ftn.Where(o => ftn.Count == 1 || o.Name == comp.Name))
                                         {
                                             var assess = Db.GetAssessmentCriteriaByCompetencyAsList(ft);
                                             foreach (var ac in assess)
