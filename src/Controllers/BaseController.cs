@@ -41,6 +41,18 @@ namespace FrameworkManager.Controllers
         }
 
         /// <summary>
+        /// The framework access check of the framework select page: admins, and users of the framework's
+        /// organisation or of a parent of it.
+        /// </summary>
+        protected bool HasAccess(SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate framework)
+        {
+            var user = GetUser();
+            var organisation = GetOrganisation(user);
+            return framework.Organisation == organisation.Id || IsInRole(user.UserName, "BR_SystemAdmin") || IsInRole(user.UserName, "SystemAdmin")
+                || OrganisationIsAParent(organisation.Id.GetValueOrDefault(), framework.Organisation);
+        }
+
+        /// <summary>
         /// Uses the user's first organisation only; a user with no Id is looked up as the default
         /// value.
         /// </summary>

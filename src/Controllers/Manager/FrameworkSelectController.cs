@@ -313,19 +313,6 @@ namespace FrameworkManager.Controllers.Manager
             return Content(response);
         }
 
-        /// <summary>
-        /// the access check of the GET Index: admins, and users of the framework's organisation or of a parent of it
-        /// </summary>
-        /// <param name="framework">framework to change</param>
-        /// <returns>true when the user may change the framework</returns>
-        private bool HasAccess(FrameworkTemplate framework)
-        {
-            User user = GetUser();
-            Organisation userOrg = GetOrganisation(user);
-            return framework.Organisation == userOrg.Id || IsInRole((user.UserName), "BR_SystemAdmin") || IsInRole((user.UserName), "SystemAdmin")
-                || OrganisationIsAParent(userOrg.Id.GetValueOrDefault(), framework.Organisation);
-        }
-
         [System.Web.Mvc.HttpPost]
         public string GetColour(string compId)
         {

@@ -394,15 +394,6 @@ namespace FrameworkManager.Controllers.Manager
             return Content(result);
         }
 
-        // The framework access check of the framework select page: admins, and users of the framework's organisation or of a parent of it.
-        private bool HasAccess(FrameworkTemplate framework)
-        {
-            var user = GetUser();
-            var organisation = GetOrganisation(user);
-            return framework.Organisation == organisation.Id || IsInRole(user.UserName, "BR_SystemAdmin") || IsInRole(user.UserName, "SystemAdmin")
-                || OrganisationIsAParent(organisation.Id.GetValueOrDefault(), framework.Organisation);
-        }
-
         [ValidateInput(false)]
         [HttpPost]
         [ValidateAntiForgeryToken]
