@@ -562,7 +562,7 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                return RedirectToAction("Index", "SelfAssessmentFrameworkSelect", new { reset = "false", activate = "false" });
+                return RedirectToAction("Index", "SelfAssessmentFrameworkSelect", new { reset = "false", activate = "false", id });
             }
         }
 

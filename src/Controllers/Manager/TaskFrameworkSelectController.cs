@@ -649,7 +649,7 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                return RedirectToAction("Index", "TaskFrameworkSelect", new { reset = "false", activate = "false" });
+                return RedirectToAction("Index", "TaskFrameworkSelect", new { reset = "false", activate = "false", id });
             }
         }
         /// <summary>
