@@ -9,10 +9,6 @@ using SYNEMEX.PDL.FrameworkManager.Dao;
 
 namespace FrameworkManager.Controllers.Manager
 {
-	public partial class CompetencyController : BaseController
-	{
-	}
-
 	[Authorize]
 	[ValidateInput(false)]
 	public class DefaultFrameworkLevelController : BaseController
@@ -259,8 +255,7 @@ namespace FrameworkManager.Controllers.Manager
 			var currentFrameworkLevel = Db.GetFrameworkDefaultByLevelAsList(level);
 			foreach (var fm in currentFrameworkLevel)
 			{
-				var text = fm.Text;
-				return text;
+				return fm.Text;
 			}
 			return "";
 		}
