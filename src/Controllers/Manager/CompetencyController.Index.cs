@@ -26,11 +26,9 @@ namespace FrameworkManager.Controllers.Manager
         public ActionResult Index(Guid id)
         {
             FrameworkTemplate framework = Db.GetFrameworkTemplateById(id);
-            {
-                // Clears the per-framework session entry on every load, even when the framework
-                // turns out not to exist.
-                Session["Fw" + id] = null;
-            }
+            // Clears the per-framework session entry on every load, even when the framework
+            // turns out not to exist.
+            Session["Fw" + id] = null;
 
             if (framework == null)
             {
@@ -38,7 +36,7 @@ namespace FrameworkManager.Controllers.Manager
             }
 
             var vals = Enum.GetValues(typeof(EvidenceObjectType));
-            var evidenceObjectType = vals.Cast<EvidenceObjectType>().ToDictionary(val => val, val => ((EvidenceObjectType)val).ToString());
+            var evidenceObjectType = vals.Cast<EvidenceObjectType>().ToDictionary(val => val, val => val.ToString());
             ViewBag.ev = evidenceObjectType;
 
             Dictionary<string, string> Options = new Dictionary<string, string>() { { "0", "Non-Mandatory" }, { "1", "Mandatory" } };
@@ -56,7 +54,7 @@ namespace FrameworkManager.Controllers.Manager
             ViewBag.Max = max;
             ViewBag.Id = id;
 
-            { if (framework.Id != null) ViewBag.FrameworkId = framework.Id.Value; }
+            if (framework.Id != null) ViewBag.FrameworkId = framework.Id.Value;
 
             List<string> levelString = new List<String>();
             // If min is greater than max, both level collections stay empty rather than failing.
@@ -173,10 +171,10 @@ namespace FrameworkManager.Controllers.Manager
             var ColourResult = Db.GetAllDefaultLevelColoursAsList();
             foreach (var col in ColourResult)
             {
-                Colours obj = new Colours();
-                obj.Level = (int)col.Level;
-                obj.Value = col.HexColour;
-                colours.Add(obj);
+                Colours colour = new Colours();
+                colour.Level = col.Level;
+                colour.Value = col.HexColour;
+                colours.Add(colour);
             }
 
             ViewBag.Colours = colours.OrderBy(a => a.Level);
