@@ -45,7 +45,7 @@ namespace FrameworkManager.Controllers.Manager
         [HttpPost]
         public ActionResult Index(FormCollection collection, Guid id, List<string> deCb)
         {
-            var s = Request.Params["btn1"];
+            var buttonPressed = Request.Params["btn1"];
             var compId = Request.Params["competencyId"];
             var evidencecompId = Request.Params["evidencecompetencyId"];
             var categoryId = Request.Params["Category"];
@@ -58,20 +58,20 @@ namespace FrameworkManager.Controllers.Manager
 
                 description = Request.Params["description"].Replace("\n", "");
 
-            switch (s)
+            switch (buttonPressed)
             {
                 case "Save evidence":
                     if (ViewData.ModelState.IsValid)
                     {
                         var mandatory = Convert.ToInt32(collection.Get("ddMandatory"));
                         var ccId = new Guid(evidencecompId);
-                        var ee = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(ccId, id, true).ToList();
-                        if (ee.Count > 0)
+                        var oldEvidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(ccId, id, true).ToList();
+                        if (oldEvidence.Count > 0)
                         {
-                            foreach (var eEvidenceItem in ee)
+                            foreach (var evidenceItem in oldEvidence)
                             {
-                                eEvidenceItem.Active = false;
-                                _em.UpdateEvidenceItem(eEvidenceItem);
+                                evidenceItem.Active = false;
+                                _em.UpdateEvidenceItem(evidenceItem);
                             }
                         }
                         if (deCb != null)
@@ -155,7 +155,7 @@ namespace FrameworkManager.Controllers.Manager
 
                             if (!category.HasValue)
                             {
-                                if (compType != 0)
+                                if (compType != Competency.CompetencyType.NotSet)
                                 {
                                     var comp2 = Db.GetCompetencyById(cid);
 
@@ -277,8 +277,8 @@ namespace FrameworkManager.Controllers.Manager
 
                 case "Delete":
                     {
-                        var comp2 = new Guid(compId);
-                        var compToDel = Db.GetCompetencyById(comp2);
+                        var competencyGuid = new Guid(compId);
+                        var compToDel = Db.GetCompetencyById(competencyGuid);
 
                         DeleteCompetency(compToDel);
                         Session["Fw" + id] = null;
@@ -288,73 +288,72 @@ namespace FrameworkManager.Controllers.Manager
 
                 default:
                     {
-                        var sc = compId;
-                        switch (s)
+                        switch (buttonPressed)
                         {
                             case "Update Level 0":
                                 {
                                     var txt0 = collection.Get("level0");
-                                    UpdateText(sc, txt0, id, 0, collection);
+                                    UpdateText(compId, txt0, id, 0, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 1":
                                 {
                                     var txt1 = collection.Get("level1");
-                                    UpdateText(sc, txt1, id, 1, collection);
+                                    UpdateText(compId, txt1, id, 1, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 2":
                                 {
                                     var txt2 = collection.Get("level2");
-                                    UpdateText(sc, txt2, id, 2, collection);
+                                    UpdateText(compId, txt2, id, 2, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 3":
                                 {
                                     var txt3 = collection.Get("level3");
-                                    UpdateText(sc, txt3, id, 3, collection);
+                                    UpdateText(compId, txt3, id, 3, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 4":
                                 {
                                     var txt4 = collection.Get("level4");
-                                    UpdateText(sc, txt4, id, 4, collection);
+                                    UpdateText(compId, txt4, id, 4, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 5":
                                 {
                                     var txt5 = collection.Get("level5");
-                                    UpdateText(sc, txt5, id, 5, collection);
+                                    UpdateText(compId, txt5, id, 5, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 6":
                                 {
                                     var txt6 = collection.Get("level6");
-                                    UpdateText(sc, txt6, id, 6, collection);
+                                    UpdateText(compId, txt6, id, 6, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 7":
                                 {
                                     var txt7 = collection.Get("level7");
-                                    UpdateText(sc, txt7, id, 7, collection);
+                                    UpdateText(compId, txt7, id, 7, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 8":
                                 {
                                     var txt8 = collection.Get("level8");
-                                    UpdateText(sc, txt8, id, 8, collection);
+                                    UpdateText(compId, txt8, id, 8, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 9":
                                 {
                                     var txt9 = collection.Get("level9");
-                                    UpdateText(sc, txt9, id, 9, collection);
+                                    UpdateText(compId, txt9, id, 9, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Update Level 10":
                                 {
                                     var txt10 = collection.Get("level10");
-                                    UpdateText(sc, txt10, id, 10, collection);
+                                    UpdateText(compId, txt10, id, 10, collection);
                                     return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "true", frameId = id });
                                 }
                             case "Save Target":
@@ -363,9 +362,9 @@ namespace FrameworkManager.Controllers.Manager
                                     var comp = Db.GetCompetencyById(new Guid(compId));
 
                                     var tcs = Db.GetTargetCriteriaByCompetencyAndObjectAsList(comp, id);
-                                    foreach (var gtargetCriterion in tcs)
+                                    foreach (var targetCriterion in tcs)
                                     {
-                                        Db.DeleteTargetCriteria(gtargetCriterion);
+                                        Db.DeleteTargetCriteria(targetCriterion);
                                     }
 
                                     if (comp.Id != null)
@@ -400,10 +399,10 @@ namespace FrameworkManager.Controllers.Manager
                                         return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id, tresholdError = "true" });
                                     }
 
-                                    var hIgh = Convert.ToInt32(high);
-                                    var lOw = Convert.ToInt32(low);
+                                    var highThreshold = Convert.ToInt32(high);
+                                    var lowThreshold = Convert.ToInt32(low);
 
-                                    if (hIgh <= lOw)
+                                    if (highThreshold <= lowThreshold)
                                     {
                                         return RedirectToAction("Index", "Competency", new { hasChanged = "false", updateTree = "false", frameId = id, tresholdError = "true" });
                                     }
@@ -419,8 +418,8 @@ namespace FrameworkManager.Controllers.Manager
                                         var threshold = new Threshold
                                         {
                                             CompetencyId = comp.Id.Value,
-                                            High = hIgh,
-                                            Low = lOw
+                                            High = highThreshold,
+                                            Low = lowThreshold
                                         };
                                         Db.SaveThreshold(threshold);
                                     }
@@ -437,9 +436,7 @@ namespace FrameworkManager.Controllers.Manager
         public string GetCurrentTarget(Guid frameworkId, Guid competencyId)
         {
             var comptree = CurrentFrameworkAsList(frameworkId);
-            var target = SYNEMEX.PDL.FrameworkManager.Domain.FrameworkContent.Target(competencyId.ToString(), comptree);
-
-            return target;
+            return SYNEMEX.PDL.FrameworkManager.Domain.FrameworkContent.Target(competencyId.ToString(), comptree);
         }
 
         public void UpdateText(string compId, string levelText, Guid frameworkId, int level, FormCollection fm = null)
@@ -452,16 +449,16 @@ namespace FrameworkManager.Controllers.Manager
             {
                 Db.DeleteAssessmentCriteria(g);
             }
-            var hasExtraLabel = false;
+            var useLevelColour = false;
             if (fm != null)
             {
                 if (fm["UseLevel" + level + "Colour"] != null)
                 {
-                    hasExtraLabel = fm["UseLevel" + level + "Colour"].Contains("true");
+                    useLevelColour = fm["UseLevel" + level + "Colour"].Contains("true");
                 }
             }
 
-            if (string.IsNullOrEmpty(levelText) && (fm == null || hasExtraLabel == false))
+            if (string.IsNullOrEmpty(levelText) && (fm == null || useLevelColour == false))
             {
                 return;
             }
@@ -474,11 +471,9 @@ namespace FrameworkManager.Controllers.Manager
                 CompetencyId = new Guid(compId)
             };
 
-            if (hasExtraLabel)
+            if (useLevelColour)
             {
-                var data = fm[$"{level}levelColour"];
-
-                crit.HexColour = data;
+                crit.HexColour = fm[$"{level}levelColour"];
             }
 
             Db.SaveAssessmentCriteria(crit);
@@ -518,8 +513,8 @@ namespace FrameworkManager.Controllers.Manager
         [ValidateAntiForgeryToken]
         public ActionResult Delete(string compId, string id)
         {
-            var comp2 = new Guid(compId);
-            var compToDel = Db.GetCompetencyById(comp2);
+            var competencyGuid = new Guid(compId);
+            var compToDel = Db.GetCompetencyById(competencyGuid);
             DeleteCompetency(compToDel);
 
             ViewBag.Framework = Db.CompetencyHtml(new Guid(id));
@@ -532,7 +527,7 @@ namespace FrameworkManager.Controllers.Manager
         [HttpPost]
         public string IsEditable(string compId, string frameworkId)
         {
-            string isequal = "true";
+            string editable = "true";
 
             var ft = Db.GetFrameworkTemplateById(new Guid(frameworkId));
 
@@ -551,27 +546,27 @@ namespace FrameworkManager.Controllers.Manager
                     {
                         var comptemplate = Db.GetFrameworkTemplateById(comp2.Framework);
 
-                        isequal = comptemplate.Master ? "false" : "true";
+                        editable = comptemplate.Master ? "false" : "true";
                     }
                 }
             }
 
-            var userId = HttpContext.Profile.UserName;
-            string[] roles = Roles.GetRolesForUser(userId);
+            var userName = HttpContext.Profile.UserName;
+            string[] roles = Roles.GetRolesForUser(userName);
             foreach (var role in roles)
             {
                 if (role == "SystemAdmin")
                 {
-                    isequal = "true";
+                    editable = "true";
                 }
 
                 if (role == "BR_SystemAdmin")
                 {
-                    isequal = "true";
+                    editable = "true";
                 }
             }
 
-            return isequal;
+            return editable;
         }
 
         [HttpPost]
