@@ -133,12 +133,11 @@ namespace FrameworkManager.Controllers.Manager
         {
             var fw = new Guid(frameworkId);
             var colour = "NoneAllocated";
-            var compId = competencyId;
             var levelAsInt = Convert.ToInt32(level);
 
             var assessmentCriteria = Db.GetAllAssessmentCriteria()
                 .Include(a => a.Competency)
-                .FirstOrDefault(a => a.Competency.Framework == fw && a.CompetencyId == compId && a.Level == levelAsInt);
+                .FirstOrDefault(a => a.Competency.Framework == fw && a.CompetencyId == competencyId && a.Level == levelAsInt);
 
             if (assessmentCriteria != null)
             {
@@ -148,7 +147,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
             }
 
-            var parent = Db.GetCompetencyById(compId);
+            var parent = Db.GetCompetencyById(competencyId);
 
             if (parent != null)
             {
@@ -169,8 +168,8 @@ namespace FrameworkManager.Controllers.Manager
         public string EvidenceItems(string frameworkId, string competencyId, string isRoot)
         {
             var evString = "";
-            var compId = new Guid?(new Guid(competencyId));
-            var evidenceItems = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(compId.Value, new Guid(frameworkId), true).ToList();
+            var compId = new Guid(competencyId);
+            var evidenceItems = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(compId, new Guid(frameworkId), true).ToList();
 
             if (evidenceItems.Count > 0)
             {
@@ -199,7 +198,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 // The parent's list is used only when this competency has zero items, not when its
                 // items are all untyped.
-                evString = GetEvidenceParent(compId.Value, new Guid? (new Guid(frameworkId)).Value);
+                evString = GetEvidenceParent(compId, new Guid(frameworkId));
             }       
 
             return evString;
@@ -261,9 +260,9 @@ namespace FrameworkManager.Controllers.Manager
         public string IsMandatory(string frameworkId, string competencyId, string isRoot)
         {
             var isMandatory = "0";
-            var compId = new Guid?(new Guid(competencyId));
+            var compId = new Guid(competencyId);
 
-            var evidenceItems = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(compId.Value, new Guid(frameworkId), true).ToList();
+            var evidenceItems = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(compId, new Guid(frameworkId), true).ToList();
 
             if (evidenceItems.Count > 0)
             {
@@ -277,7 +276,7 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                isMandatory = GetEvidenceMandatoryParent(compId.Value, new Guid? (new Guid(frameworkId)).Value);
+                isMandatory = GetEvidenceMandatoryParent(compId, new Guid(frameworkId));
             }
 
             return isMandatory;
@@ -323,13 +322,9 @@ namespace FrameworkManager.Controllers.Manager
         [HttpPost]
         public string GetTarget(string frameworkId, string competencyId, string isRoot)
         {
-            var target = "0";
-
             var allFw = CurrentFrameworkAsList(new Guid(frameworkId));
 
-            target = FrameworkContent.Target(competencyId, allFw);
-
-            return target;
+            return FrameworkContent.Target(competencyId, allFw);
         }
 
         /// <summary>
@@ -405,10 +400,9 @@ namespace FrameworkManager.Controllers.Manager
                     {
                         if (type == "high")
                         {
-                            var highInt = t.High;
                             // Invariant culture keeps the number format the same whatever the
                             // server's locale.
-                            threshold = highInt.ToString(CultureInfo.InvariantCulture);
+                            threshold = t.High.ToString(CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -448,8 +442,7 @@ namespace FrameworkManager.Controllers.Manager
                             {
                                 if (type == "high")
                                 {
-                                    var highInt = t.High;
-                                    threshold = highInt.ToString(CultureInfo.InvariantCulture);
+                                    threshold = t.High.ToString(CultureInfo.InvariantCulture);
                                 }
                                 else
                                 {
