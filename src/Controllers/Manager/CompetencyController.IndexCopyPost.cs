@@ -187,11 +187,10 @@ namespace FrameworkManager.Controllers.Manager
                 new { read = "false", edit = "false", id });
             }
 
-            var textCompetencyId = competencyId;
             if (btn1 == "Update Level 0")
             {
                 string item = collection.Get("level0");
-                UpdateText(textCompetencyId, item, id, 0);
+                UpdateText(competencyId, item, id, 0);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
@@ -199,70 +198,70 @@ namespace FrameworkManager.Controllers.Manager
             if (btn1 == "Update Level 1")
             {
                 string item = collection.Get("level1");
-                UpdateText(textCompetencyId, item, id, 1);
+                UpdateText(competencyId, item, id, 1);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 2")
             {
                 string item = collection.Get("level2");
-                UpdateText(textCompetencyId, item, id, 2);
+                UpdateText(competencyId, item, id, 2);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 3")
             {
                 string item = collection.Get("level3");
-                UpdateText(textCompetencyId, item, id, 3);
+                UpdateText(competencyId, item, id, 3);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 4")
             {
                 string item = collection.Get("level4");
-                UpdateText(textCompetencyId, item, id, 4);
+                UpdateText(competencyId, item, id, 4);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 5")
             {
                 string item = collection.Get("level5");
-                UpdateText(textCompetencyId, item, id, 5);
+                UpdateText(competencyId, item, id, 5);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 6")
             {
                 string item = collection.Get("level6");
-                UpdateText(textCompetencyId, item, id, 6);
+                UpdateText(competencyId, item, id, 6);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 7")
             {
                 string item = collection.Get("level7");
-                UpdateText(textCompetencyId, item, id, 7);
+                UpdateText(competencyId, item, id, 7);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 8")
             {
                 string item = collection.Get("level8");
-                UpdateText(textCompetencyId, item, id, 8);
+                UpdateText(competencyId, item, id, 8);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 9")
             {
                 string item = collection.Get("level9");
-                UpdateText(textCompetencyId, item, id, 9);
+                UpdateText(competencyId, item, id, 9);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
             if (btn1 == "Update Level 10")
             {
                 string item = collection.Get("level10");
-                UpdateText(textCompetencyId, item, id, 10);
+                UpdateText(competencyId, item, id, 10);
                 return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "true", id });
             }
@@ -302,7 +301,7 @@ namespace FrameworkManager.Controllers.Manager
                 var tbHigh = collection.Get("tbHigh");
                 var tbLow = collection.Get("tbLow");
                 var competency = Db.GetCompetencyById(new Guid(competencyId));
-                var criteria = Db.GetThresholdByCompetencyAsList(competency);
+                var thresholds = Db.GetThresholdByCompetencyAsList(competency);
 
                 if(string.IsNullOrEmpty(tbHigh) || string.IsNullOrEmpty(tbLow))
                 {
@@ -317,7 +316,7 @@ namespace FrameworkManager.Controllers.Manager
                     return RedirectToAction("IndexCopy", "Competency",
                     new { read = "false", edit = "false", showError = "true", id });
                 }
-                foreach (var item in criteria)
+                foreach (var item in thresholds)
                 {
                     Db.DeleteThreshold(item);
                 }

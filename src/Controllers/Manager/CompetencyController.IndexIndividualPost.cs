@@ -290,7 +290,6 @@ namespace FrameworkManager.Controllers.Manager
             }
 
             // Updating level descriptions
-            string tempGuid = competencyId;
 
 
             if (result == "Update Level 0")
@@ -298,7 +297,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 string level0 = collection.Get("level0");
 
-                UpdateText(tempGuid, level0, id, 0);
+                UpdateText(competencyId, level0, id, 0);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -311,7 +310,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 string level = collection.Get("level1");
 
-                UpdateText(tempGuid, level, id, 1);
+                UpdateText(competencyId, level, id, 1);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -325,7 +324,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 string level = collection.Get("level2");
 
-                UpdateText(tempGuid, level, id, 2);
+                UpdateText(competencyId, level, id, 2);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -338,7 +337,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 string level = collection.Get("level3");
 
-                UpdateText(tempGuid, level, id, 3);
+                UpdateText(competencyId, level, id, 3);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -351,7 +350,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 string level = collection.Get("level4");
 
-                UpdateText(tempGuid, level, id, 4);
+                UpdateText(competencyId, level, id, 4);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -364,7 +363,7 @@ namespace FrameworkManager.Controllers.Manager
                 Session["Fw" + id] = null;
                 string level = collection.Get("level5");
 
-                UpdateText(tempGuid, level, id, 5);
+                UpdateText(competencyId, level, id, 5);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -376,7 +375,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 string level = collection.Get("level6");
 
-                UpdateText(tempGuid, level, id, 6);
+                UpdateText(competencyId, level, id, 6);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -388,7 +387,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 string level = collection.Get("level7");
 
-                UpdateText(tempGuid, level, id, 7);
+                UpdateText(competencyId, level, id, 7);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -400,7 +399,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 string level = collection.Get("level8");
 
-                UpdateText(tempGuid, level, id, 8);
+                UpdateText(competencyId, level, id, 8);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -412,7 +411,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 string level = collection.Get("level9");
 
-                UpdateText(tempGuid, level, id, 9);
+                UpdateText(competencyId, level, id, 9);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -424,7 +423,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 string level = collection.Get("level10");
 
-                UpdateText(tempGuid, level, id, 10);
+                UpdateText(competencyId, level, id, 10);
                 return
                     RedirectToAction(
                         "IndexIndividual",
@@ -531,8 +530,7 @@ namespace FrameworkManager.Controllers.Manager
 
         public void CheckDeleteChild(Competency comp)
         {
-            var chi = comp.Id;
-            if (chi != null)
+            if (comp.Id != null)
             {
                 var childComp = Db.GetCompetenciesByParentIdAsList((Guid)comp.Id);
                 foreach (var competency in childComp)
