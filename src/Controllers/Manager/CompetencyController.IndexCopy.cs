@@ -172,7 +172,7 @@ namespace FrameworkManager.Controllers.Manager
             var categories = cats.ToDictionary(cat => cat.Name, cat => cat.Id.ToString());
             ViewBag.Category = categories;
 
-            var compTypes = new List<SelectType>(); ;
+            var compTypes = new List<SelectType>();
             // Value and Text are both the enum member name.
             foreach (CompetencyType val in Enum.GetValues(typeof(CompetencyType)))
             {

@@ -150,9 +150,9 @@ namespace FrameworkManager.Controllers.Manager
                 systemCategoryName = "IPM";
             }
             var systemCategory = SystemCategory.GetByName(systemCategoryName);
-            List<Category> catNorvilia = Category.GetByParentCategory(systemCategory);
+            List<Category> categories = Category.GetByParentCategory(systemCategory);
             // ToDictionary throws if two child categories share a name, since the name is the key.
-            ViewBag.Category = catNorvilia.ToDictionary(cat => cat.Name, cat => cat.Id.ToString());
+            ViewBag.Category = categories.ToDictionary(cat => cat.Name, cat => cat.Id.ToString());
 
             // Competency Types Drop Down
             var source = new List<SelectType>();
@@ -165,13 +165,13 @@ namespace FrameworkManager.Controllers.Manager
 
             // Build Colours
             var colours = new List<Colours>();
-            List<DefaultLevelColour> level = Db.GetAllDefaultLevelColoursAsList();
-            foreach (DefaultLevelColour ulevel in level)
+            List<DefaultLevelColour> levelColours = Db.GetAllDefaultLevelColoursAsList();
+            foreach (DefaultLevelColour levelColour in levelColours)
             {
-                var userLevelColours = new Colours();
-                userLevelColours.Level = ulevel.Level;
-                userLevelColours.Value = ulevel.HexColour;
-                colours.Add(userLevelColours);
+                var colour = new Colours();
+                colour.Level = levelColour.Level;
+                colour.Value = levelColour.HexColour;
+                colours.Add(colour);
             }
             // Levels are ordered here whatever order the store returns them in. The sort is
             // deferred and runs when the view enumerates the list.

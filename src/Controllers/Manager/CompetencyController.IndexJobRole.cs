@@ -147,9 +147,9 @@ namespace FrameworkManager.Controllers.Manager
 
 
             var list = new List<SelectType>();
-            foreach (Competency.CompetencyType temp in Enum.GetValues(typeof(Competency.CompetencyType)))
+            foreach (Competency.CompetencyType type in Enum.GetValues(typeof(Competency.CompetencyType)))
             {
-                list.Add(new SelectType { Value = temp.ToString(), Text = temp.ToString() });
+                list.Add(new SelectType { Value = type.ToString(), Text = type.ToString() });
             }
 
             ViewBag.CompType = list;
@@ -159,10 +159,10 @@ namespace FrameworkManager.Controllers.Manager
             var levelColours = Db.GetAllDefaultLevelColoursAsList();
             foreach (var c in levelColours)
             {
-                Colours obj = new Colours();
-                obj.Level = c.Level;
-                obj.Value = c.HexColour;
-                colours.Add(obj);
+                Colours colour = new Colours();
+                colour.Level = c.Level;
+                colour.Value = c.HexColour;
+                colours.Add(colour);
             }
 
             // The colours are sorted by level so the view lists them in ascending level order.

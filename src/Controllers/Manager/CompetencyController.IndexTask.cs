@@ -72,14 +72,14 @@ namespace FrameworkManager.Controllers.Manager
 
 		    // The same range as the string array, keyed and valued by the level number for the
 		    // view's level selector.
-		    var levelsincI = new Dictionary<int, int>();
+		    var levelOptions = new Dictionary<int, int>();
 		    
 		    for (var i = min; i <= max; i++)
            {
-               levelsincI.Add(i, i);
+               levelOptions.Add(i, i);
            }
 
-            ViewBag.Levels = levelsincI;
+            ViewBag.Levels = levelOptions;
 
             ViewBag.LevelSingle = levels.ToArray();
 
@@ -151,11 +151,11 @@ namespace FrameworkManager.Controllers.Manager
 
             SystemCategory sysCat = SystemCategory.GetByName(category);
 
-            List<Category> acategories = Category.GetByParentCategory(sysCat);
+            List<Category> categories = Category.GetByParentCategory(sysCat);
 
             
             // ToDictionary throws if two child categories share a name.
-            ViewBag.Category = acategories.ToDictionary(cat => cat.Name, cat => cat.Id.ToString());
+            ViewBag.Category = categories.ToDictionary(cat => cat.Name, cat => cat.Id.ToString());
 
             var types = new List<SelectType>();
             
