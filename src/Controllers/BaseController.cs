@@ -58,9 +58,7 @@ namespace FrameworkManager.Controllers
         /// </summary>
         protected Organisation GetOrganisation(User user)
         {
-            var organisation = Organisation.GetFirstOrganisationForUser(user.Id.GetValueOrDefault());
-
-            return organisation;
+            return Organisation.GetFirstOrganisationForUser(user.Id.GetValueOrDefault());
         }
 
         /// <summary>
@@ -70,9 +68,7 @@ namespace FrameworkManager.Controllers
         {
             var username = HttpContext.Profile.UserName;
 
-            var user = SYNEMEX.PDL.Users.Domain.User.GetByUserName(username);
-
-            return user;
+            return SYNEMEX.PDL.Users.Domain.User.GetByUserName(username);
         }
 
 
@@ -84,7 +80,7 @@ namespace FrameworkManager.Controllers
         public List<FrameworkCompetencies> PopulateFramework(Guid frOld)
         {
 
-            List<FrameworkCompetencies> tr = new List<FrameworkCompetencies>();
+            List<FrameworkCompetencies> competencies = new List<FrameworkCompetencies>();
 
             SqlCommand cmd = new SqlCommand();
 
@@ -102,7 +98,7 @@ namespace FrameworkManager.Controllers
                 {
                     // Name, Description, Text and Url become an empty string when NULL, while Id
                     // and ParentId have no null check and throw on NULL.
-                    FrameworkCompetencies tempComp = new FrameworkCompetencies()
+                    FrameworkCompetencies competency = new FrameworkCompetencies()
                     {
                         Id = new Guid(reader["Id"].ToString()),
                         Name = reader["Name"].ToString(),
@@ -126,7 +122,7 @@ namespace FrameworkManager.Controllers
                     };
 
 
-                    tr.Add(tempComp);
+                    competencies.Add(competency);
                 }
                 reader.Close();
             }
@@ -134,7 +130,7 @@ namespace FrameworkManager.Controllers
             // row throws.
             DB.CloseConnection(cmd.Connection);
 
-            return tr;
+            return competencies;
         }
         /// <summary>
         /// The is in role.
@@ -150,7 +146,7 @@ namespace FrameworkManager.Controllers
         /// </returns>
         public bool IsInRole(string username, string role)
         {
-            var retRole = false;
+            var hasRole = false;
 
             // Matching is exact and case-sensitive on the role name; an empty role list gives
             // false.
@@ -160,10 +156,10 @@ namespace FrameworkManager.Controllers
             {
                 if (r == role)
                 {
-                    retRole = true;
+                    hasRole = true;
                 }
             }
-            return retRole;
+            return hasRole;
         }
 
         /// <summary>
