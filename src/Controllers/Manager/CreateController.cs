@@ -45,15 +45,15 @@ namespace FrameworkManager.Controllers.Manager
                 
         public ActionResult Index()
         {
-            var misc = new Dictionary<int, int>();
+            var targets = new Dictionary<int, int>();
 
             // Offers target values 0 to 10, with key and value the same.
             for (var i = 0; i <= 10; i++)
             {
-                misc.Add(i, i);
+                targets.Add(i, i);
             }
 
-            ViewBag.Targets = misc;
+            ViewBag.Targets = targets;
 
             var username = HttpContext.Profile.UserName;
 
@@ -68,8 +68,7 @@ namespace FrameworkManager.Controllers.Manager
 
                 var userRoles = roleName.Split(',');
 
-                // Any one of the listed roles sets the flag; the view reads both flags to decide
-                // what to show.
+                // Any one of the listed roles sets the flag.
                 foreach (var userRole in userRoles)
                 {
                     if (userRole == "Framework Admin") { userIsAdmin = true; }
@@ -97,20 +96,20 @@ namespace FrameworkManager.Controllers.Manager
 
                 var dic = new Dictionary<string, string>();
                                 
-                var org2 = user.GetOrganisation();
+                var organisation = user.GetOrganisation();
 
-                if (org2 != null)
+                if (organisation != null)
                 {
-                    var childrenOrgs2 = org2.Children;
+                    var children = organisation.Children;
 
                     // Options are built as id to name: the user's organisation, then each child
                     // followed by all of that child's descendants.
-                    if (org2.Id != null)
+                    if (organisation.Id != null)
                     {
                         ViewBag.Organisation2 = Guid.NewGuid();
-                        dic.Add(org2.Id.ToString(), org2.Name);
+                        dic.Add(organisation.Id.ToString(), organisation.Name);
 
-                        foreach (var orgChild in childrenOrgs2)
+                        foreach (var orgChild in children)
                         {
                             ViewBag.Organisation2 = Guid.NewGuid();
                             // Dictionary.Add throws on a duplicate key, so the organisation tree
@@ -193,8 +192,7 @@ namespace FrameworkManager.Controllers.Manager
                 child.Add(orgChild);
                 if (orgChild.Children.Count > 0)
                 {
-                    var xy = GetOrg(orgChild);
-                    child.AddRange(xy);
+                    child.AddRange(GetOrg(orgChild));
                 }
             }
 
@@ -269,10 +267,9 @@ namespace FrameworkManager.Controllers.Manager
             var order = FrameworkTemplate.OrderBy.Name;
             if (collection.Get("LevelOrderBy") != null)
             {
-                var tmp = collection.Get("LevelOrderBy");
                 // Enum.Parse throws on a name that is not a member of OrderBy, so the posted value
                 // must match one of the names the form lists.
-                order = (FrameworkTemplate.OrderBy)Enum.Parse(typeof(FrameworkTemplate.OrderBy), tmp);
+                order = (FrameworkTemplate.OrderBy)Enum.Parse(typeof(FrameworkTemplate.OrderBy), collection.Get("LevelOrderBy"));
 
             }
 
@@ -287,9 +284,9 @@ namespace FrameworkManager.Controllers.Manager
 
             // When several level defaults exist, the loop keeps the last one's range; with none,
             // the range stays 0 to 4.
-            var levelDefult = Db.GetAllLevelDefaultsAsList();
+            var levelDefaults = Db.GetAllLevelDefaultsAsList();
 
-            foreach (var levelDefault in levelDefult)
+            foreach (var levelDefault in levelDefaults)
             {
                 min = levelDefault.MinLevel;
                 max = levelDefault.MaxLevel;
@@ -361,7 +358,7 @@ namespace FrameworkManager.Controllers.Manager
 
                 // Saves the framework and redirects to the framework selection page.
                 {
-                    var frameworks = Db.SaveFrameworkTemplate(frameworkTemplate);
+                    var savedFramework = Db.SaveFrameworkTemplate(frameworkTemplate);
                     // Removes any existing link for this framework and organisation before the new
                     // one is added, so a second pass leaves one link, not two.
                     Context.OrganisationFrameworks.Where(a => a.FrameworkId == frameworkTemplate.Id.Value && a.OrganisationId == organisation).Delete();
@@ -371,7 +368,7 @@ namespace FrameworkManager.Controllers.Manager
                     {
                         var org = new SYNEMEX.Database.DAO.Components.Organisations.Models.OrganisationFramework();
                         org.FrameworkId = frameworkTemplate.Id.Value;
-                        org.OrganisationId = (Guid) frameworkTemplate.Organisation;
+                        org.OrganisationId = frameworkTemplate.Organisation;
                         if (userId != null) org.CreatedBy = userId.Value;
                         org.CreatedOn = DateTime.Now;
                         Context.OrganisationFrameworks.Add(org);
@@ -413,20 +410,20 @@ namespace FrameworkManager.Controllers.Manager
                     }
 
                     // Adds a journal and an evidence item for each competency of the new framework.
-                    if (frameworks.Id != null)
+                    if (savedFramework.Id != null)
                     {
                         // Competencies are looked up by the id of the template returned from the
                         // save; a new framework with no competencies gets no evidence items.
-                        var queryaCompetency = Db.GetCompetenciesByParentIdAsList(frameworks.Id.Value);
+                        var competencies = Db.GetCompetenciesByParentIdAsList(savedFramework.Id.Value);
 
 
-                        if (queryaCompetency.Count > 0)
+                        if (competencies.Count > 0)
                         {
-                            foreach (var competencies in queryaCompetency)
+                            foreach (var competency in competencies)
                             {
-                                if (competencies.Id != null)
+                                if (competency.Id != null)
                                 {
-                                    var compId = competencies.Id.Value;
+                                    var compId = competency.Id.Value;
                                     // Each competency gets two items, one Journal and one
                                     // Evidence, both tied to the framework through
                                     // SecondaryObjectId.
@@ -435,7 +432,7 @@ namespace FrameworkManager.Controllers.Manager
                                         Active = true,
                                         EvidenceType = EvidenceItem.EvidenceObjectType.Journal,
                                         PrimaryObjectId = compId,
-                                        SecondaryObjectId = frameworks.Id,
+                                        SecondaryObjectId = savedFramework.Id,
                                         Mandatory = false,
                                         Updated = DateTime.UtcNow
                                     };
@@ -447,7 +444,7 @@ namespace FrameworkManager.Controllers.Manager
                                         Active = true,
                                         EvidenceType = EvidenceItem.EvidenceObjectType.Evidence,
                                         PrimaryObjectId = compId,
-                                        SecondaryObjectId = frameworks.Id,
+                                        SecondaryObjectId = savedFramework.Id,
                                         Mandatory = false,
                                         Updated = DateTime.UtcNow
                                     };
@@ -460,14 +457,14 @@ namespace FrameworkManager.Controllers.Manager
                     }
                     
                     // This is to update the version table.
-                    if (frameworks.Id != null)
+                    if (savedFramework.Id != null)
                     {
                         var version = new SYNEMEX.PDL.Versioning.Domain.Versioning
                         {
                             Created = DateTime.Now,
                             CreatedBy = userId.Value,
-                            ObjectId = frameworks.Id.Value,
-                            SourceObjectId = frameworks.Id.Value,
+                            ObjectId = savedFramework.Id.Value,
+                            SourceObjectId = savedFramework.Id.Value,
                             Version = 1,
                             Status = SYNEMEX.PDL.Versioning.Domain.Versioning.VersionStatus.Current
                         };
@@ -481,7 +478,7 @@ namespace FrameworkManager.Controllers.Manager
                     {
                         error = "true",
                         idx = "false",
-                        id = frameworks.Id
+                        id = savedFramework.Id
                     });
                 }
             }                
