@@ -84,29 +84,29 @@ namespace FrameworkManager.Controllers.Manager
             var username = HttpContext.Profile.UserName;
             var roles = Roles.GetRolesForUser(username);
 
-            var isAreAdmin = false;
+            var isAdmin = false;
             var employerAdmin = false;
 
             foreach (var role in roles)
             {
                 if (role == "Sys Administrator")
                 {
-                    isAreAdmin = true;
+                    isAdmin = true;
                 }
 
                 if (role == "Course admin")
                 {
-                    isAreAdmin = true;
+                    isAdmin = true;
                 }
 
                 if (role == "SystemAdmin")
                 {
-                    isAreAdmin = true;
+                    isAdmin = true;
                 }
 
                 if (role == "BR_SystemAdmin")
                 {
-                    isAreAdmin = true;
+                    isAdmin = true;
                 }
 
                 if (role == "EmployerAdmin")
@@ -120,7 +120,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
             }
 
-            ViewBag.norviliaAdmin = isAreAdmin;
+            ViewBag.norviliaAdmin = isAdmin;
             ViewBag.employerAdmin = employerAdmin;
             ViewBag.Assessment = ConfigurationManager.AppSettings["Assessment"] == "true";
             ViewBag.Evidence = ConfigurationManager.AppSettings["Evidence"] == "true";
@@ -168,10 +168,9 @@ namespace FrameworkManager.Controllers.Manager
             }
 
             var frameworkTemplateLO = Db.GetFrameworkTemplateById(id);
-            var levelOrderByVO = frameworkTemplateLO.LevelOrderBy;
-            ViewBag.LevelOrderBySelect = new SelectList(selectLevelList, "Value", "Text", levelOrderByVO);
+            ViewBag.LevelOrderBySelect = new SelectList(selectLevelList, "Value", "Text", frameworkTemplateLO.LevelOrderBy);
 
-            if (!isAreAdmin)
+            if (!isAdmin)
             {
                 if (!d.ContainsKey(frameworkTemplate.Organisation.ToString()))
                 {
@@ -665,13 +664,13 @@ namespace FrameworkManager.Controllers.Manager
 
                     if (viewModel.Id != null)
                     {
-                        var nextVer = viewModel.Id.Value;
+                        var sourceObjectId = viewModel.Id.Value;
                         var ver = Vs.GetAllVersionsByObjectId(viewModel.Id.Value);
                         if (ver != null)
                         {
                             foreach (var item in ver)
                             {
-                                nextVer = item.SourceObjectId;
+                                sourceObjectId = item.SourceObjectId;
                             }
                         }
                         if (newFrameworkTemplate.Id != null)
@@ -681,7 +680,7 @@ namespace FrameworkManager.Controllers.Manager
                                 Created = DateTime.Now,
                                 CreatedBy = author.Value,
                                 ObjectId = newFrameworkTemplate.Id.Value,
-                                SourceObjectId = nextVer,
+                                SourceObjectId = sourceObjectId,
                                 Version = newFrameworkTemplate.Version,
                                 Status = Versioning.VersionStatus.Native
                             };
@@ -723,24 +722,20 @@ namespace FrameworkManager.Controllers.Manager
 
         public void Save(string compId, string newFrameworkId, string parentId)
         {
-            var id = compId;
-            var nfId = newFrameworkId;
-            var parenId = parentId;
-
-            var newComp = new Competency();
-            var competency = Db.GetCompetencyById(new Guid(id));
+            var newParent = new Competency();
+            var competency = Db.GetCompetencyById(new Guid(compId));
             var frameworkTemplate = Db.GetFrameworkTemplateById(competency.Framework);
             if (string.IsNullOrEmpty(parentId))
             {
-                var parent = Db.GetCompetenciesByParentIdAsList(new Guid(nfId));
+                var parent = Db.GetCompetenciesByParentIdAsList(new Guid(newFrameworkId));
                 foreach (var p in parent)
                 {
-                    newComp = p;
+                    newParent = p;
                 }
             }
             else
             {
-                newComp = Db.GetCompetencyById(new Guid(parenId));
+                newParent = Db.GetCompetencyById(new Guid(parentId));
             }
 
             Guid? rel;
@@ -751,9 +746,9 @@ namespace FrameworkManager.Controllers.Manager
             {
                 Name = competency.Name,
                 Description = competency.Description,
-                Framework = new Guid(nfId),
+                Framework = new Guid(newFrameworkId),
                 Category = competency.Category,
-                ParentId = newComp.Id,
+                ParentId = newParent.Id,
                 RelationshipId = rel,
                 AssessmentId = competency.AssessmentId,
                 CompType = competency.CompType
@@ -831,7 +826,7 @@ namespace FrameworkManager.Controllers.Manager
                 var ei = new EvidenceItem
                 {
                     PrimaryObjectId = ncSave.Id.Value,
-                    SecondaryObjectId = new Guid(nfId),
+                    SecondaryObjectId = new Guid(newFrameworkId),
                     EvidenceType = evid.EvidenceType,
                     Active = evid.Active,
                     Mandatory = evid.Mandatory,
@@ -843,7 +838,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 if (competency.ParentId != null)
                 {
-                    var hasParentEvidence = ParentEvidence(competency.ParentId.Value, ncSave.Id.Value, competency.Framework, new Guid(nfId));
+                    var hasParentEvidence = ParentEvidence(competency.ParentId.Value, ncSave.Id.Value, competency.Framework, new Guid(newFrameworkId));
                     if (!hasParentEvidence)
                     {
                         var competencies = Db.GetCompetenciesByParentIdAsList(competency.Framework);
@@ -857,7 +852,7 @@ namespace FrameworkManager.Controllers.Manager
                                     var ei = new EvidenceItem
                                     {
                                         PrimaryObjectId = ncSave.Id.Value,
-                                        SecondaryObjectId = new Guid(nfId),
+                                        SecondaryObjectId = new Guid(newFrameworkId),
                                         EvidenceType = evid.EvidenceType,
                                         Active = evid.Active,
                                         Mandatory = evid.Mandatory,
@@ -883,7 +878,7 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     CompetencyId = ncSave.Id.Value,
                     Target = targ.Target,
-                    ObjectId = new Guid(nfId),
+                    ObjectId = new Guid(newFrameworkId),
                     Updated = DateTime.UtcNow
                 };
                 Db.SaveTargetCriteria(tc);
@@ -893,7 +888,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 if (competency.ParentId != null)
                 {
-                    var hasParentTarget = ParentTarget(competency.ParentId.Value, ncSave.Id.Value, competency.Framework, new Guid(nfId));
+                    var hasParentTarget = ParentTarget(competency.ParentId.Value, ncSave.Id.Value, competency.Framework, new Guid(newFrameworkId));
                     if (!hasParentTarget)
                     {
                         var competencies = Db.GetCompetenciesByParentIdAsList(competency.Framework);
@@ -908,7 +903,7 @@ namespace FrameworkManager.Controllers.Manager
                                     {
                                         CompetencyId = ncSave.Id.Value,
                                         Target = targ.Target,
-                                        ObjectId = new Guid(nfId),
+                                        ObjectId = new Guid(newFrameworkId),
                                         Updated = DateTime.UtcNow
                                     };
                                     Db.SaveTargetCriteria(tc);
