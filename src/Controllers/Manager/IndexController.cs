@@ -313,7 +313,7 @@ namespace FrameworkManager.Controllers.Manager
                 if (!CanChange(framework))
                     return RedirectToAction("Index");
                 framework.Status = FrameworkTemplate.FrameworkStatus.Archived;
-                framework.Updated = (DateTimeOffset)DateTime.UtcNow;
+                framework.Updated = DateTime.UtcNow;
                 Db.UpdateFrameworkTemplate(framework);
 
                 // Need to be careful here because we might have also archived a framework template that itself was the latest version of the select source object id
@@ -404,7 +404,7 @@ namespace FrameworkManager.Controllers.Manager
                             Organisation = fw.Organisation,
                             Status = FrameworkTemplate.FrameworkStatus.Development,
                             Availability = fw.Availability,
-                            Updated = (DateTimeOffset)DateTime.UtcNow,
+                            Updated = DateTime.UtcNow,
                             Version = (version + 1),
                             MetaLabel1 = fw.MetaLabel1,
                             MetaValue1 = fw.MetaValue1,
@@ -471,7 +471,7 @@ namespace FrameworkManager.Controllers.Manager
                                                     {
                                                         Level = ac.Level,
                                                         Text = ac.Text,
-                                                        Updated = (DateTimeOffset)DateTime.UtcNow,
+                                                        Updated = DateTime.UtcNow,
                                                         CompetencyId = compId.Value,
                                                         AssessmentTemplateId = ac.AssessmentTemplateId,
                                                         HexColour = ac.HexColour
@@ -488,7 +488,7 @@ namespace FrameworkManager.Controllers.Manager
                                                         CompetencyId = compId.Value,
                                                         Target = tc.Target,
                                                         ObjectId = savedFramework.Id,
-                                                        Updated = (DateTimeOffset)DateTime.UtcNow
+                                                        Updated = DateTime.UtcNow
                                                     };
                                                     Db.SaveTargetCriteria(newTc);
                                                 }
@@ -588,7 +588,7 @@ namespace FrameworkManager.Controllers.Manager
         public void Save(Competency comp, string compId, string newFrameworkId, string parentId)
         {
             // Another competency has been passed
-            var dt = new Competency();
+            var parentComp = new Competency();
             var c = Db.GetCompetencyById(new Guid(compId));
 
             var framework = Db.GetFrameworkTemplateById((c.Framework));
@@ -599,12 +599,12 @@ namespace FrameworkManager.Controllers.Manager
 
                 foreach (var cm in cs)
                 {
-                    dt = cm;
+                    parentComp = cm;
                 }
             }
             else
             {
-                dt = Db.GetCompetencyById(new Guid(parentId));
+                parentComp = Db.GetCompetencyById(new Guid(parentId));
             }
 
             var nc = new Competency()
@@ -613,7 +613,7 @@ namespace FrameworkManager.Controllers.Manager
                 Description = c.Description,
                 Framework = new Guid(newFrameworkId),
                 Category = c.Category,
-                ParentId = dt.Id,
+                ParentId = parentComp.Id,
                 RelationshipId = c.RelationshipId ?? c.Id,
                 CompType = comp.CompType,
                 AssessmentId = comp.AssessmentId
@@ -639,7 +639,7 @@ namespace FrameworkManager.Controllers.Manager
                             CompetencyId = sc.Id.Value,
                             Level = ac.Level,
                             Text = ac.Text,
-                            Updated = (DateTimeOffset)DateTime.UtcNow,
+                            Updated = DateTime.UtcNow,
                             AssessmentTemplateId = null,
                             HexColour = ac.HexColour,
                         };
@@ -721,7 +721,7 @@ namespace FrameworkManager.Controllers.Manager
                     CompetencyId = sc.Id.Value,
                     Target = tc.Target,
                     ObjectId = new Guid(newFrameworkId),
-                    Updated = (DateTimeOffset)DateTime.UtcNow
+                    Updated = DateTime.UtcNow
                 };
                 Db.SaveTargetCriteria(ntc);
                 foundTarget = true;
@@ -748,7 +748,7 @@ namespace FrameworkManager.Controllers.Manager
                                         CompetencyId = sc.Id.Value,
                                         Target = tc.Target,
                                         ObjectId = new Guid(newFrameworkId),
-                                        Updated = (DateTimeOffset)DateTime.UtcNow
+                                        Updated = DateTime.UtcNow
                                     };
                                     Db.SaveTargetCriteria(ntc);
                                 }
@@ -789,7 +789,7 @@ namespace FrameworkManager.Controllers.Manager
                             CompetencyId = curComp,
                             Target = tc.Target,
                             ObjectId = newFramework,
-                            Updated = (DateTimeOffset)DateTime.UtcNow
+                            Updated = DateTime.UtcNow
                         };
                         Db.SaveTargetCriteria(ntc);
                     }
@@ -815,16 +815,16 @@ namespace FrameworkManager.Controllers.Manager
 
             if (comp != null && comp.Id != null)
             {
-                var ids = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(comp.Id.Value, framework, true).ToList();
+                var evidenceItems = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(comp.Id.Value, framework, true).ToList();
 
-                if (ids.Count > 0)
+                if (evidenceItems.Count > 0)
                 {
-                    foreach (var e in ids.ToList())
+                    foreach (var e in evidenceItems.ToList())
                     {
                         var nei = new EvidenceItem
                         {
                             PrimaryObjectId = curComp,
-                            SecondaryObjectId = new Guid(newFramework.ToString()),
+                            SecondaryObjectId = newFramework,
                             EvidenceType = e.EvidenceType,
                             Active = e.Active,
                             Mandatory = e.Mandatory,
