@@ -222,7 +222,7 @@ namespace FrameworkManager.Controllers.Manager
 						original = new Guid(originalFramework);
 					}
 
-					var model2 = Db.GetFrameworkTemplateById(id);
+					var sourceFramework = Db.GetFrameworkTemplateById(id);
 					#endregion
 
 					var user = SYNEMEX.PDL.Users.Domain.User.GetByUserName(username);
@@ -254,12 +254,12 @@ namespace FrameworkManager.Controllers.Manager
 							MetaLabel5 = collection.Get("MetaLabel5"),
 							MetaValue5 = collection.Get("MetaValue5"),
 
-							MaxLevel = model2.MaxLevel,
-							MinLevel = model2.MinLevel,
+							MaxLevel = sourceFramework.MaxLevel,
+							MinLevel = sourceFramework.MinLevel,
 
 							OriginalFramework = original,
-							Type = model2.Type,
-							TypeId = model2.TypeId
+							Type = sourceFramework.Type,
+							TypeId = sourceFramework.TypeId
 						};
 						if (string.IsNullOrEmpty(model.FirstName))
 						{
@@ -271,16 +271,16 @@ namespace FrameworkManager.Controllers.Manager
 							model.LastName = user.LastName;
 						}
 
-						var t3 = Db.SaveFrameworkTemplate(model);
+						var savedFramework = Db.SaveFrameworkTemplate(model);
 
-						if (t3.Id != null)
+						if (savedFramework.Id != null)
 						{
 							var vers = new Versioning
 							{
 								Created = DateTime.Now,
 								CreatedBy = user.Id.Value,
-								ObjectId = t3.Id.Value,
-								SourceObjectId = t3.Id.Value,
+								ObjectId = savedFramework.Id.Value,
+								SourceObjectId = savedFramework.Id.Value,
 								Version = 1,
 								Status = Versioning.VersionStatus.NonLive
 							};
@@ -294,13 +294,13 @@ namespace FrameworkManager.Controllers.Manager
 						var competencies = Db.GetCompetenciesByParentIdAsList(id);
 						if (model.Id != null)
 						{
-							var oldCheck = Db.GetCompetenciesByParentIdAsList(model.Id.Value);
-                            var oldComp = new Competency();
-							if (oldCheck.Count > 0)
+							var newCompetencies = Db.GetCompetenciesByParentIdAsList(model.Id.Value);
+                            var newRoot = new Competency();
+							if (newCompetencies.Count > 0)
 							{
-								foreach (var c in oldCheck)
+								foreach (var c in newCompetencies)
 								{
-									oldComp = c;
+									newRoot = c;
 								}
 							}
 
@@ -311,14 +311,14 @@ namespace FrameworkManager.Controllers.Manager
 									var criterias = Db.GetAssessmentCriteriaByCompetencyAsList(c);
 									foreach (var assessmentCriteria in criterias)
 									{
-										if (oldComp.Id != null)
+										if (newRoot.Id != null)
 										{
 											var newCriteria = new AssessmentCriteria
 											{
 												Level = assessmentCriteria.Level,
 												Text = assessmentCriteria.Text,
 												Updated = DateTime.UtcNow,
-												CompetencyId = oldComp.Id.Value,
+												CompetencyId = newRoot.Id.Value,
 												HexColour = assessmentCriteria.HexColour
 											};
 
@@ -327,14 +327,14 @@ namespace FrameworkManager.Controllers.Manager
 									}
 
 
-									var actualActions = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(c.Id.Value, c.Framework, true).ToList();
+									var evidenceItems = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(c.Id.Value, c.Framework, true).ToList();
 
-									foreach (var evidenceItem in actualActions)
+									foreach (var evidenceItem in evidenceItems)
 									{
 										var evi = new EvidenceItem
 										{
-											PrimaryObjectId = oldComp.Id.Value,
-											SecondaryObjectId = t3.Id,
+											PrimaryObjectId = newRoot.Id.Value,
+											SecondaryObjectId = savedFramework.Id,
 											EvidenceType = evidenceItem.EvidenceType,
 											Active = evidenceItem.Active,
 											Mandatory = evidenceItem.Mandatory,
@@ -349,9 +349,9 @@ namespace FrameworkManager.Controllers.Manager
 									{
 										var newTarg = new TargetCriteria
 										{
-											CompetencyId = oldComp.Id.Value,
+											CompetencyId = newRoot.Id.Value,
 											Target = targetCriteria.Target,
-											ObjectId = t3.Id,
+											ObjectId = savedFramework.Id,
 											Updated = DateTime.UtcNow
 										};
 										Db.SaveTargetCriteria(newTarg);
@@ -362,7 +362,7 @@ namespace FrameworkManager.Controllers.Manager
 							}
 						}
 
-						return RedirectToAction("Index", "CopyCompetency", new { Success = "false", updated = "false", oldFramework = id, newid = t3.Id });
+						return RedirectToAction("Index", "CopyCompetency", new { Success = "false", updated = "false", oldFramework = id, newid = savedFramework.Id });
 					}
 				}
 			}
