@@ -49,8 +49,8 @@ namespace FrameworkManager.Controllers.Manager
             {
                 ViewBag.Reset = true;
             }
-            var failures = Request.QueryString["error"];
-            if (!string.IsNullOrEmpty(failures) && failures == "true")
+            var error = Request.QueryString["error"];
+            if (!string.IsNullOrEmpty(error) && error == "true")
             {
                 ViewBag.Error = true;
             }
@@ -126,23 +126,22 @@ namespace FrameworkManager.Controllers.Manager
         public string Validate(string compId, string id, string parentId, bool competency)
         {
             var result = "true";
-            var nullParentId = parentId;
-            var comps = new Competency();
+            var parentComp = new Competency();
             if (string.IsNullOrEmpty(parentId))
             {
                     var comp = Db.GetCompetenciesByParentId(new Guid(id));
                     foreach (var c in comp)
                     {
-                        comps = c;
+                        parentComp = c;
                     }
             }
             else
             {
-                comps = Db.GetCompetencyById(new Guid(nullParentId));
+                parentComp = Db.GetCompetencyById(new Guid(parentId));
             }
-            if (comps.Id != null)
+            if (parentComp.Id != null)
             {
-                var childComps = Db.GetCompetenciesByParentId(comps.Id.Value);
+                var childComps = Db.GetCompetenciesByParentId(parentComp.Id.Value);
                 var hasCategory = false;
                 var noCategory = false;
                 foreach (var childComp in childComps)
@@ -186,14 +185,11 @@ namespace FrameworkManager.Controllers.Manager
         [ValidateAntiForgeryToken]
         public string Save(string compId, string id, string parentId)
         {
-            var compIdString = compId;
-            var idString = id;
-            var parentIdString = parentId;
             var parentComp = new Competency();
-            var comp = Db.GetCompetencyById(new Guid(compIdString));
+            var comp = Db.GetCompetencyById(new Guid(compId));
             if (string.IsNullOrEmpty(parentId))
             {
-                    var compParent = Db.GetCompetenciesByParentIdAsList(new Guid(idString));
+                    var compParent = Db.GetCompetenciesByParentIdAsList(new Guid(id));
                     foreach (var p in compParent)
                     {
                         parentComp = p;
@@ -201,7 +197,7 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                parentComp = Db.GetCompetencyById(new Guid(parentIdString));
+                parentComp = Db.GetCompetencyById(new Guid(parentId));
             }
             {
                 //Create Competency
@@ -209,7 +205,7 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     Name = comp.Name,
                     Description = comp.Description,
-                    Framework = new Guid(idString),
+                    Framework = new Guid(id),
                     Category = comp.Category,
                     ParentId = parentComp.Id,
                     RelationshipId = comp.RelationshipId ?? comp.Id,
@@ -240,14 +236,13 @@ namespace FrameworkManager.Controllers.Manager
                     }
                 }
                 //Add level text for each level without its own, using the inherited text or the defaults
-                var getFw = Db.GetFrameworkTemplateById(comp.Framework);
-                var from = getFw.MinLevel ?? 0;
-                var to = getFw.MaxLevel ?? 4;
-                var fw = CurrentFramework(getFw.Id.Value);
+                var framework = Db.GetFrameworkTemplateById(comp.Framework);
+                var from = framework.MinLevel ?? 0;
+                var to = framework.MaxLevel ?? 4;
+                var fw = CurrentFramework(framework.Id.Value);
                 for (var i = from; i <= to; i++)
                 {
-                    var text = "";
-                    text = FrameworkContent.LevelText(getFw.Id.ToString(), i, comp.Id.ToString(), "No", fw);
+                    var text = FrameworkContent.LevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", fw);
                     if (string.IsNullOrEmpty(text))
                     {
                         var assessments = Db.GetFrameworkDefaultByLevel(i);
@@ -285,7 +280,7 @@ namespace FrameworkManager.Controllers.Manager
                             var newEItem = new EvidenceItem()
                             {
                                 PrimaryObjectId = newCompCreated.Id.Value,
-                                SecondaryObjectId = new Guid(idString),
+                                SecondaryObjectId = new Guid(id),
                                 EvidenceType = evidenceItem.EvidenceType,
                                 Active = evidenceItem.Active,
                                 Mandatory = evidenceItem.Mandatory,
@@ -302,7 +297,7 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     CompetencyId = newCompCreated.Id.Value,
                     Target = Convert.ToInt32(target),
-                    ObjectId = new Guid(idString),
+                    ObjectId = new Guid(id),
                     Updated = DateTime.UtcNow
                 };
                 Db.SaveTargetCriteria(targetCriteria);
@@ -312,13 +307,13 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     if (newCompCreated.Id != null)
                     {
-                        var thresholds1 = new Threshold
+                        var newThreshold = new Threshold
                         {
                             CompetencyId = newCompCreated.Id.Value,
                             High = threshold.High,
                             Low = threshold.Low
                         };
-                        Db.SaveThreshold(thresholds1);
+                        Db.SaveThreshold(newThreshold);
                     }
                 }
                 //Save Child Competency 
@@ -327,10 +322,10 @@ namespace FrameworkManager.Controllers.Manager
                     var children = Db.GetCompetenciesByParentIdAsList(comp.Id.Value);
                     foreach (var child in children)
                     {
-                        Save(child.Id.ToString(), idString, newComp.Id.ToString());
+                        Save(child.Id.ToString(), id, newComp.Id.ToString());
                     }
                 }
-                ViewBag.NewFramework = Db.CompetencyHtml(new Guid(idString), false).Replace("id='tree'", "id='tree2'");
+                ViewBag.NewFramework = Db.CompetencyHtml(new Guid(id), false).Replace("id='tree'", "id='tree2'");
                 return newComp.Id.ToString();
             }
         }
