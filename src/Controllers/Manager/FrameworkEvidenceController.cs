@@ -57,9 +57,9 @@ namespace FrameworkManager.Controllers.Manager
             var framework = Db.GetFrameworkTemplateById(id);
             if (framework == null)
                 return RedirectToAction("Index", "Index");
-            // Any status other than the enum's zero value locks the page, unless the user holds
+            // Any status other than Draft locks the page, unless the user holds
             // the SystemAdmin or BR_SystemAdmin role.
-            var disabled = framework.Status != (SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate.FrameworkStatus)0 && !found;
+            var disabled = framework.Status != FrameworkTemplate.FrameworkStatus.Draft && !found;
             ViewBag.Disabled = disabled;
 
             var updated = Request.QueryString["updated"];
@@ -133,7 +133,7 @@ namespace FrameworkManager.Controllers.Manager
 
             // The lock is checked again on post, so a locked framework can't be changed by posting
             // the form directly. A blocked save redirects with error=true.
-            var disabled = framework.Status != (SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate.FrameworkStatus)0 && !found;
+            var disabled = framework.Status != FrameworkTemplate.FrameworkStatus.Draft && !found;
             if (disabled)
                 return RedirectToAction("Index", "FrameworkEvidence", new {updated = "false", error = "true", id = id});
 
