@@ -100,8 +100,7 @@ namespace FrameworkManager.Controllers.Manager
                     return RedirectToAction("Index", "Index");
                 }
             }
-            Guid? newFrameworkId = new Guid?();
-            newFrameworkId = findFrameworkDetail.Id;
+            Guid? newFrameworkId = findFrameworkDetail.Id;
             string replName = findFrameworkDetail.Name.Replace("<", "&#60;");
             replName = replName.Replace(">", "&#62;");
             if (replName.Length > 75)
@@ -122,13 +121,6 @@ namespace FrameworkManager.Controllers.Manager
 
             ViewBag.NewFrameworkId = newFrameworkId.Value;
             var getFrameworkDetail = Db.GetFrameworkTemplateById(newFrameworkId.Value);
-
-            Guid? tempframeworkId = new Guid?();
-            if (frId.HasValue)
-            {
-                tempframeworkId = new Guid?(frId.Value);
-            }
-            Guid? tempNewFrameworkId = newFrameworkId;
 
             ViewBag.SelectedFramework = null;
 
@@ -170,9 +162,9 @@ namespace FrameworkManager.Controllers.Manager
                     firstFramework = new Guid(distinctFramework.First().Key);
                 }
             }
-            ViewBag.OldFramework = tempframeworkId.HasValue ? Db.CompetencyHtml(tempframeworkId.Value, false) : Db.CompetencyHtml(firstFramework, false);
+            ViewBag.OldFramework = frId.HasValue ? Db.CompetencyHtml(frId.Value, false) : Db.CompetencyHtml(firstFramework, false);
 
-            ViewBag.NewFramework = Db.CompetencyHtml(tempNewFrameworkId.Value, false).Replace("id='tree'", "id='tree2'");
+            ViewBag.NewFramework = Db.CompetencyHtml(newFrameworkId.Value, false).Replace("id='tree'", "id='tree2'");
 
             if (frId.HasValue)
             {
@@ -209,16 +201,14 @@ namespace FrameworkManager.Controllers.Manager
                         }
                     }
                 }
+                if (rootNode != null)
                 {
-                    if (rootNode != null)
+                    var defFrameworkTemplates = Db.GetFrameworkDefaultAsList(rootNode.Id.GetValueOrDefault());
+                    foreach (var frameworkTemplate in defFrameworkTemplates)
                     {
-                        var defFrameworkTemplates = Db.GetFrameworkDefaultAsList(rootNode.Id.GetValueOrDefault());
-                        foreach (var frameworkTemplate in defFrameworkTemplates)
-                        {
-                            frameworks.Remove(frameworkTemplate);
-                            frameworks.Insert(0, frameworkTemplate);
-                            ViewBag.SelectedFramework = frameworkTemplate.Id;
-                        }
+                        frameworks.Remove(frameworkTemplate);
+                        frameworks.Insert(0, frameworkTemplate);
+                        ViewBag.SelectedFramework = frameworkTemplate.Id;
                     }
                 }
             }
@@ -233,13 +223,11 @@ namespace FrameworkManager.Controllers.Manager
         public string Validate(string compId, string id, string parentId, bool competency)
         {
             string response = "true";
-            string localParent = parentId;
             var selectedCompetency = new Competency();
-            var localId = id;
             if (string.IsNullOrEmpty(parentId))
             {
                 //root node
-                var list = Db.GetCompetenciesByParentIdAsList(new Guid(localId));
+                var list = Db.GetCompetenciesByParentIdAsList(new Guid(id));
                 foreach (Competency competency1 in list)
                 {
                     selectedCompetency = competency1;
@@ -248,7 +236,7 @@ namespace FrameworkManager.Controllers.Manager
             else
             {
                 //all other nodes
-                selectedCompetency = Db.GetCompetencyById(new Guid(localParent));
+                selectedCompetency = Db.GetCompetencyById(new Guid(parentId));
             }
             if (selectedCompetency.Id != null)
             {
@@ -291,9 +279,7 @@ namespace FrameworkManager.Controllers.Manager
         [System.Web.Mvc.ValidateAntiForgeryToken]
         public ActionResult Save(string compId, string id, string parentId)
         {
-            var c = compId;
-            var i = id;
-            if (!HasAccess(Db.GetFrameworkTemplateById(new Guid(i))))
+            if (!HasAccess(Db.GetFrameworkTemplateById(new Guid(id))))
             {
                 //user doesnt have admin access to this framework
                 return RedirectToAction("Index", "Index");
@@ -305,11 +291,11 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                var parentCompetency = Db.GetCompetencyById(new Guid(c));
+                var parentCompetency = Db.GetCompetencyById(new Guid(compId));
                 listOld = PopulateFramework(parentCompetency.Framework);
             }
             var response = CompetencyContent.Save(compId, id, parentId, listOld);
-            ViewBag.NewFramework = Db.CompetencyHtml(new Guid(i), false).Replace("id='tree'", "id='tree2'");
+            ViewBag.NewFramework = Db.CompetencyHtml(new Guid(id), false).Replace("id='tree'", "id='tree2'");
             return Content(response);
         }
 
@@ -321,11 +307,10 @@ namespace FrameworkManager.Controllers.Manager
             var category = competency1.Category;
             if (category != null)
             {
-                var catId = category;
-                if (catId != null && catId != Guid.Empty)
+                if (category != null && category != Guid.Empty)
                 {
-                    var coloursInThe = Db.GetCompetencyCatalogueByCategoryAsList(category.Value);
-                    foreach (CompetencyCatalogue competencyCatalogue in coloursInThe)
+                    var catalogues = Db.GetCompetencyCatalogueByCategoryAsList(category.Value);
+                    foreach (CompetencyCatalogue competencyCatalogue in catalogues)
                     {
                         colour = competencyCatalogue.HexColour;
                     }
@@ -371,8 +356,7 @@ namespace FrameworkManager.Controllers.Manager
                 var evidenceItems = _em.GetAllEvidenceItemsBySecondaryObjectId(new Guid(newFramework), true).ToList();
                 foreach (var evidenceItem in evidenceItems.ToList())
                 {
-                    var evidenceIditemId = evidenceItem.Id;
-                    if (evidenceIditemId != null)
+                    if (evidenceItem.Id != null)
                     {
                         //find evidence response
                         var evidenceResponses = _em.GetAllEvidenceResponsesByEvidenceItemId(evidenceItem.Id.Value).ToList();
