@@ -180,8 +180,7 @@ namespace FrameworkManager.Controllers.Manager
                 version.SourceObjectId = (Guid)newFramework.Id;
                 version.Version = 1;
                 version.Status = Versioning.VersionStatus.Draft;
-                var vers = version;
-                Vs.SaveVersion(vers);
+                Vs.SaveVersion(version);
                 newFrameworkId = newFramework.Id;
                 //Create evidence items for the new framework
                 var comps = Db.GetCompetenciesByParentIdAsList((Guid)newFramework.Id);
@@ -225,10 +224,10 @@ namespace FrameworkManager.Controllers.Manager
             }
             ViewBag.NewFrameworkId = newFrameworkId;
             var framewrk = Db.GetFrameworkTemplateById((Guid)newFrameworkId);
-            Guid? newFramewrkId = null;
+            Guid? selectedFrameworkId = null;
             if (frId != null)
             {
-                newFramewrkId = (Guid)frId;
+                selectedFrameworkId = frId;
             }
             ViewBag.SelectedFramework = null;
             //Get list of frameworks
@@ -279,8 +278,8 @@ namespace FrameworkManager.Controllers.Manager
                 }
             }
             ViewBag.Frameworks = dict.OrderBy(d => d.Value).ToList();
-            ViewBag.OldFramework = newFramewrkId != null
-                ? Db.CompetencyHtml((Guid)newFramewrkId, false)
+            ViewBag.OldFramework = selectedFrameworkId != null
+                ? Db.CompetencyHtml((Guid)selectedFrameworkId, false)
                 : Db.CompetencyHtml(fId, false);
 
             ViewBag.NewFramework = Db.CompetencyHtml((Guid)newFrameworkId, false).Replace("id='tree'", "id='tree2'");
@@ -296,7 +295,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 fId = (Guid)frId;
             }
-            var selectedFrameworkCompetencies = PopulateFramework((Guid)fId);
+            var selectedFrameworkCompetencies = PopulateFramework(fId);
             Session["SelectedOldFramework"] = selectedFrameworkCompetencies;
            
             return View(framewrk);
@@ -310,27 +309,27 @@ namespace FrameworkManager.Controllers.Manager
         protected List<FrameworkTemplate> GetFrameworkTemplates(User user, bool nsanAdmin)
         {
             //Get framworks
-            var fetmp = new List<FrameworkTemplate>();
+            var frameworks = new List<FrameworkTemplate>();
             var org = GetOrganisation(user);
             if (nsanAdmin)
             {
-                fetmp = Db.GetFrameworkTemplatesByStatusAsList(FrameworkTemplate.FrameworkStatus.Published);
-                return fetmp;
+                frameworks = Db.GetFrameworkTemplatesByStatusAsList(FrameworkTemplate.FrameworkStatus.Published);
+                return frameworks;
             }
-            var fetes = Db.GetAllPublishedMasterFrameworkTemplatesAsList();
-            fetmp.AddRange(fetes);
+            var masterFrameworks = Db.GetAllPublishedMasterFrameworkTemplatesAsList();
+            frameworks.AddRange(masterFrameworks);
             if (org != null)
             {
                 if (org.Id != null)
                 {
-                    fetmp.AddRange(Db.GetFrameworkTemplatesByPublishedOrganisationAsList((Guid)org.Id));
+                    frameworks.AddRange(Db.GetFrameworkTemplatesByPublishedOrganisationAsList((Guid)org.Id));
                 }
                 var orgs = org.Children;
                 foreach (var og in orgs)
                 {
                     if (og.Id != null)
                     {
-                        fetmp.AddRange(Db.GetFrameworkTemplatesByPublishedOrganisationAsList((Guid)og.Id));
+                        frameworks.AddRange(Db.GetFrameworkTemplatesByPublishedOrganisationAsList((Guid)og.Id));
                     }
                 }
                 if (org.Id != null)
@@ -338,13 +337,13 @@ namespace FrameworkManager.Controllers.Manager
                     var defs = Db.GetFrameworkDefaultAsList((Guid)org.Id);
                     foreach (var def in defs)
                     {
-                        fetmp.Remove(def);
-                        fetmp.Insert(0, def);
+                        frameworks.Remove(def);
+                        frameworks.Insert(0, def);
                         ViewBag.SelectedFramework = def.Id;
                     }
                 }
             }
-            return fetmp;
+            return frameworks;
         }
         /// <summary>
         /// Validate the save of a competency.
@@ -358,12 +357,10 @@ namespace FrameworkManager.Controllers.Manager
         public string Validate(string compId, string id, string parentId, bool competency)
         {
             var valid = "true";
-            var pid = parentId;
             var comp = new Competency();
-            var p = id;
             if (string.IsNullOrEmpty(parentId))
             {
-                var phead = Db.GetCompetenciesByParentIdAsList(new Guid(p));
+                var phead = Db.GetCompetenciesByParentIdAsList(new Guid(id));
                 foreach (var parent in phead)
                 {
                     comp = parent;
@@ -372,28 +369,27 @@ namespace FrameworkManager.Controllers.Manager
             else
             {
                 //get the parent competency object.
-                var comps = Db.GetCompetencyById(new Guid(pid));
-                comp = comps;
+                comp = Db.GetCompetencyById(new Guid(parentId));
             }
             if (comp.Id != null)
             {
                 //Find the child competencies of the parent
                 var compCollection = Db.GetCompetenciesByParentIdAsList((Guid)comp.Id);
                 //Check if column already has competencies in this iteration
-                var hasC = false;
-                var hasN = false;
+                var hasCompetencyChildren = false;
+                var hasCategoryChildren = false;
                 foreach (var nc in compCollection)
                 {
                     if (nc.Category != null)
                     {
-                        hasN = true;
+                        hasCategoryChildren = true;
                     }
                     if (nc.Category == null)
                     {
-                        hasC = true;
+                        hasCompetencyChildren = true;
                     }
                 }
-                if (hasN)
+                if (hasCategoryChildren)
                 {
                     if (competency)
                     {
@@ -402,7 +398,7 @@ namespace FrameworkManager.Controllers.Manager
                 }
                 if (!competency)
                 {
-                    if (hasC)
+                    if (hasCompetencyChildren)
                     {
                         valid = "false";
                     }
@@ -421,8 +417,6 @@ namespace FrameworkManager.Controllers.Manager
         [ValidateAntiForgeryToken]
         public ActionResult Save(string compId, string id, string parentId)
         {
-            var cmpId = compId;
-            var nId = id;
             if (!IsInRole(GetUser().UserName, "BR_AdminManageTasksAccess"))
             {
                 return RedirectToAction("Index", "Index");
@@ -434,11 +428,11 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                var comp = Db.GetCompetencyById(new Guid(cmpId));
+                var comp = Db.GetCompetencyById(new Guid(compId));
                 frameworkComps = PopulateFramework(comp.Framework);
             }
             var val = CompetencyContent.Save(compId, id, parentId, frameworkComps);
-            ViewBag.NewFramework = Db.CompetencyHtml(new Guid(nId), false).Replace("id='tree'", "id='tree2'");
+            ViewBag.NewFramework = Db.CompetencyHtml(new Guid(id), false).Replace("id='tree'", "id='tree2'");
             return Content(val);
         }
 
@@ -592,11 +586,11 @@ namespace FrameworkManager.Controllers.Manager
                                     if (fw.Id != null)
                                     {
                                         //Create copies of the assessment criteria of the firstlevel competency of the same name (or of the only one)
-                                        var ftn = Db.GetCompetenciesByParentIdAsList((Guid)fw.Id);
-                                        foreach (var ft in ftn.Where(o => ftn.Count == 1 || o.Name == comp.Name))
+                                        var oldCompetencies = Db.GetCompetenciesByParentIdAsList((Guid)fw.Id);
+                                        foreach (var oldCompetency in oldCompetencies.Where(o => oldCompetencies.Count == 1 || o.Name == comp.Name))
                                         {
-                                            var assess = Db.GetAssessmentCriteriaByCompetencyAsList(ft);
-                                            foreach (var ac in assess)
+                                            var criteria = Db.GetAssessmentCriteriaByCompetencyAsList(oldCompetency);
+                                            foreach (var ac in criteria)
                                             {
                                                 var newAc = new AssessmentCriteria()
                                                 {
@@ -616,13 +610,13 @@ namespace FrameworkManager.Controllers.Manager
                     //Create versioning record for new framewrk
                     if (fw.Id != null)
                     {
-                        var newId = (Guid)fw.Id;
+                        var sourceObjectId = (Guid)fw.Id;
                         var versions = Vs.GetAllVersionsByObjectId((Guid)fw.Id);
                         if (versions != null)
                         {
                             foreach (var version in versions)
                             {
-                                newId = version.SourceObjectId;
+                                sourceObjectId = version.SourceObjectId;
                             }
                         }
                         if (newFwt.Id != null)
@@ -632,8 +626,8 @@ namespace FrameworkManager.Controllers.Manager
                                 Created = DateTime.Now,
                                 CreatedBy = (Guid)userId,
                                 ObjectId = (Guid)newFwt.Id,
-                                SourceObjectId = newId,
-                                Version = (int)newFwt.Version,
+                                SourceObjectId = sourceObjectId,
+                                Version = newFwt.Version,
                                 Status = Versioning.VersionStatus.Archived
                             };
                             Vs.SaveVersion(ver);
