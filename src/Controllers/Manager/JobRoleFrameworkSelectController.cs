@@ -79,11 +79,11 @@ namespace FrameworkManager.Controllers.Manager
                     ViewBag.Activate = true;
                 }
 
-            var qualification = _jrDao.GetJobRoleById(id);
+            var jobRole = _jrDao.GetJobRoleById(id);
             //Get the assessment with the highest version
             var assessments = Db.GetAllFrameworkTemplatesByJobRoleAsList(id).OrderByDescending(yt => yt.Version);
 
-            ViewBag.JobRoleId = qualification.Id;
+            ViewBag.JobRoleId = jobRole.Id;
 
             Guid? currentJRAssessment = null;
             foreach (var assessment in assessments)
@@ -92,12 +92,12 @@ namespace FrameworkManager.Controllers.Manager
                 break;
             }
 
-            var assessName = "Job Role - " + qualification.Name.Replace("<", "&#60;").Replace(">", "&#62;");
+            var assessName = "Job Role - " + jobRole.Name.Replace("<", "&#60;").Replace(">", "&#62;");
 
             if (assessName.Length > 75)
                 assessName = assessName.Substring(0, 74);
 
-            var frameworkName = qualification.Name.Replace("<", "&#60;").Replace(">", "&#62;");
+            var frameworkName = jobRole.Name.Replace("<", "&#60;").Replace(">", "&#62;");
 
             if (frameworkName.Length > 50)
                 frameworkName = frameworkName.Substring(0, 50);
@@ -120,7 +120,7 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     Created = DateTime.Now,
                     Name = assessName,
-                    Description = "Competency Framework for Job Role " + qualification.Name,
+                    Description = "Competency Framework for Job Role " + jobRole.Name,
                     ExpiryDate = null,
                     Author = user.Id.Value,
                     Master = false,
@@ -134,7 +134,7 @@ namespace FrameworkManager.Controllers.Manager
                     MetaLabel2 = null,
                     MetaValue2 = null,
                     Type = FrameworkTemplate.FrameworkType.JobRole,
-                    TypeId = qualification.Id,
+                    TypeId = jobRole.Id,
                     MinLevel = minLevel,
                     MaxLevel = maxLevel,
                     Visualise = false
@@ -159,12 +159,12 @@ namespace FrameworkManager.Controllers.Manager
                 {
                     foreach (var comp in competencies)
                     {
-                        Guid? competencyId = comp.Id.Value;
+                        var competencyId = comp.Id.Value;
                         var evidenceItem = new EvidenceItem
                         {
                             Active = true,
                             EvidenceType = EvidenceItem.EvidenceObjectType.PlainEnglish,
-                            PrimaryObjectId = competencyId.Value,
+                            PrimaryObjectId = competencyId,
                             SecondaryObjectId = templateCreated.Id,
                             Mandatory = false,
                             Updated = DateTime.UtcNow
@@ -175,7 +175,7 @@ namespace FrameworkManager.Controllers.Manager
                         {
                             Active = true,
                             EvidenceType = EvidenceItem.EvidenceObjectType.Technical,
-                            PrimaryObjectId = competencyId.Value,
+                            PrimaryObjectId = competencyId,
                             SecondaryObjectId = templateCreated.Id,
                             Mandatory = false,
                             Updated = DateTime.UtcNow
@@ -188,7 +188,7 @@ namespace FrameworkManager.Controllers.Manager
             {
                 var template = Db.GetFrameworkTemplateById(currentJRAssessment.Value);
                 template.Name = assessName;
-                template.Description = "Competency Framework for Job Role " + qualification.Name;
+                template.Description = "Competency Framework for Job Role " + jobRole.Name;
                 template.MetaValue1 = frameworkName;
                 Db.UpdateFrameworkTemplate(template);
             }
@@ -236,7 +236,7 @@ namespace FrameworkManager.Controllers.Manager
 
             if (frameworkTemplate2.Version > 1)
             {
-                var jobFrameworks =  Db.GetFrameworkTemplatesAssessmentByJobRoleAsList(qualification.Id.Value);
+                var jobFrameworks =  Db.GetFrameworkTemplatesAssessmentByJobRoleAsList(jobRole.Id.Value);
                 foreach (var jobFramework in jobFrameworks)
                 {
                     if ((frameworkTemplate2.Version - 1) == jobFramework.Version)
@@ -266,7 +266,7 @@ namespace FrameworkManager.Controllers.Manager
             ViewBag.NewFramework = Db.CompetencyHtml(currentJRAssessment.Value).Replace("id='tree'", "id='tree2'");
             ViewBag.Framework = true;
 
-            var frameworkTemplates2 =  Db.GetFrameworkTemplatesByJobRoleAsList(qualification.Id.Value);
+            var frameworkTemplates2 =  Db.GetFrameworkTemplatesByJobRoleAsList(jobRole.Id.Value);
 
             if (frameworkTemplates2.Count() == 0)
             {
@@ -307,12 +307,12 @@ namespace FrameworkManager.Controllers.Manager
                 
                 if (organisation.Id != null)
                 {
-                    var oldest = Db.GetFrameworkDefaultAsList(organisation.Id.Value);
-                    foreach (var o in oldest)
+                    var defaultFrameworks = Db.GetFrameworkDefaultAsList(organisation.Id.Value);
+                    foreach (var defaultFramework in defaultFrameworks)
                     {
-                        list.Remove(o);
-                        list.Insert(0, o);
-                        ViewBag.SelectedFramework = o.Id;
+                        list.Remove(defaultFramework);
+                        list.Insert(0, defaultFramework);
+                        ViewBag.SelectedFramework = defaultFramework.Id;
                     }
                 }
             }
@@ -323,7 +323,6 @@ namespace FrameworkManager.Controllers.Manager
         public string Validate(string compId, string id, string parentId, bool competency)
         {
             var hasData = "true";
-            var myParentId = parentId;
             var comp = new Competency();
 
             if (string.IsNullOrEmpty(parentId))
@@ -335,23 +334,23 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                comp = Db.GetCompetencyById(new Guid(myParentId));
+                comp = Db.GetCompetencyById(new Guid(parentId));
             }
             if (comp.Id != null)
             {
                 var Competencies = Db.GetCompetenciesByParentIdAsList(comp.Id.Value);
-                var cat = false;
-                var subCat = false;
+                var hasCompetencyChildren = false;
+                var hasCategoryChildren = false;
                 foreach (var c in Competencies)
                 {
                     if (c.Category != null)
-                        subCat = true;
+                        hasCategoryChildren = true;
 
                     if (!c.Category.HasValue)
-                        cat = true;
+                        hasCompetencyChildren = true;
                 }
 
-                if (subCat)
+                if (hasCategoryChildren)
                 {
                     if (competency)
                         hasData = "false";
@@ -359,7 +358,7 @@ namespace FrameworkManager.Controllers.Manager
 
                 if (!competency)
                 {
-                    if (cat)
+                    if (hasCompetencyChildren)
                         hasData = "false";
                 }
             }
@@ -370,9 +369,7 @@ namespace FrameworkManager.Controllers.Manager
         [ValidateAntiForgeryToken]
         public ActionResult Save(string compId, string id, string parentId)
         {
-            var myCompId = compId;
-            var myId = id;
-            if (!HasAccess(Db.GetFrameworkTemplateById(new Guid(myId))))
+            if (!HasAccess(Db.GetFrameworkTemplateById(new Guid(id))))
                 return RedirectToAction("Index", "Index");
 
             List<FrameworkCompetencies> allFrameworks;
@@ -382,14 +379,14 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                var competency = Db.GetCompetencyById(new Guid(myCompId));
+                var competency = Db.GetCompetencyById(new Guid(compId));
 
                 allFrameworks = PopulateFramework(competency.Framework);
             }
             
             var result = CompContent.CompetencyContent.Save(compId, id, parentId, allFrameworks);
 
-            ViewBag.NewFramework = Db.CompetencyHtml(new Guid(myId)).Replace("id='tree'", "id='tree2'");
+            ViewBag.NewFramework = Db.CompetencyHtml(new Guid(id)).Replace("id='tree'", "id='tree2'");
 
             return Content(result);
         }
@@ -407,8 +404,8 @@ namespace FrameworkManager.Controllers.Manager
 
             if (actionName == "Reset")
             {
-                var currentAssessment = Db.GetCompetenciesByFrameworkAsList(new Guid(newFramework));
-                foreach (var competency in currentAssessment)
+                var competencies = Db.GetCompetenciesByFrameworkAsList(new Guid(newFramework));
+                foreach (var competency in competencies)
                 {
                     if (competency.ParentId == null || competency.ParentId != new Guid(newFramework))
                     {
@@ -466,7 +463,7 @@ namespace FrameworkManager.Controllers.Manager
                     if (parentVersion != null)
                         foreach (var v in parentVersion)
                         {
-                            version = (int) v.Version;
+                            version = v.Version;
 
                         }
                 }
@@ -517,12 +514,12 @@ namespace FrameworkManager.Controllers.Manager
                             {
                                 if (comp.Id != null)
                                 {
-                                    Guid? competencyId = comp.Id.Value;
+                                    var competencyId = comp.Id.Value;
                                     var evidenceItem = new EvidenceItem
                                     {
                                         Active = true,
                                         EvidenceType = EvidenceItem.EvidenceObjectType.PlainEnglish,
-                                        PrimaryObjectId = competencyId.Value,
+                                        PrimaryObjectId = competencyId,
                                         SecondaryObjectId = templateCreated.Id,
                                         Mandatory = false,
                                         Updated = DateTime.UtcNow
@@ -533,7 +530,7 @@ namespace FrameworkManager.Controllers.Manager
                                     {
                                         Active = true,
                                         EvidenceType = EvidenceItem.EvidenceObjectType.Technical,
-                                        PrimaryObjectId = competencyId.Value,
+                                        PrimaryObjectId = competencyId,
                                         SecondaryObjectId = templateCreated.Id,
                                         Mandatory = false,
                                         Updated = DateTime.UtcNow
@@ -542,9 +539,9 @@ namespace FrameworkManager.Controllers.Manager
 
                                     if (assessment.Id != null)
                                     {
-                                        var assessmentcriterias =
+                                        var oldCompetencies =
                                             Db.GetCompetenciesByParentIdAsList(assessment.Id.Value);
-                                        foreach (var competency in assessmentcriterias.Where(o => assessmentcriterias.Count == 1 || o.Name == comp.Name))
+                                        foreach (var competency in oldCompetencies.Where(o => oldCompetencies.Count == 1 || o.Name == comp.Name))
                                         {
                                             var assessmentcriteria =
                                                 Db.GetAssessmentCriteriaByCompetencyAsList(competency);
@@ -555,7 +552,7 @@ namespace FrameworkManager.Controllers.Manager
                                                     Level = criteria.Level,
                                                     Text = criteria.Text,
                                                     Updated = DateTime.UtcNow,
-                                                    CompetencyId = competencyId.Value
+                                                    CompetencyId = competencyId
                                                 };
                                                 Db.SaveAssessmentCriteria(assessmentCriteria);
                                             }
