@@ -172,20 +172,20 @@ namespace FrameworkManager.Controllers.Manager
                 _ca.UpdateAssessmentTemplate(assessmentS);
 
                 // [START] Evidence items for newly created framework.
-                var compentencies = _db.GetCompetenciesByParentIdAsList(f.Id.Value);
+                var competencies = _db.GetCompetenciesByParentIdAsList(f.Id.Value);
 
-                if (compentencies.Count > 0)
+                if (competencies.Count > 0)
                 {
-                    foreach (var comp in compentencies)
+                    foreach (var comp in competencies)
                     {
-                        var compId = new Guid?(comp.Id.Value);
+                        var compId = comp.Id.Value;
 
                         // First need to create a default evidence item for each competency within the framework.
                         var evidenceItem = new EvidenceItem
                         {
                             Active = true,
                             EvidenceType = EvidenceItem.EvidenceObjectType.BehaviouralCompetency,
-                            PrimaryObjectId = compId.Value,
+                            PrimaryObjectId = compId,
                             SecondaryObjectId = f.Id,
                             Mandatory = false,
                             Updated = DateTime.UtcNow
@@ -197,7 +197,7 @@ namespace FrameworkManager.Controllers.Manager
                         {
                             Active = true,
                             EvidenceType = EvidenceItem.EvidenceObjectType.CompetencyUnderstanding,
-                            PrimaryObjectId = compId.Value,
+                            PrimaryObjectId = compId,
                             SecondaryObjectId = f.Id,
                             Mandatory = false,
                             Updated = DateTime.UtcNow
@@ -224,10 +224,9 @@ namespace FrameworkManager.Controllers.Manager
 
             if (frId.HasValue)
             {
-                selectedFramework = new Guid?(frId.Value);
+                selectedFramework = frId.Value;
             }
             
-            var prevFrameworkId = newFrameworkId;
             ViewBag.SelectedFramework = null;
 
             // [START] Get The Previous Framework.
@@ -263,7 +262,7 @@ namespace FrameworkManager.Controllers.Manager
             ViewBag.OldFramework = (selectedFramework.HasValue ? _db.CompetencyHtml(selectedFramework.Value) : _db.CompetencyHtml(firstFramework));
             // [END] Get Previous Framework.
 
-            ViewBag.NewFramework = _db.CompetencyHtml(prevFrameworkId.Value).Replace("id='tree'", "id='tree2'");
+            ViewBag.NewFramework = _db.CompetencyHtml(newFrameworkId.Value).Replace("id='tree'", "id='tree2'");
             
             return View(frameworkTemplate);
         }
@@ -292,12 +291,10 @@ namespace FrameworkManager.Controllers.Manager
         {
             var response = "true";
 
-            var pId = parentId;
             var competency1 = new Competency();
-            var compId1 = id;
             if (string.IsNullOrEmpty(parentId))
             {
-                var competencies = _db.GetCompetenciesByParentIdAsList(new Guid(compId1));
+                var competencies = _db.GetCompetenciesByParentIdAsList(new Guid(id));
                 foreach (var comp in competencies)
                 {
                     competency1 = comp;
@@ -305,7 +302,7 @@ namespace FrameworkManager.Controllers.Manager
             }
             else
             {
-                competency1 = _db.GetCompetencyById(new Guid(pId));
+                competency1 = _db.GetCompetencyById(new Guid(parentId));
             }
 
             if (competency1.Id != null)
@@ -350,26 +347,23 @@ namespace FrameworkManager.Controllers.Manager
         [ValidateAntiForgeryToken]
         public ActionResult Save(string compId, string id, string parentId)
         {
-            var newComp = compId;
-            var prevFrameworkId = id;
-
-            if (!HasAccess(_db.GetFrameworkTemplateById(new Guid(prevFrameworkId))))
+            if (!HasAccess(_db.GetFrameworkTemplateById(new Guid(id))))
             {
                 return RedirectToAction("Index", "Index");
             }
 
-            var argu = _db.GetCompetencyById(new Guid(newComp));
+            var competency = _db.GetCompetencyById(new Guid(compId));
 
             FrameworkTemplate framework;
 
-            if (Session["Framework-" + argu.Framework] != null)
+            if (Session["Framework-" + competency.Framework] != null)
             {
-                framework = Session["Framework-" + argu.Framework] as FrameworkTemplate;
+                framework = Session["Framework-" + competency.Framework] as FrameworkTemplate;
             }
             else
             {
-                framework = _db.GetFrameworkTemplateById(argu.Framework);
-                Session["Framework-" + argu.Framework] = framework;
+                framework = _db.GetFrameworkTemplateById(competency.Framework);
+                Session["Framework-" + competency.Framework] = framework;
             }
 
             var result = CurrentFramework(framework.Id.Value);
@@ -377,7 +371,7 @@ namespace FrameworkManager.Controllers.Manager
            
             var html = CompetencyContent.Save(compId, id, parentId, framework, result);
 
-            ViewBag.NewFramework = _db.CompetencyHtml(new Guid(prevFrameworkId)).Replace("id='tree'", "id='tree2'");
+            ViewBag.NewFramework = _db.CompetencyHtml(new Guid(id)).Replace("id='tree'", "id='tree2'");
            
 
 
@@ -579,8 +573,8 @@ namespace FrameworkManager.Controllers.Manager
             {
                 if(competency1.ParentId != null)
                 {
-                    var competency_1 = _db.GetCompetencyById(competency1.ParentId.Value);
-                    categoryId = competency_1.Category;
+                    var parent = _db.GetCompetencyById(competency1.ParentId.Value);
+                    categoryId = parent.Category;
                 }
             }
 
@@ -588,11 +582,11 @@ namespace FrameworkManager.Controllers.Manager
             {
                 if (categoryId != null && categoryId != Guid.Empty)
                 {
-                    var competency = _db.GetCompetencyCatalogueByCategoryAsList(categoryId.Value);
+                    var catalogues = _db.GetCompetencyCatalogueByCategoryAsList(categoryId.Value);
 
-                    foreach (var comp in competency)
+                    foreach (var catalogue in catalogues)
                     {
-                        colour = comp.HexColour;
+                        colour = catalogue.HexColour;
                     }
                 }
             }
