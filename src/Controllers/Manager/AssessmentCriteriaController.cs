@@ -235,11 +235,11 @@ namespace FrameworkManager.Controllers.Manager
                     return RedirectToAction("Index", "AssessmentCriteria", new { Success = "false", Saved = "false", Invalid = "true", id });
                 }
 
-                var unit = Db.GetFrameworkTemplateById(id);
-                unit.MinLevel = min;
-                unit.MaxLevel = max;
-                unit.Updated = DateTimeOffset.UtcNow;
-                Db.UpdateFrameworkTemplate(unit, null);
+                var framework = Db.GetFrameworkTemplateById(id);
+                framework.MinLevel = min;
+                framework.MaxLevel = max;
+                framework.Updated = DateTimeOffset.UtcNow;
+                Db.UpdateFrameworkTemplate(framework, null);
 
                 return RedirectToAction("Index", "AssessmentCriteria", new { Success = "true", Saved = "false", Invalid = "false", id });
             }
@@ -288,8 +288,8 @@ namespace FrameworkManager.Controllers.Manager
             else if (btn == "Update default target")
             {
                 var framework = Db.GetFrameworkTemplateById(id);
-                var int1 = Convert.ToInt32(collection.Get("ddTarget"));
-                if (int1 > framework.MaxLevel || int1 < framework.MinLevel)
+                var target = Convert.ToInt32(collection.Get("ddTarget"));
+                if (target > framework.MaxLevel || target < framework.MinLevel)
                 {
                     return RedirectToAction("Index", "AssessmentCriteria", new { Success = "false", Saved = "false", Invalid = "false", TargetInvalid = "true", id });
                 }

@@ -249,9 +249,9 @@ namespace FrameworkManager.Controllers.Manager {
 
             foreach (var cat in categories) {
                 //Update or save the colour definition
-                var updateCat = collection["colour-" + cat.Id];
+                var hexColour = collection["colour-" + cat.Id];
 
-                if (!string.IsNullOrEmpty(updateCat)) {
+                if (!string.IsNullOrEmpty(hexColour)) {
                     if (cat.Id != null) {
                         var colours = Db.GetCompetencyCatalogueByCategoryAsList((Guid)cat.Id);
                         foreach (var c in colours) {
@@ -260,7 +260,7 @@ namespace FrameworkManager.Controllers.Manager {
 
                         var newColour = new CompetencyCatalogue {
                             CatalogueId = (Guid)cat.Id,
-                            HexColour = updateCat
+                            HexColour = hexColour
                         };
                         Db.SaveCompetencyCatalogue(newColour);
                     }
@@ -277,11 +277,11 @@ namespace FrameworkManager.Controllers.Manager {
                 }
             }
 
-            var fs = collection["FontSize"];
+            var fontSize = collection["FontSize"];
 
             var items = Db.GetAllFrameworkStylesAsList();
             foreach (var item in items) {
-                item.FontSize = fs;
+                item.FontSize = fontSize;
                 Db.UpdateFrameworkStyle(item);
             }
 
