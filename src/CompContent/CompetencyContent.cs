@@ -93,7 +93,6 @@ namespace FrameworkManager.CompContent
 
             // Removing scores as they are not handled in the new framework
             // Saving competency parent
-            var parentRelationshipId = comp.RelationshipId;
 
             var comp1 = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency()
             {
@@ -102,7 +101,7 @@ namespace FrameworkManager.CompContent
                 Framework = new Guid(f),
                 Category = comp.Category,
                 ParentId = parent,
-                RelationshipId = parentRelationshipId ?? comp.Id,
+                RelationshipId = comp.RelationshipId ?? comp.Id,
                 Url = comp.Url,
                 AssessmentId = comp.AssessmentId,
                 CompType = comp.CompType
@@ -115,7 +114,6 @@ namespace FrameworkManager.CompContent
             // Both bounds are inclusive. With neither set, levels 0 through 4 are written, which
             // makes five criteria rows.
             int m = framework.MaxLevel ?? 4;
-            var cf = CurrentFramework;
 
             for (int i = l; i <= m; i++)
             {
@@ -124,11 +122,11 @@ namespace FrameworkManager.CompContent
                 {
                     // Categorised competencies and uncategorised ones take their level text from
                     // different lookups. "No" is passed unchanged to both.
-                    compc = FrameworkContent.LevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", cf);
+                    compc = FrameworkContent.LevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", CurrentFramework);
                 }
                 else
                 {
-                    compc = FrameworkContent.SameLevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", cf);
+                    compc = FrameworkContent.SameLevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", CurrentFramework);
                 }
                 if (string.IsNullOrEmpty(compc))
                 {
@@ -156,15 +154,14 @@ namespace FrameworkManager.CompContent
                         assesCrt.Text = compc.Replace("|||overide", "");
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
-                        var assescrt = assesCrt;
 
-                        DbStatic.SaveAssessmentCriteria(assescrt);
+                        DbStatic.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
 
             // 2014-08-04 Adding Functionality that will copy all the evidence items from the parent
-            List<EvidenceItem> Evidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId((Guid)comp.Id, (Guid)comp.Framework, true).ToList();
+            List<EvidenceItem> Evidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId((Guid)comp.Id, comp.Framework, true).ToList();
             foreach (EvidenceItem item in Evidence)
             {
                 EvidenceItem ei = new EvidenceItem()
@@ -181,7 +178,7 @@ namespace FrameworkManager.CompContent
 
 
             // 2014-09-11 Save Crit Target if specified
-            string compt = FrameworkContent.Target(comp.Id.ToString(), cf);
+            string compt = FrameworkContent.Target(comp.Id.ToString(), CurrentFramework);
 
             // A null target means none is set. Any non-null value must be numeric, or
             // Convert.ToInt32 throws after the competency and criteria are already saved.
@@ -225,11 +222,9 @@ namespace FrameworkManager.CompContent
             var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
             var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
 
-            Guid? parentIdGuid;
             Guid framework = frw.First().Framework;
 
             var compet = frw.FirstOrDefault(a => a.Id == new Guid(compId));
-            parentIdGuid = compet.RelationshipId; // Parent Id is the Relationship Id
             // Removing scores as they are not handled in the new framework
             // Saving competency parent
 
@@ -240,7 +235,7 @@ namespace FrameworkManager.CompContent
                 Framework = new Guid(frwId),
                 Category = compet.Category,
                 ParentId = string.IsNullOrEmpty(parentId) ? DbStatic.GetCompetenciesByParentId(new Guid(frwId)).Last().Id : new Guid(parentId),
-                RelationshipId = parentIdGuid ?? compet.Id,
+                RelationshipId = compet.RelationshipId ?? compet.Id,
                 Url = compet.Url,
                 AssessmentId = compet.AssessmentId,
                 CompType = compet.CompType
@@ -312,9 +307,8 @@ namespace FrameworkManager.CompContent
                         assesCrt.Text = compc.Replace("|||overide", "");
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
-                        var assescrt = assesCrt;
 
-                        DbStatic.SaveAssessmentCriteria(assescrt);
+                        DbStatic.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
@@ -347,7 +341,7 @@ namespace FrameworkManager.CompContent
                 var comptb = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.TargetCriteria()
                 {
                     CompetencyId = (Guid)comparent.Id,
-                    Target = Convert.ToInt32(comp),
+                    Target = comp,
                     ObjectId = new Guid(frwId),
                     Updated = DateTime.UtcNow
                 };
@@ -411,7 +405,6 @@ namespace FrameworkManager.CompContent
 
             // Removing scores as they are not handled in the new framework
             // Saving competency parent
-            var parentRelationshipId = comp.RelationshipId;
 
             var comp1 = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency()
             {
@@ -420,7 +413,7 @@ namespace FrameworkManager.CompContent
                 Framework = new Guid(c),
                 Category = comp.Category,
                 ParentId = parent.Id,
-                RelationshipId = parentRelationshipId ?? comp.Id,
+                RelationshipId = comp.RelationshipId ?? comp.Id,
                 Url = comp.Url,
                 AssessmentId = comp.AssessmentId,
                 CompType = comp.CompType
@@ -431,18 +424,17 @@ namespace FrameworkManager.CompContent
             // saving competency parent assesment criteria
             int l = framework.MinLevel ?? 0;
             int m = framework.MaxLevel ?? 4;
-            var cf = CurrentFramework;
 
             for (int i = l; i <= m; i++)
             {
                 string compc = "";
                 if (comp.Category != null)
                 {
-                    compc = FrameworkContent.LevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", cf);
+                    compc = FrameworkContent.LevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", CurrentFramework);
                 }
                 else
                 {
-                    compc = FrameworkContent.SameLevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", cf);
+                    compc = FrameworkContent.SameLevelText(framework.Id.ToString(), i, comp.Id.ToString(), "No", CurrentFramework);
                 }
                 if (string.IsNullOrEmpty(compc))
                 {
@@ -465,15 +457,14 @@ namespace FrameworkManager.CompContent
                         assesCrt.Text = compc.Replace("|||overide", "");
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
-                        var assescrt = assesCrt;
 
-                        DbStatic.SaveAssessmentCriteria(assescrt);
+                        DbStatic.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
 
             // 2014-08-04 Adding Functionality that will copy all the evidence items from the parent
-            List<EvidenceItem> Evidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId((Guid)comp.Id, (Guid)comp.Framework, true).ToList();
+            List<EvidenceItem> Evidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId((Guid)comp.Id, comp.Framework, true).ToList();
             foreach (EvidenceItem item in Evidence)
             {
                 EvidenceItem ei = new EvidenceItem()
@@ -489,7 +480,7 @@ namespace FrameworkManager.CompContent
             }
 
             // 2014-09-11 Save Crit Target if specified
-            var comp2 = FrameworkContent.Target(comp.Id.ToString(), cf);
+            var comp2 = FrameworkContent.Target(comp.Id.ToString(), CurrentFramework);
 
             if (comp2 != null)
             {
@@ -530,14 +521,11 @@ namespace FrameworkManager.CompContent
 
 
             var framework = fw;
-            var cd = compId.RelationshipId;
-            Guid? d;
 
 
 
             // Removing scores as they are not handled in the new framework
             // Saving competency parent
-            d = cd ?? compId.Id;
             var comp1 = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency()
             {
                 Name = compId.Name,
@@ -545,7 +533,7 @@ namespace FrameworkManager.CompContent
                 Framework = new Guid(frwId),
                 Category = compId.Category,
                 ParentId = parent.Id,
-                RelationshipId = d,
+                RelationshipId = compId.RelationshipId ?? compId.Id,
                 Url = compId.Url,
                 AssessmentId = compId.AssessmentId,
                 CompType = compId.CompType
@@ -557,18 +545,17 @@ namespace FrameworkManager.CompContent
             // saving competency parent assesment criteria
             int l = framework.MinLevel ?? 0;
             int m = framework.MaxLevel ?? 4;
-            var cf = currentFramework;
 
             for (int i = l; i <= m; i++)
             {
                 string compc = "";
                 if (compId.Category != null)
                 {
-                    compc = FrameworkContent.LevelText(framework.Id.ToString(), i, compId.Id.ToString(), "No", cf);
+                    compc = FrameworkContent.LevelText(framework.Id.ToString(), i, compId.Id.ToString(), "No", currentFramework);
                 }
                 else
                 {
-                    compc = FrameworkContent.SameLevelText(framework.Id.ToString(), i, compId.Id.ToString(), "No", cf);
+                    compc = FrameworkContent.SameLevelText(framework.Id.ToString(), i, compId.Id.ToString(), "No", currentFramework);
                 }
                 if (string.IsNullOrEmpty(compc))
                 {
@@ -591,15 +578,14 @@ namespace FrameworkManager.CompContent
                         assesCrt.Text = compc.Replace("|||overide", "");
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
-                        var assescrt = assesCrt;
 
-                        DbStatic.SaveAssessmentCriteria(assescrt);
+                        DbStatic.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
 
             // 2014-08-04 Adding Functionality that will copy all the evidence items from the parent
-            List<EvidenceItem> Evidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId((Guid)compId.Id, (Guid)compId.Framework, true).ToList();
+            List<EvidenceItem> Evidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId((Guid)compId.Id, compId.Framework, true).ToList();
             foreach (EvidenceItem item in Evidence)
             {
                 EvidenceItem ei = new EvidenceItem()
@@ -618,7 +604,7 @@ namespace FrameworkManager.CompContent
 
             // 2014-09-11 Save Crit Target if specified
 
-            var comp2 = FrameworkContent.Target(compId.Id.ToString(), cf);
+            var comp2 = FrameworkContent.Target(compId.Id.ToString(), currentFramework);
 
             if (comp2 != null)
             {
