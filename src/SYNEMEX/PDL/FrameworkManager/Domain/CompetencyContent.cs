@@ -29,9 +29,6 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
 
             var cmp = new Competency();
             var Comp = _db.GetCompetencyById(new Guid(compId));
-            var Id = id;
-            var ParentId = parentId;
-            var Frw = fw;          
 
 
 
@@ -39,7 +36,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
             // target framework id. If there is none, cmp stays the empty Competency created above.
             if (string.IsNullOrEmpty(parentId))
             {
-                var cmps = _db.GetCompetenciesByParentId(new Guid(Id));
+                var cmps = _db.GetCompetenciesByParentId(new Guid(id));
                 foreach(var competency in cmps)
                 {
                     cmp = competency;
@@ -50,7 +47,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
             else
             {
                 
-                cmp = _db.GetCompetencyById(new Guid(ParentId));
+                cmp = _db.GetCompetencyById(new Guid(parentId));
 
             }
                 // A source that is itself a copy passes its RelationshipId on. This keeps every
@@ -60,7 +57,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 {
                     Name = Comp.Name,
                     Description = Comp.Description,
-                    Framework = new Guid(Id),
+                    Framework = new Guid(id),
                     Category = Comp.Category,
                     ParentId = cmp.Id,
                     RelationshipId = _relation
@@ -70,8 +67,8 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
 
             // A framework without bounds gets levels 0 to 4 inclusive, so five assessment criteria
             // at most.
-            int minLevel = Frw.MinLevel != null ? Frw.MinLevel.GetValueOrDefault() : 0;
-            int maxLevel = Frw.MaxLevel != null ? Frw.MaxLevel.GetValueOrDefault() : 4;
+            int minLevel = fw.MinLevel != null ? fw.MinLevel.GetValueOrDefault() : 0;
+            int maxLevel = fw.MaxLevel != null ? fw.MaxLevel.GetValueOrDefault() : 4;
 
             var all = CurrentFramework;
 
@@ -83,11 +80,11 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 string text = "";
                 if (Comp.Category != null)
                 {
-                    text = FrameworkContent.LevelText(Frw.Id.ToString(), i, Comp.Id.ToString(), "No", all);
+                    text = FrameworkContent.LevelText(fw.Id.ToString(), i, Comp.Id.ToString(), "No", all);
                 }
                 else
                 {
-                    text = FrameworkContent.SameLevelText(Frw.Id.ToString(), i, Comp.Id.ToString(), "No", all);
+                    text = FrameworkContent.SameLevelText(fw.Id.ToString(), i, Comp.Id.ToString(), "No", all);
                 }
 
 
@@ -117,8 +114,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                         newLevel.Text = text.Replace("|||overide", "");
                         newLevel.Updated = DateTimeOffset.UtcNow;
                         newLevel.AssessmentTemplateId = null;                        
-                        var sc = newLevel;
-                        _db.SaveAssessmentCriteria(sc);
+                        _db.SaveAssessmentCriteria(newLevel);
                     }
                 }
 
@@ -134,13 +130,12 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                     _nevRaw = true;
                     var _e1 = new EvidenceItem();
                     _e1.PrimaryObjectId = _c1Id.Id.Value;
-                    _e1.SecondaryObjectId = new Guid(Id);
+                    _e1.SecondaryObjectId = new Guid(id);
                     _e1.EvidenceType = item.EvidenceType;
                     _e1.Active = item.Active;
                     _e1.Mandatory = item.Mandatory;
                     _e1.Updated = DateTime.UtcNow;
-                    var evi = _e1;
-                    _em.SaveEvidenceItem(evi);
+                    _em.SaveEvidenceItem(_e1);
                 }
 
 
@@ -154,7 +149,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 {
                     if (Comp.ParentId != null)
                     {
-                        var _evidence = ParentEvidence(Comp.ParentId.Value,_c1Id.Id.Value, Comp.Framework,new Guid(Id));
+                        var _evidence = ParentEvidence(Comp.ParentId.Value,_c1Id.Id.Value, Comp.Framework,new Guid(id));
 
                          if (_evidence == false)
                             {
@@ -171,13 +166,12 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                                             {
                                             var _e1 = new EvidenceItem();
                                             _e1.PrimaryObjectId = _c1Id.Id.Value;
-                                            _e1.SecondaryObjectId = new Guid(Id);
+                                            _e1.SecondaryObjectId = new Guid(id);
                                             _e1.EvidenceType = item2.EvidenceType;
                                             _e1.Active = item2.Active;
                                             _e1.Mandatory = item2.Mandatory;
                                             _e1.Updated = DateTime.UtcNow;
-                                            var evi = _e1;
-                                            _em.SaveEvidenceItem(evi);
+                                            _em.SaveEvidenceItem(_e1);
                                             }
                                         }
                                 }
@@ -198,10 +192,9 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                     var ctrl = new TargetCriteria();
                     ctrl.CompetencyId = _c1Id.Id.Value;
                     ctrl.Target = Convert.ToInt32(target);
-                    ctrl.ObjectId = new Guid(Id);
+                    ctrl.ObjectId = new Guid(id);
                     ctrl.Updated = DateTimeOffset.UtcNow;
-                    var crit = ctrl;
-                    _db.SaveTargetCriteria(crit);
+                    _db.SaveTargetCriteria(ctrl);
                 }
             
            
@@ -217,7 +210,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
             // level, evidence and target steps for its own subtree.
             foreach(var child in cmpChildrens)
             {
-                SaveCompetency(child, Id, _cmp1, Frw, all);
+                SaveCompetency(child, id, _cmp1, fw, all);
             }
            
 
@@ -290,8 +283,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                         newLevel.Text = text.Replace("|||overide", "");
                         newLevel.Updated = DateTimeOffset.UtcNow;
                         newLevel.AssessmentTemplateId = null;                        
-                        var sc = newLevel;
-                        _db.SaveAssessmentCriteria(sc);
+                        _db.SaveAssessmentCriteria(newLevel);
                     }
                 }
             
@@ -312,8 +304,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 _e1.Active = item.Active;
                 _e1.Mandatory = item.Mandatory;
                 _e1.Updated = DateTime.UtcNow;
-                var evi = _e1;
-                _em.SaveEvidenceItem(evi);
+                _em.SaveEvidenceItem(_e1);
             }
 
 
@@ -345,8 +336,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                                         _e1.Active = item2.Active;
                                         _e1.Mandatory = item2.Mandatory;
                                         _e1.Updated = DateTime.UtcNow;
-                                        var evi = _e1;
-                                        _em.SaveEvidenceItem(evi);
+                                        _em.SaveEvidenceItem(_e1);
                                     }
                                 }
                             }
@@ -369,8 +359,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 ctrl.Target = Convert.ToInt32(target);
                 ctrl.ObjectId = new Guid(frwId);
                 ctrl.Updated = DateTimeOffset.UtcNow;
-                var crit = ctrl;
-                _db.SaveTargetCriteria(crit);
+                _db.SaveTargetCriteria(ctrl);
             }
 
 
@@ -415,15 +404,12 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                         {
                             var _e1 = new EvidenceItem();
                             _e1.PrimaryObjectId = curComp;
-                            // Parsing the string form of a Guid gives back the same value as
-                            // newFramework.
-                            _e1.SecondaryObjectId = new Guid(newFramework.ToString());
+                            _e1.SecondaryObjectId = newFramework;
                             _e1.EvidenceType = item.EvidenceType;
                             _e1.Active = item.Active;
                             _e1.Mandatory = item.Mandatory;
                             _e1.Updated = DateTime.UtcNow;
-                            var evi2 = _e1;
-                            _em.SaveEvidenceItem(evi2);
+                            _em.SaveEvidenceItem(_e1);
                         }
                         return true;
                     }
