@@ -58,9 +58,9 @@ namespace FrameworkManager.CompContent
         public static string Save(SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency compId, string id, string parentId, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate fw, IEnumerable<SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate> CurrentFramework)
         {
             // opening new DB connections
-            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var context = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var logger = LogManager.GetLogger(typeof(CompetencyContent));
+            var dao = new FrameworkManagerDao(context, logger);
 
 
             var f = id;
@@ -72,15 +72,15 @@ namespace FrameworkManager.CompContent
             // A null template list is loaded once here and then handed down the whole recursion,
             // so children reuse it instead of querying again.
             if (CurrentFramework == null)
-                CurrentFramework = DbStatic.GetAllFrameworkTemplateObject(framework.Id.GetValueOrDefault());
+                CurrentFramework = dao.GetAllFrameworkTemplateObject(framework.Id.GetValueOrDefault());
             if (string.IsNullOrEmpty(parentId))
             {
 
                 // for level tag i need to select
-                var password = DbStatic.GetCompetenciesByParentId(new Guid(f));
+                var rootCompetencies = dao.GetCompetenciesByParentId(new Guid(f));
                 // Only the last competency returned is kept as the parent. If none come back,
                 // parent keeps its default value.
-                foreach (var compet in password)
+                foreach (var compet in rootCompetencies)
                 {
 
                     parent = (Guid)compet.Id;
@@ -107,7 +107,7 @@ namespace FrameworkManager.CompContent
                 CompType = comp.CompType
             };
 
-            var comparent = DbStatic.SaveCompetency(comp1);
+            var saved = dao.SaveCompetency(comp1);
 
             // saving competency parent assesment criteria
             int l = framework.MinLevel ?? 0;
@@ -130,7 +130,7 @@ namespace FrameworkManager.CompContent
                 }
                 if (string.IsNullOrEmpty(compc))
                 {
-                    var tt = DbStatic.GetFrameworkDefaultByLevel(i);
+                    var tt = dao.GetFrameworkDefaultByLevel(i);
 
                     // When several defaults exist for a level, the last one enumerated wins.
                     foreach (var d in tt)
@@ -143,11 +143,11 @@ namespace FrameworkManager.CompContent
                 {
                     // Criteria are only written once the saved competency has an Id. A missing Id
                     // skips every level without raising an error.
-                    if (comparent.Id != null)
+                    if (saved.Id != null)
                     {
                         var assesCrt = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.AssessmentCriteria();
 
-                        assesCrt.CompetencyId = (Guid)comparent.Id;
+                        assesCrt.CompetencyId = (Guid)saved.Id;
                         assesCrt.Level = i;
                         // The "|||overide" marker is removed before storing, so it never reaches
                         // the saved text.
@@ -155,7 +155,7 @@ namespace FrameworkManager.CompContent
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
 
-                        DbStatic.SaveAssessmentCriteria(assesCrt);
+                        dao.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
@@ -166,7 +166,7 @@ namespace FrameworkManager.CompContent
             {
                 EvidenceItem ei = new EvidenceItem()
                 {
-                    PrimaryObjectId = (Guid)comparent.Id,
+                    PrimaryObjectId = (Guid)saved.Id,
                     SecondaryObjectId = new Guid(f),
                     EvidenceType = item.EvidenceType,
                     Active = item.Active,
@@ -178,20 +178,20 @@ namespace FrameworkManager.CompContent
 
 
             // 2014-09-11 Save Crit Target if specified
-            string compt = FrameworkContent.Target(comp.Id.ToString(), CurrentFramework);
+            string target = FrameworkContent.Target(comp.Id.ToString(), CurrentFramework);
 
             // A null target means none is set. Any non-null value must be numeric, or
             // Convert.ToInt32 throws after the competency and criteria are already saved.
-            if (compt != null)
+            if (target != null)
             {
                 var comptb = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.TargetCriteria()
                 {
-                    CompetencyId = (Guid)comparent.Id,
-                    Target = Convert.ToInt32(compt),
+                    CompetencyId = (Guid)saved.Id,
+                    Target = Convert.ToInt32(target),
                     ObjectId = new Guid(f),
                     Updated = DateTime.UtcNow
                 };
-                DbStatic.SaveTargetCriteria(comptb);
+                dao.SaveTargetCriteria(comptb);
 
             }
 
@@ -199,8 +199,8 @@ namespace FrameworkManager.CompContent
 
             // save child if any
 
-            var comparentChld = DbStatic.GetCompetenciesByParentId(comp.Id.Value).ToList();
-            foreach (var d in comparentChld)
+            var children = dao.GetCompetenciesByParentId(comp.Id.Value).ToList();
+            foreach (var d in children)
             {
                 // Children are attached to comp1, and comp1 is the object that was just saved. The
                 // target framework passed down stays the same id.
@@ -218,9 +218,9 @@ namespace FrameworkManager.CompContent
         public static string Save(string compId, string frwId, string parentId, List<FrameworkManager.Models.FrameworkCompetencies> frw)
         {
             // opening new DB connections
-            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var context = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var logger = LogManager.GetLogger(typeof(CompetencyContent));
+            var dao = new FrameworkManagerDao(context, logger);
 
             Guid framework = frw.First().Framework;
 
@@ -234,14 +234,14 @@ namespace FrameworkManager.CompContent
                 Description = compet.Description,
                 Framework = new Guid(frwId),
                 Category = compet.Category,
-                ParentId = string.IsNullOrEmpty(parentId) ? DbStatic.GetCompetenciesByParentId(new Guid(frwId)).Last().Id : new Guid(parentId),
+                ParentId = string.IsNullOrEmpty(parentId) ? dao.GetCompetenciesByParentId(new Guid(frwId)).Last().Id : new Guid(parentId),
                 RelationshipId = compet.RelationshipId ?? compet.Id,
                 Url = compet.Url,
                 AssessmentId = compet.AssessmentId,
                 CompType = compet.CompType
             };
 
-            var comparent = DbStatic.SaveCompetency(comp1);
+            var saved = dao.SaveCompetency(comp1);
 
             // saving competency parent assesment criteria
             int l = compet.MinLevel;
@@ -262,25 +262,25 @@ namespace FrameworkManager.CompContent
 
                 if (string.IsNullOrEmpty(compc))
                 {
-                    var parenLevelText = frw.FirstOrDefault(a => a.Id == compet.ParentId && a.Level.HasValue && a.Level.Value == i);
-                    if (parenLevelText != null)
+                    var parentRow = frw.FirstOrDefault(a => a.Id == compet.ParentId && a.Level.HasValue && a.Level.Value == i);
+                    if (parentRow != null)
                     {
-                        compc = parenLevelText.LevelText;
+                        compc = parentRow.LevelText;
                     }
 
                 }
 
                 if (string.IsNullOrEmpty(compc))
                 {
-                    var parenId = frw.FirstOrDefault(a => a.Id == compet.ParentId && a.Level.HasValue && a.Level.Value == i);
-					if (parenId != null)
+                    var parentRow = frw.FirstOrDefault(a => a.Id == compet.ParentId && a.Level.HasValue && a.Level.Value == i);
+					if (parentRow != null)
 					{
-						// parenId is the parent's row for level i. Its ParentId leads to the
+						// parentRow is the parent's row for level i. Its ParentId leads to the
 						// grandparent.
-						var parenText = frw.FirstOrDefault(a => a.Id == parenId.ParentId && a.Level.HasValue && a.Level.Value == i);
-						if (parenText != null)
+						var grandparentRow = frw.FirstOrDefault(a => a.Id == parentRow.ParentId && a.Level.HasValue && a.Level.Value == i);
+						if (grandparentRow != null)
 						{
-							compc = parenText.LevelText;
+							compc = grandparentRow.LevelText;
 						}
 					}
 
@@ -288,7 +288,7 @@ namespace FrameworkManager.CompContent
 
                 if (string.IsNullOrEmpty(compc))
                 {
-                    var de = DbStatic.GetFrameworkDefaultByLevel(i);
+                    var de = dao.GetFrameworkDefaultByLevel(i);
 
                     foreach (var d in de)
                     {
@@ -298,17 +298,17 @@ namespace FrameworkManager.CompContent
 
                 if (!string.IsNullOrEmpty(compc))
                 {
-                    if (comparent.Id != null)
+                    if (saved.Id != null)
                     {
                         var assesCrt = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.AssessmentCriteria();
 
-                        assesCrt.CompetencyId = (Guid)comparent.Id;
+                        assesCrt.CompetencyId = (Guid)saved.Id;
                         assesCrt.Level = i;
                         assesCrt.Text = compc.Replace("|||overide", "");
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
 
-                        DbStatic.SaveAssessmentCriteria(assesCrt);
+                        dao.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
@@ -321,7 +321,7 @@ namespace FrameworkManager.CompContent
             {
                 EvidenceItem ei = new EvidenceItem()
                 {
-                    PrimaryObjectId = (Guid)comparent.Id,
+                    PrimaryObjectId = (Guid)saved.Id,
                     SecondaryObjectId = new Guid(frwId),
                     EvidenceType = item.EvidenceType,
                     Active = item.Active,
@@ -332,20 +332,20 @@ namespace FrameworkManager.CompContent
             }
 
             // 2014-09-11 Save Crit Target if specified
-            var comp = compet.Target;
+            var target = compet.Target;
 
             // Here a target of zero or less counts as not set, whereas the other overloads test
             // for null.
-            if (comp > 0)
+            if (target > 0)
             {
                 var comptb = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.TargetCriteria()
                 {
-                    CompetencyId = (Guid)comparent.Id,
-                    Target = comp,
+                    CompetencyId = (Guid)saved.Id,
+                    Target = target,
                     ObjectId = new Guid(frwId),
                     Updated = DateTime.UtcNow
                 };
-                DbStatic.SaveTargetCriteria(comptb);
+                dao.SaveTargetCriteria(comptb);
             }
 
             // Distinct is needed because each child appears once per level. Without it, every
@@ -371,9 +371,9 @@ namespace FrameworkManager.CompContent
         public static string Save(string compId, string id, string parentId, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate fw, IEnumerable<SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate> CurrentFramework)
         {
             // opening new DB connections
-            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var context = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var logger = LogManager.GetLogger(typeof(CompetencyContent));
+            var dao = new FrameworkManagerDao(context, logger);
 
 
             var f = compId;
@@ -382,25 +382,25 @@ namespace FrameworkManager.CompContent
             var parent = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency();
             var framework = fw;
 
-            var comp = DbStatic.GetCompetencyById(new Guid(f));
+            var comp = dao.GetCompetencyById(new Guid(f));
             if (CurrentFramework == null)
-                CurrentFramework = DbStatic.GetAllFrameworkTemplateObject(framework.Id.GetValueOrDefault());
+                CurrentFramework = dao.GetAllFrameworkTemplateObject(framework.Id.GetValueOrDefault());
             if (string.IsNullOrEmpty(parentId))
             {
 
                 // for level tag i need to select
-                var password = DbStatic.GetCompetenciesByParentId(new Guid(c));
+                var rootCompetencies = dao.GetCompetenciesByParentId(new Guid(c));
 
                 // The last match becomes the parent. With no match, parent stays a fresh
                 // Competency whose Id was never set.
-                foreach (var compet in password)
+                foreach (var compet in rootCompetencies)
                 {
                     parent = compet;
                 }
             }
             else
             {
-                parent = DbStatic.GetCompetencyById(new Guid(cd));
+                parent = dao.GetCompetencyById(new Guid(cd));
             }
 
             // Removing scores as they are not handled in the new framework
@@ -419,7 +419,7 @@ namespace FrameworkManager.CompContent
                 CompType = comp.CompType
             };
 
-            var comparent = DbStatic.SaveCompetency(comp1);
+            var saved = dao.SaveCompetency(comp1);
 
             // saving competency parent assesment criteria
             int l = framework.MinLevel ?? 0;
@@ -438,7 +438,7 @@ namespace FrameworkManager.CompContent
                 }
                 if (string.IsNullOrEmpty(compc))
                 {
-                    var tt = DbStatic.GetFrameworkDefaultByLevel(i);
+                    var tt = dao.GetFrameworkDefaultByLevel(i);
 
                     foreach (var d in tt)
                     {
@@ -448,17 +448,17 @@ namespace FrameworkManager.CompContent
                 }
                 if (!string.IsNullOrEmpty(compc))
                 {
-                    if (comparent.Id != null)
+                    if (saved.Id != null)
                     {
                         var assesCrt = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.AssessmentCriteria();
 
-                        assesCrt.CompetencyId = (Guid)comparent.Id;
+                        assesCrt.CompetencyId = (Guid)saved.Id;
                         assesCrt.Level = i;
                         assesCrt.Text = compc.Replace("|||overide", "");
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
 
-                        DbStatic.SaveAssessmentCriteria(assesCrt);
+                        dao.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
@@ -469,7 +469,7 @@ namespace FrameworkManager.CompContent
             {
                 EvidenceItem ei = new EvidenceItem()
                 {
-                    PrimaryObjectId = (Guid)comparent.Id,
+                    PrimaryObjectId = (Guid)saved.Id,
                     SecondaryObjectId = new Guid(c),
                     EvidenceType = item.EvidenceType,
                     Active = item.Active,
@@ -480,25 +480,25 @@ namespace FrameworkManager.CompContent
             }
 
             // 2014-09-11 Save Crit Target if specified
-            var comp2 = FrameworkContent.Target(comp.Id.ToString(), CurrentFramework);
+            var target = FrameworkContent.Target(comp.Id.ToString(), CurrentFramework);
 
-            if (comp2 != null)
+            if (target != null)
             {
                 var comptb = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.TargetCriteria()
                 {
-                    CompetencyId = (Guid)comparent.Id,
-                    Target = Convert.ToInt32(comp2),
+                    CompetencyId = (Guid)saved.Id,
+                    Target = Convert.ToInt32(target),
                     ObjectId = new Guid(c),
                     Updated = DateTime.UtcNow
                 };
-                DbStatic.SaveTargetCriteria(comptb);
+                dao.SaveTargetCriteria(comptb);
 
             }
 
             // save child if any
 
-            var comparentChld = DbStatic.GetCompetenciesByParentId(comp.Id.Value).ToList();
-            foreach (var d in comparentChld)
+            var children = dao.GetCompetenciesByParentId(comp.Id.Value).ToList();
+            foreach (var d in children)
             {
                 // id is the target framework id for the children.
                 SaveCompetency(d, id, comp1, fw, CurrentFramework);
@@ -515,9 +515,9 @@ namespace FrameworkManager.CompContent
         public static void SaveCompetency(SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency compId, string frwId, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.Competency parent, SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate fw, IEnumerable<SYNEMEX.Database.DAO.Components.FrameworkManager.Models.FrameworkTemplate> currentFramework)
         {
             // opening new DB connections
-            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var context = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var logger = LogManager.GetLogger(typeof(CompetencyContent));
+            var dao = new FrameworkManagerDao(context, logger);
 
 
             var framework = fw;
@@ -539,7 +539,7 @@ namespace FrameworkManager.CompContent
                 CompType = compId.CompType
             };
 
-            var comparent = DbStatic.SaveCompetency(comp1);
+            var saved = dao.SaveCompetency(comp1);
 
 
             // saving competency parent assesment criteria
@@ -559,7 +559,7 @@ namespace FrameworkManager.CompContent
                 }
                 if (string.IsNullOrEmpty(compc))
                 {
-                    var tt = DbStatic.GetFrameworkDefaultByLevel(i);
+                    var tt = dao.GetFrameworkDefaultByLevel(i);
 
                     foreach (var tt1 in tt)
                     {
@@ -569,17 +569,17 @@ namespace FrameworkManager.CompContent
                 }
                 if (!string.IsNullOrEmpty(compc))
                 {
-                    if (comparent.Id != null)
+                    if (saved.Id != null)
                     {
                         var assesCrt = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.AssessmentCriteria();
 
-                        assesCrt.CompetencyId = (Guid)comparent.Id;
+                        assesCrt.CompetencyId = (Guid)saved.Id;
                         assesCrt.Level = i;
                         assesCrt.Text = compc.Replace("|||overide", "");
                         assesCrt.Updated = DateTime.UtcNow;
                         assesCrt.AssessmentTemplateId = null;
 
-                        DbStatic.SaveAssessmentCriteria(assesCrt);
+                        dao.SaveAssessmentCriteria(assesCrt);
                     }
                 }
             }
@@ -590,7 +590,7 @@ namespace FrameworkManager.CompContent
             {
                 EvidenceItem ei = new EvidenceItem()
                 {
-                    PrimaryObjectId = (Guid)comparent.Id,
+                    PrimaryObjectId = (Guid)saved.Id,
                     SecondaryObjectId = new Guid(frwId),
                     EvidenceType = item.EvidenceType,
                     Active = item.Active,
@@ -604,25 +604,25 @@ namespace FrameworkManager.CompContent
 
             // 2014-09-11 Save Crit Target if specified
 
-            var comp2 = FrameworkContent.Target(compId.Id.ToString(), currentFramework);
+            var target = FrameworkContent.Target(compId.Id.ToString(), currentFramework);
 
-            if (comp2 != null)
+            if (target != null)
             {
                 var comptb = new SYNEMEX.Database.DAO.Components.FrameworkManager.Models.TargetCriteria()
                 {
-                    CompetencyId = (Guid)comparent.Id,
-                    Target = Convert.ToInt32(comp2),
+                    CompetencyId = (Guid)saved.Id,
+                    Target = Convert.ToInt32(target),
                     ObjectId = new Guid(frwId),
                     Updated = DateTime.UtcNow
                 };
-                DbStatic.SaveTargetCriteria(comptb);
+                dao.SaveTargetCriteria(comptb);
             }
 
 
             // save child if any
 
-            var comparentChld = DbStatic.GetCompetenciesByParentId(compId.Id.Value).ToList();
-            foreach (var d1 in comparentChld)
+            var children = dao.GetCompetenciesByParentId(compId.Id.Value).ToList();
+            foreach (var d1 in children)
             {
                 // Each level of the tree opens its own new context before it recurses.
                 SaveCompetency(d1, frwId, comp1, fw, currentFramework);
@@ -646,13 +646,13 @@ namespace FrameworkManager.CompContent
 
 
             // opening new DB connections
-            var ContextStatic = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            var LoggerStatic = LogManager.GetLogger(typeof(CompetencyContent));
-            var DbStatic = new FrameworkManagerDao(ContextStatic, LoggerStatic);
+            var context = new SYNEMEX.Database.DAO.SYNEMEXContext();
+            var logger = LogManager.GetLogger(typeof(CompetencyContent));
+            var dao = new FrameworkManagerDao(context, logger);
 
             bool rtn = false;
 
-            var parentCompetency = DbStatic.GetCompetencyById(comptency);
+            var parentCompetency = dao.GetCompetencyById(comptency);
 
             if (parentCompetency != null)
             {
