@@ -27,19 +27,19 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
         public static string Save(string compId, string id, string parentId, FrameworkTemplate fw, IQueryable<FrameworkTemplate> CurrentFramework)
         {
 
-            var cmp = new Competency();
+            var parent = new Competency();
             var Comp = _db.GetCompetencyById(new Guid(compId));
 
 
 
             // With no parentId, the copy hangs under the last competency whose parent is the
-            // target framework id. If there is none, cmp stays the empty Competency created above.
+            // target framework id. If there is none, parent stays the empty Competency created above.
             if (string.IsNullOrEmpty(parentId))
             {
-                var cmps = _db.GetCompetenciesByParentId(new Guid(id));
-                foreach(var competency in cmps)
+                var rootCompetencies = _db.GetCompetenciesByParentId(new Guid(id));
+                foreach(var competency in rootCompetencies)
                 {
-                    cmp = competency;
+                    parent = competency;
                 }
                 
             }
@@ -47,7 +47,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
             else
             {
                 
-                cmp = _db.GetCompetencyById(new Guid(parentId));
+                parent = _db.GetCompetencyById(new Guid(parentId));
 
             }
                 // A source that is itself a copy passes its RelationshipId on. This keeps every
@@ -59,10 +59,10 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                     Description = Comp.Description,
                     Framework = new Guid(id),
                     Category = Comp.Category,
-                    ParentId = cmp.Id,
+                    ParentId = parent.Id,
                     RelationshipId = _relation
                 };
-                var _c1Id = _db.SaveCompetency(_cmp1);
+                var saved = _db.SaveCompetency(_cmp1);
            
 
             // A framework without bounds gets levels 0 to 4 inclusive, so five assessment criteria
@@ -104,10 +104,10 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 // so a copy can have fewer levels than the range.
                 if (!string.IsNullOrEmpty(text))
                 {                  
-                if (_c1Id.Id != null)
+                if (saved.Id != null)
                     {
                         var newLevel = new AssessmentCriteria();
-                        newLevel.CompetencyId = _c1Id.Id.Value;
+                        newLevel.CompetencyId = saved.Id.Value;
                         newLevel.Level = i;
                         // The "|||overide" marker is removed before storing, so a copied text
                         // never carries it.
@@ -122,14 +122,14 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
 
             // Set once the source has evidence of its own. It decides whether the
             // inherited-evidence fallback below runs.
-            var _nevRaw = false;
+            var hasOwnEvidence = false;
 
             var _evidenceRaw = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(Comp.Id.Value, Comp.Framework, true).ToList();
             foreach (var item in _evidenceRaw)
             {
-                    _nevRaw = true;
+                    hasOwnEvidence = true;
                     var _e1 = new EvidenceItem();
-                    _e1.PrimaryObjectId = _c1Id.Id.Value;
+                    _e1.PrimaryObjectId = saved.Id.Value;
                     _e1.SecondaryObjectId = new Guid(id);
                     _e1.EvidenceType = item.EvidenceType;
                     _e1.Active = item.Active;
@@ -143,13 +143,13 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 // Category and has a parent. The nearest ancestor with evidence is tried first. If
                 // none is found, the evidence of every competency whose parent is the source
                 // framework id is used.
-                if (_nevRaw == false)
+                if (hasOwnEvidence == false)
                 {
                     if (Comp.Category != null)
                 {
                     if (Comp.ParentId != null)
                     {
-                        var _evidence = ParentEvidence(Comp.ParentId.Value,_c1Id.Id.Value, Comp.Framework,new Guid(id));
+                        var _evidence = ParentEvidence(Comp.ParentId.Value,saved.Id.Value, Comp.Framework,new Guid(id));
 
                          if (_evidence == false)
                             {
@@ -165,7 +165,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                                             foreach (var item2 in _evidenceRaw2)
                                             {
                                             var _e1 = new EvidenceItem();
-                                            _e1.PrimaryObjectId = _c1Id.Id.Value;
+                                            _e1.PrimaryObjectId = saved.Id.Value;
                                             _e1.SecondaryObjectId = new Guid(id);
                                             _e1.EvidenceType = item2.EvidenceType;
                                             _e1.Active = item2.Active;
@@ -190,7 +190,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 if (target != null)
                 {
                     var ctrl = new TargetCriteria();
-                    ctrl.CompetencyId = _c1Id.Id.Value;
+                    ctrl.CompetencyId = saved.Id.Value;
                     ctrl.Target = Convert.ToInt32(target);
                     ctrl.ObjectId = new Guid(id);
                     ctrl.Updated = DateTimeOffset.UtcNow;
@@ -239,7 +239,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                 ParentId = parent.Id,
                 RelationshipId = _relation
             };
-            var _c1Id = _db.SaveCompetency(_cmp1);
+            var saved = _db.SaveCompetency(_cmp1);
 
             int minLevel = frwk.MinLevel != null ? frwk.MinLevel.GetValueOrDefault() : 0;
             int maxLevel = frwk.MaxLevel != null ? frwk.MaxLevel.GetValueOrDefault() : 4;
@@ -274,10 +274,10 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
 
                 if (!string.IsNullOrEmpty(text))
                 {
-                    if (_c1Id.Id != null)
+                    if (saved.Id != null)
                     {
                         var newLevel = new AssessmentCriteria();
-                        newLevel.CompetencyId = _c1Id.Id.Value;
+                        newLevel.CompetencyId = saved.Id.Value;
                         newLevel.Level = i;
                         // Strips the "|||overide" marker before storing the text.
                         newLevel.Text = text.Replace("|||overide", "");
@@ -291,14 +291,14 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
 
 
 
-            var _nevRaw = false;
+            var hasOwnEvidence = false;
 
             var _evidenceRaw = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(compId.Id.Value, compId.Framework, true).ToList();
             foreach (var item in _evidenceRaw)
             {
-                _nevRaw = true;
+                hasOwnEvidence = true;
                 var _e1 = new EvidenceItem();
-                _e1.PrimaryObjectId = _c1Id.Id.Value;
+                _e1.PrimaryObjectId = saved.Id.Value;
                 _e1.SecondaryObjectId = new Guid(frwId);
                 _e1.EvidenceType = item.EvidenceType;
                 _e1.Active = item.Active;
@@ -311,13 +311,13 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
             // Inherited evidence is used only when the source competency has no evidence of its
             // own. It is taken from the nearest ancestor first, then from the framework's
             // top-level competencies.
-            if (_nevRaw == false)
+            if (hasOwnEvidence == false)
             {
                 if (compId.Category != null)
                 {
                     if (compId.ParentId != null)
                     {
-                        var _evidence = ParentEvidence(compId.ParentId.Value, _c1Id.Id.Value, compId.Framework, new Guid(frwId));
+                        var _evidence = ParentEvidence(compId.ParentId.Value, saved.Id.Value, compId.Framework, new Guid(frwId));
 
                         if (_evidence == false)
                         {
@@ -330,7 +330,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
                                     foreach (var item2 in _evidenceRaw2)
                                     {
                                         var _e1 = new EvidenceItem();
-                                        _e1.PrimaryObjectId = _c1Id.Id.Value;
+                                        _e1.PrimaryObjectId = saved.Id.Value;
                                         _e1.SecondaryObjectId = new Guid(frwId);
                                         _e1.EvidenceType = item2.EvidenceType;
                                         _e1.Active = item2.Active;
@@ -355,7 +355,7 @@ namespace SYNEMEX.PDL.FrameworkManager.Domain
             if (target != null)
             {
                 var ctrl = new TargetCriteria();
-                ctrl.CompetencyId = _c1Id.Id.Value;
+                ctrl.CompetencyId = saved.Id.Value;
                 ctrl.Target = Convert.ToInt32(target);
                 ctrl.ObjectId = new Guid(frwId);
                 ctrl.Updated = DateTimeOffset.UtcNow;
