@@ -51,24 +51,22 @@ namespace FrameworkManager.Controllers.Manager
             // being absent.
             if (template.Id != null) ViewBag.FrameworkId = template.Id.Value;
 
+            List<string> levelStrings = new List<string>();
+            // Both collections cover the same inclusive range. For min 1 and max 4 this gives
+            // "1" to "4" here and {1:1, 2:2, 3:3, 4:4} below.
+            for (int i = min; i <= max; i++)
             {
-                List<string> levelStrings = new List<string>();
-                // Both collections cover the same inclusive range. For min 1 and max 4 this gives
-                // "1" to "4" here and {1:1, 2:2, 3:3, 4:4} below.
-                for (int i = min; i <= max; i++)
-                {
-                    levelStrings.Add(i.ToString(CultureInfo.InvariantCulture));
-                }
-
-                Dictionary<int, int> levelSelect = new Dictionary<int, int>();
-                for (int i = min; i <= max; i++)
-                {
-                    levelSelect.Add(i, i);
-                }
-
-                ViewBag.Levels = levelSelect;
-                ViewBag.LevelSingle = levelStrings.ToArray();
+                levelStrings.Add(i.ToString(CultureInfo.InvariantCulture));
             }
+
+            Dictionary<int, int> levelSelect = new Dictionary<int, int>();
+            for (int i = min; i <= max; i++)
+            {
+                levelSelect.Add(i, i);
+            }
+
+            ViewBag.Levels = levelSelect;
+            ViewBag.LevelSingle = levelStrings.ToArray();
 
             ViewBag.Success = false;
             ViewBag.Updated = false;
@@ -121,24 +119,24 @@ namespace FrameworkManager.Controllers.Manager
 
             ViewBag.Framework = Db.CompetencyHtml(id, false);
 
-            string SystemName = "NSAN";
+            string systemCategoryName = "NSAN";
 
             // The later SystemCategory checks override this one, so the precedence is IPM, then
             // IRO, then NSARE, with NSAN as the default when no setting matches.
             if (ConfigurationManager.AppSettings["SystemName"] == "Skills Backbone" || ConfigurationManager.AppSettings["SystemName"] == "NSARE")
             {
-                SystemName = "NSARE";
+                systemCategoryName = "NSARE";
             }
 
             if (ConfigurationManager.AppSettings["SystemCategory"] == "IRO") {
-                SystemName = "IRO";
+                systemCategoryName = "IRO";
             }
 
             if (ConfigurationManager.AppSettings["SystemCategory"] == "IPM") {
-                SystemName = "IPM";
+                systemCategoryName = "IPM";
             }
 
-            var catRead = SystemCategory.GetByName(SystemName);
+            var catRead = SystemCategory.GetByName(systemCategoryName);
             var myCats = Category.GetByParentCategory(catRead);
             // ToDictionary throws if two child categories share a name.
             var dic = myCats.ToDictionary(cat => cat.Name, cat => cat.Id.ToString());
