@@ -47,11 +47,11 @@ namespace FrameworkManager.Controllers.Manager
             var username = HttpContext.Profile.UserName;
             var roles = Roles.GetRolesForUser(username);
 
-            var found = false;
+            var isAdmin = false;
             foreach (var role in roles)
             {
-                if (role == "SystemAdmin") found = true;
-                if (role == "BR_SystemAdmin") found = true;
+                if (role == "SystemAdmin") isAdmin = true;
+                if (role == "BR_SystemAdmin") isAdmin = true;
             }
 
             var framework = Db.GetFrameworkTemplateById(id);
@@ -59,7 +59,7 @@ namespace FrameworkManager.Controllers.Manager
                 return RedirectToAction("Index", "Index");
             // Any status other than Draft locks the page, unless the user holds
             // the SystemAdmin or BR_SystemAdmin role.
-            var disabled = framework.Status != FrameworkTemplate.FrameworkStatus.Draft && !found;
+            var disabled = framework.Status != FrameworkTemplate.FrameworkStatus.Draft && !isAdmin;
             ViewBag.Disabled = disabled;
 
             var updated = Request.QueryString["updated"];
@@ -124,16 +124,16 @@ namespace FrameworkManager.Controllers.Manager
             var username = HttpContext.Profile.UserName;
             var roles = Roles.GetRolesForUser(username);
 
-            var found = false;
+            var isAdmin = false;
             foreach (var role in roles)
             {
-                if (role == "SystemAdmin") found = true;
-                if (role == "BR_SystemAdmin") found = true;
+                if (role == "SystemAdmin") isAdmin = true;
+                if (role == "BR_SystemAdmin") isAdmin = true;
             }
 
             // The lock is checked again on post, so a locked framework can't be changed by posting
             // the form directly. A blocked save redirects with error=true.
-            var disabled = framework.Status != FrameworkTemplate.FrameworkStatus.Draft && !found;
+            var disabled = framework.Status != FrameworkTemplate.FrameworkStatus.Draft && !isAdmin;
             if (disabled)
                 return RedirectToAction("Index", "FrameworkEvidence", new {updated = "false", error = "true", id = id});
 
