@@ -73,13 +73,13 @@ namespace FrameworkManager.Controllers.Manager
             }
 
             // This maps each level to itself, so for 1 to 4 it holds {1:1, 2:2, 3:3, 4:4}.
-            var l = new Dictionary<int, int>();
+            var levelOptions = new Dictionary<int, int>();
             for (var i = min; i <= max; i = i + 1)
             {
-                l.Add(i, i);
+                levelOptions.Add(i, i);
             }
 
-            ViewBag.Levels = l;
+            ViewBag.Levels = levelOptions;
             ViewBag.LevelSingle = levels.ToArray();
             ViewBag.Success = false;
             ViewBag.Updated = false;

@@ -36,17 +36,17 @@ namespace FrameworkManager.Controllers.Manager
 
             if (btn1 == "Save evidence" && ViewData.ModelState.IsValid)
             {
-                var manda = Convert.ToInt32(collection.Get("ddMandatory"));
+                var mandatory = Convert.ToInt32(collection.Get("ddMandatory"));
                 
                 Guid cId = new Guid(evidencecompetencyId);                
                 var evidence = _em.GetAllEvidenceItemsByPrimaryObjectIdandBySecondaryObjectId(cId, id, true).ToList();
 
                 if (evidence.Count > 0)
                 {
-                    foreach(var em in evidence)
+                    foreach(var evidenceItem in evidence)
                     {
-                        em.Active = false;
-                        _em.UpdateEvidenceItem(em);
+                        evidenceItem.Active = false;
+                        _em.UpdateEvidenceItem(evidenceItem);
                     }
                 }
                 
@@ -60,7 +60,7 @@ namespace FrameworkManager.Controllers.Manager
                             EvidenceType = (EvidenceItem.EvidenceObjectType)Enum.Parse(typeof(EvidenceItem.EvidenceObjectType), item),
                             PrimaryObjectId = cId,
                             SecondaryObjectId = id,
-                            Mandatory = Convert.ToBoolean(manda),
+                            Mandatory = Convert.ToBoolean(mandatory),
                             Updated = DateTime.UtcNow
                         };
                         _em.SaveEvidenceItem(newEvidence);
